@@ -86,7 +86,7 @@ namespace CorelAiLayout
         static dynamic FindById(dynamic docObj, int id)
         {
             dynamic found = null;
-            Walk(docObj.ActivePage.Shapes, "", true, 0, (s, p) =>
+            Walk((object)docObj.ActivePage.Shapes, "", true, 0, (s, p) =>
             {
                 // Walk has no early exit, so after the first match the remaining shapes are still
                 // walked and just ignored; the first match in walk order wins.

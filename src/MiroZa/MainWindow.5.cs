@@ -16,7 +16,7 @@ using CorelAiLayout;
 
 namespace MiroZa
 {
-    internal class MainWindow : Window
+    internal partial class MainWindow : Window
     {
         const int CrLayerAll = 0x66;
 

@@ -143,7 +143,7 @@ namespace MiroZa
                 string ttf = null, err = null;
                 // Any exception from the generator becomes the error text. The work item never
                 // throws.
-                try { ttf = FontGen.Run(file, dir, delegate(string s) { Agent.Log(s); }, ext); }
+                try { ttf = MixFont.Run(file, ext, dir, delegate(string s) { Agent.Log(s); }).File; }
                 catch (Exception ex) { err = ex.Message; }
                 Dispatcher.BeginInvoke(new Action(delegate()
                 {
