@@ -1,2 +1,0 @@
-namespace CorelAiLayout { static class Json {} static class Settings {} static class Engine {} static class Theme {} static class Styles {} }
-namespace MiroZa { interface IHost {} interface IOleMessageFilter {} class Telegram {} class SalesChat {} static class SalesServer {} static class Updater { public class Info {} } static class DgTools { public class Tool {} } static class Sfx {} static class Guide {} }
