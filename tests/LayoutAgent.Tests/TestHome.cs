@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using MiroZa;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MiroZa.Tests
+{
+    /// <summary>The tests share one HOME (test.sh makes it), so Agent.Root and the registry are theirs.</summary>
+    static class TestHome
+    {
+        public static string NewDir(string name)
+        {
+            string d = Path.Combine(Path.GetTempPath(), "la-" + name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        /// <summary>Starts the agent the way the window does (again, when it runs), so it reloads the
+        /// jobs on disk and reads its settings afresh. The pattern folder is the tests' own.</summary>
+        public static void Restart()
+        {
+            string patterns = Path.Combine(Agent.Root, "patterns");
+            Directory.CreateDirectory(patterns);
+            if (Agent.PatternDir != patterns) Agent.PatternDir = patterns;
+            Agent.Stop();
+            Assert.Null(Agent.Start());
+        }
+
+        public static void WaitFor(Func<bool> done, int ms = 15000)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            while (!done()) { Assert.True(DateTime.Now < until, "timed out"); System.Threading.Thread.Sleep(50); }
+        }
+    }
+}
