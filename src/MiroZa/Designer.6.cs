@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using CorelAiLayout;
 
 namespace MiroZa
@@ -8,13 +10,89 @@ namespace MiroZa
     internal partial class Designer
     {
         void ReadZones(Job j, IHost h, List<Piece> pieces, Dictionary<string, Piece> map) { throw new NotImplementedException("issue 6"); }
-        static bool BackgroundOnly(Job j) { throw new NotImplementedException("issue 6"); }
-        static bool AsIs(Job j) { throw new NotImplementedException("issue 6"); }
-        static string Brief(Job j) { throw new NotImplementedException("issue 6"); }
-        void UpscalePanels(Job j, Dictionary<string, Piece> map) { throw new NotImplementedException("issue 6"); }
-        void Standardize(Job j, Dictionary<string, object> texts) { throw new NotImplementedException("issue 6"); }
-        object UpscaleArt(string role, object set, Piece piece) { throw new NotImplementedException("issue 6"); }
-        double[] Spot(string key) { throw new NotImplementedException("issue 6"); }
+        // The order's mode (Agent.NewDeskJob, web orders): "background" is the background alone -
+        // no text, numbers or logos; "asis" copies the mockup exactly as it is.
+        static bool BackgroundOnly(Job j) { return Json.Str(j.Order, "mode") == "background"; }
+        static bool AsIs(Job j) { return Json.Str(j.Order, "mode") == "asis"; }
+
+        // What the order says in words, for the engine's --notes: the texts to letter, the
+        // instructions and the revisions asked for, "; " between them.
+        static string Brief(Job j)
+        {
+            var said = new List<string>();
+            if (AsIs(j)) said.Add("Copy the mockup exactly as it is");
+            foreach (var f in new[] { new[] { "team_name", "Team name: " }, new[] { "player_name", "Player name: " }, new[] { "player_number", "Number: " },
+                new[] { "instructions", "" }, new[] { "revisions", "Changes: " } })
+            {
+                object v = Json.Get(j.Order, f[0]);
+                string s = (v is IList ? string.Join(", ", ((IList)v).Cast<object>()) : Json.Str(j.Order, f[0])).Trim();
+                if (s.Length > 0) said.Add(f[1] + s);
+            }
+            return string.Join("; ", said);
+        }
+
+        // Every placed panel goes in at twice the engine's size: j.Files[role] becomes the 2x
+        // picture (Engine.BaseFile gives the engine's own back). A failed upscale keeps the 1x file.
+        void UpscalePanels(Job j, Dictionary<string, Piece> map)
+        {
+            foreach (var role in map.Keys)
+            {
+                if (!j.Files.ContainsKey(role)) continue;
+                try { j.Files[role] = Upscaler.Run(j.Files[role]); }
+                catch (Exception e) { Agent.Log("  upscale " + role + " failed (" + e.Message + ")"); }
+            }
+        }
+
+        // The engine's name, number and team texts go to their spots (Spot: the pattern's zones,
+        // else the standard ones): centre, cap height and widest width. Other texts stay where the
+        // engine put them; as-is orders keep every text there, background-only orders carry none.
+        void Standardize(Job j, Dictionary<string, object> texts)
+        {
+            if (BackgroundOnly(j)) { texts.Clear(); return; }
+            if (AsIs(j)) return;
+            foreach (var list in texts.Values)
+                foreach (var t in Json.Arr(list).OfType<Dictionary<string, object>>())
+                {
+                    double[] b = Spot(Json.Str(t, "kind"));
+                    if (b == null) continue;
+                    t["cx"] = b[0]; t["cy"] = b[1]; t["h"] = b[2]; t["maxw"] = b[3];
+                }
+        }
+
+        // Art layers big on the piece (a quarter of its width or height and more) print big: one
+        // with fewer pixels than the 2x panel gives it there is upscaled like the panel.
+        object UpscaleArt(string role, object set, Piece piece)
+        {
+            var art = new List<object>();
+            int n = 0;
+            foreach (object a in Json.Arr(Json.Get(set, "art")))
+            {
+                var d = new Dictionary<string, object>(Json.Obj(a));
+                art.Add(d);
+                double w = Json.Dbl(a, "w"), h = Json.Dbl(a, "h");
+                if (w < 0.25 && h < 0.25 || !File.Exists(Json.Str(a, "file"))) continue;
+                try
+                {
+                    int px;
+                    using (var img = System.Drawing.Image.FromFile(Json.Str(a, "file"))) px = img.Width;
+                    if (px >= w * piece.W * 2) continue;   // already sharp enough
+                    d["file"] = Upscaler.Run(Json.Str(a, "file")); n++;
+                }
+                catch (Exception e) { Agent.Log("  upscale " + role + " art failed (" + e.Message + ")"); }
+            }
+            if (n == 0) return set;
+            var outSet = new Dictionary<string, object>(Json.Obj(set));
+            outSet["art"] = art;
+            return outSet;
+        }
+
+        // Where a name, number or team text goes: the pattern's own zone, else the standard spot;
+        // null for any other kind.
+        double[] Spot(string key)
+        {
+            double[] b;
+            return zones.TryGetValue(key, out b) || TextSpots.TryGetValue(key, out b) ? b : null;
+        }
         void DrawGuide(string blankPng, string outFile, Piece front, Piece back) { throw new NotImplementedException("issue 6"); }
         static IEnumerable Shapes(object page) { throw new NotImplementedException("issue 6"); }
         static object TraceBitmapShape(object app, object shape) { throw new NotImplementedException("issue 6"); }

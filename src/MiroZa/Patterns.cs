@@ -13,7 +13,8 @@ namespace MiroZa
     /// </summary>
     internal static class Patterns
     {
-        const string Url = "https://downloads.example/downloads/autolayout/PATTERN.zip";
+        /// <summary>The pattern pack's address: the registry value patternsUrl under the Agent's key, else the real one.</summary>
+        static string Url { get { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\RushLayoutDesk\Agent")) return (k == null ? null : k.GetValue("patternsUrl") as string) ?? "https://downloads.example/downloads/autolayout/PATTERN.zip"; } }
 
         /// <summary>True when PatternDir holds something the scan will actually use - not just an empty folder.</summary>
         public static bool FolderReady()
