@@ -390,10 +390,6 @@ namespace MiroZa
         void ShowSettings() { throw new NotImplementedException("issue: settings"); }
         void ShowUpdateButton() { throw new NotImplementedException("issue: updates"); }
         void ShowUpdateGate(Updater.Info info, bool fromBackgroundCheck) { throw new NotImplementedException("issue: updates"); }
-        UIElement DesignGrabberPage() { throw new NotImplementedException("issue: Design Grabber tools"); }
-        void ChangeColor() { throw new NotImplementedException("issue: Design Grabber tools"); }
-        void DgWait(bool on, string text) { throw new NotImplementedException("issue: Design Grabber tools"); }
-        void ShowLayerStack(List<string> files) { throw new NotImplementedException("issue: Design Grabber tools"); }
 
         // ------- Windows
 

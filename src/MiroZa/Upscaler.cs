@@ -175,7 +175,7 @@ namespace MiroZa
         }
 
         /// The error text of a reply, which holds it either as a string or as an object with a message.
-        static string Message(object data, int status)
+        internal static string Message(object data, int status)
         {
             var err = Json.Get(data, "error");
             // The error is taken from the message field when it is not a plain string; an empty
@@ -196,7 +196,7 @@ namespace MiroZa
             return req;
         }
 
-        static int Http(string method, string path, byte[] body, int timeoutSec, out object data)
+        internal static int Http(string method, string path, byte[] body, int timeoutSec, out object data)
         {
             var req = Req(method, path, timeoutSec);
             if (body != null)
@@ -219,7 +219,7 @@ namespace MiroZa
         }
 
         /// The result image as raw bytes; a dropped connection is retried.
-        static byte[] Download(string path)
+        internal static byte[] Download(string path)
         {
             for (int attempt = 1; ; attempt++)
             {
@@ -238,7 +238,7 @@ namespace MiroZa
             }
         }
 
-        static byte[] Decode(string result)
+        internal static byte[] Decode(string result)
         {
             // A data URL keeps everything after the first comma as base64.
             if (result.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
