@@ -113,6 +113,8 @@ namespace MiroZa
             PreviewMouseLeftButtonDown += (s, e) => ChatClickOutside(e.OriginalSource);
             KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.F9) ToggleBigScreen(); };
             Loaded += (s, e) => mm();
+            // The updater reaches the window through these (MainWindow.10.cs).
+            Updater.Quit = mi; Updater.InFront = mj; Updater.ShowButton = mk; Updater.ShowGate = ml;
             SourceInitialized += (s, e) => Glass();
             Refresh();
             // The preview is the window alone: no agent, no CorelDRAW activity.
@@ -387,9 +389,6 @@ namespace MiroZa
             if (d.ShowDialog(this) == true) SetDgInput(d.FileName);
         }
 
-        void ShowSettings() { throw new NotImplementedException("issue: settings"); }
-        void ShowUpdateButton() { throw new NotImplementedException("issue: updates"); }
-        void ShowUpdateGate(Updater.Info info, bool fromBackgroundCheck) { throw new NotImplementedException("issue: updates"); }
         UIElement DesignGrabberPage() { throw new NotImplementedException("issue: Design Grabber tools"); }
         void ChangeColor() { throw new NotImplementedException("issue: Design Grabber tools"); }
         void DgWait(bool on, string text) { throw new NotImplementedException("issue: Design Grabber tools"); }
