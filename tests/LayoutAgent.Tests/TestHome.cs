@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using CorelAiLayout;
 using MiroZa;
+using StandIns;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +28,28 @@ namespace MiroZa.Tests
             if (Agent.PatternDir != patterns) Agent.PatternDir = patterns;
             Agent.Stop();
             Assert.Null(Agent.Start());
+        }
+
+        static AccountStandIn accounts;
+
+        /// <summary>The account server stand-in every test shares; the program's "server" setting points at it.</summary>
+        public static AccountStandIn Accounts
+        {
+            get
+            {
+                if (accounts == null) accounts = new AccountStandIn();
+                Settings.Set("server", accounts.Url);
+                return accounts;
+            }
+        }
+
+        /// <summary>Signs the program in to a new account on the stand-in; returns its e-mail.</summary>
+        public static string SignIn()
+        {
+            string email = "shop-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@test.example";
+            Accounts.AddUser(email, "pw " + email);
+            Assert.Null(Account.SignIn(email, "pw " + email));
+            return email;
         }
 
         public static void WaitFor(Func<bool> done, int ms = 15000)
