@@ -1,8 +1,11 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CorelAiLayout;
 using Xunit;
 
@@ -42,8 +45,16 @@ namespace MiroZa.Tests
         [Fact]
         public void APhoneOrderBecomesOneDeskJob()
         {
-            string id = Queue("mockup.png", "logo-1.png", "front-left-chest", "crest.jpg", "back-center");
-            TestHome.WaitFor(() => TestHome.Accounts.Statuses(id).Contains("queued"), 20000);
+            // The designer is at work on another order, so this one waits in the queue.
+            var busy = new ManualResetEventSlim();
+            ((BlockingCollection<Action>)Priv.Field(typeof(Agent), "designQueue")).Add(() => busy.Wait(30000));
+            string id;
+            try
+            {
+                id = Queue("mockup.png", "logo-1.png", "front-left-chest", "crest.jpg", "back-center");
+                TestHome.WaitFor(() => TestHome.Accounts.Statuses(id).Contains("queued"), 20000);
+            }
+            finally { busy.Set(); }
             Assert.Equal(new[] { "taken", "queued" }, TestHome.Accounts.Statuses(id).Take(2));
             var job = Assert.Single(JobsOf(id));
             Assert.Equal("Ann Lee (phone)", job.ClientName);
