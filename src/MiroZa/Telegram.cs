@@ -80,7 +80,7 @@ namespace MiroZa
         {
             if (!On || chat == 0 || messageId == 0) return;
             try { Call("editMessageReplyMarkup", new Dictionary<string, object> { { "chat_id", chat }, { "message_id", messageId } }); }
-            catch (Exception ex) { Agent.Log("Telegram buttons: " + ex.Message); }
+            catch { }
         }
 
         /// <summary>An inline keyboard: each row is label, data, label, data...</summary>

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CorelAiLayout;
 using Microsoft.Win32;
 using StandIns;
 using Xunit;
@@ -116,15 +118,15 @@ namespace MiroZa.Tests
             Assert.Equal(File.ReadAllText(design), File.ReadAllText(job.Mockup));
             Assert.Equal(".jpg", Path.GetExtension(job.Mockup));
             var o = job.Order;
-            Assert.Equal("Polo", CorelAiLayout.Json.Str(o, "garment"));
-            Assert.Equal("photoshop", CorelAiLayout.Json.Str(o, "app"));
-            Assert.Equal("Eagles", CorelAiLayout.Json.Str(o, "team_name"));
-            Assert.Equal("blue and gold please; numbers in white", CorelAiLayout.Json.Str(o, "instructions"));
-            Assert.Equal("back-center", CorelAiLayout.Json.Str(CorelAiLayout.Json.Arr(CorelAiLayout.Json.Get(o, "logos"))[0], "spot"));
-            var l = job.Logos.Single();                          // no logo cleaner here: the original is used
-            Assert.Equal("back-center", CorelAiLayout.Json.Str(l, "spot"));
-            Assert.Equal(File.ReadAllText(logo), File.ReadAllText(CorelAiLayout.Json.Str(l, "file")));
-            Assert.StartsWith(job.Dir, CorelAiLayout.Json.Str(l, "file"));
+            Assert.Equal("Polo", Json.Str(o, "garment"));
+            Assert.Equal("photoshop", Json.Str(o, "app"));
+            Assert.Equal("Eagles", Json.Str(o, "team_name"));
+            Assert.Equal("blue and gold please; numbers in white", Json.Str(o, "instructions"));
+            Assert.Equal("back-center", Json.Str(Json.Arr(Json.Get(o, "logos"))[0], "spot"));
+            var l = job.Logos.Single();                          // cleaned, or the original when cleaning made nothing
+            Assert.Equal("back-center", Json.Str(l, "spot"));
+            Assert.StartsWith(job.Dir, Json.Str(l, "file"));
+            Assert.Equal(File.ReadAllText(logo), File.ReadAllText(Path.Combine(job.Dir, "logo-1-original.jpg")));
 
             var said = tg.Sent(client).Select(s => s.Text).ToList();
             Assert.Contains(said, s => s.Contains("Here is your order") && s.Contains("Eagles") && s.Contains("Center back") && s.Contains("Polo"));
@@ -205,12 +207,27 @@ namespace MiroZa.Tests
             WaitNewSecond();
             var job = JobOf(Do(client, () => Press(client, "det:done"), "sent ✅"));
 
-            Assert.Equal("Hoodie", CorelAiLayout.Json.Str(job.Order, "garment"));
-            Assert.Equal("corel", CorelAiLayout.Json.Str(job.Order, "app"));
-            Assert.Equal("", CorelAiLayout.Json.Str(job.Order, "team_name"));
+            Assert.Equal("Hoodie", Json.Str(job.Order, "garment"));
+            Assert.Equal("corel", Json.Str(job.Order, "app"));
+            Assert.Equal("", Json.Str(job.Order, "team_name"));
             Assert.Equal(".png", Path.GetExtension(job.Mockup));
             Assert.Equal(File.ReadAllText(design), File.ReadAllText(job.Mockup));
-            Assert.Equal("front-right-chest", CorelAiLayout.Json.Str(job.Logos.Single(), "spot"));
+            Assert.Equal("front-right-chest", Json.Str(job.Logos.Single(), "spot"));
+        }
+
+        [Fact]
+        public void ADraftIsReadBackAfterTheAppRestarts()
+        {
+            string dir = TestHome.NewDir("draft"), pic = Picture("design.jpg", "design");
+            var c = SalesChat.Load(dir, 42);
+            c.Step = "logos"; c.Garment = "Polo"; c.App = "corel"; c.Team = "Eagles"; c.MockupImage = 1; c.PendingLogo = 2;
+            c.Images.Add(new Dictionary<string, object> { { "path", pic }, { "url", "" } });
+            c.Logos.Add(new Dictionary<string, object> { { "image", 1 }, { "spot", "front-center" } });
+            c.Details.Add("numbers in white");
+            c.Write();
+            var back = SalesChat.Load(dir, 42);
+            Assert.Equal(("logos", 2, pic, ""), (back.Step, back.PendingLogo, back.ImagePath(1), back.ImagePath(2)));
+            Assert.Equal(Json.Write(c.BuildOrder()), Json.Write(back.BuildOrder()));
         }
     }
 }
