@@ -1,8 +1,7 @@
-// STAND-IN for WPF's PresentationCore, for Mono only (WPF does not exist there); it is put beside
-// the tests, never beside the program on Windows. It holds the one type a static field of the
-// program names, Voice.player (MediaPlayer): without it class Voice cannot load under Mono, so every
-// Voice.Say (Agent.NewDeskJob, QueueBuild, Failed) throws. Nothing plays here: Voice reaches the
-// player only through a WPF Application, which Mono does not have.
+// Stand-in for WPF's PresentationCore under Mono, which has no WPF. Voice keeps a static MediaPlayer field,
+// so Mono must load that type before any Voice.Say (new order, design start, done, failed) can run. Voice only
+// plays inside a running WPF Application, which never exists under Mono, so the player is never made here:
+// the type is all that is needed. Built beside the tests only; the program on Windows uses the real one.
 namespace System.Windows.Media
 {
     public class MediaPlayer { }
