@@ -1,5 +1,6 @@
 // STAND-IN for the account server (Account.Server): sign-in, credit balance and the phone app's
-// order relay, as Account.cs and Agent.cs ("RUSH phone orders") call them. It is not that server:
+// order relay, as Account.cs and Agent.cs ("RUSH phone orders") call them, and the picture-tool jobs
+// (PictureJobs.cs). It is not that server:
 // an HttpListener on 127.0.0.1 at a port the OS picks, holding everything in memory.
 // Users exist only when a control call makes them; they start with 0 credits (unpaid) and only a
 // control call adds credits. A person runs it with `mono AccountStandIn.exe`: it prints its address
@@ -18,7 +19,7 @@ using System.Web.Script.Serialization;
 
 namespace StandIns
 {
-    public class AccountStandIn : IDisposable
+    public partial class AccountStandIn : IDisposable
     {
         class User { public string Email, Password; public int Credits; }
 
@@ -189,6 +190,7 @@ namespace StandIns
                             reply = new Dictionary<string, object> { { "ok", true } };
                         }
                     }
+                    else if (PictureRoute(method, path, c.Request.Url.Query, body, u, ref status, out reply, ref file)) { }
                     else { status = 404; reply = Error("Not found: " + method + " " + path); }
                 }
             }
