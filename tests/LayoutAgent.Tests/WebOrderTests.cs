@@ -12,33 +12,48 @@ using Xunit;
 namespace MiroZa.Tests
 {
     /// <summary>Web customer orders, polled by Agent.Start() from the sales server stand-in.</summary>
-    public class WebOrderTests : IDisposable
+    public class WebOrderTests : IClassFixture<WebOrderTests.Sales>, IDisposable
     {
-        const string SalesKey = @"Software\JECDLAYOUT\Agent";
-        static SalesStandIn sales;
+        /// <summary>The stand-in the program's salesUrl/salesKey point at while these tests run.</summary>
+        public class Sales : IDisposable
+        {
+            const string Key = @"Software\JECDLAYOUT\Agent";
+            public readonly SalesStandIn Server = new SalesStandIn("agent-" + Guid.NewGuid().ToString("N"));
+
+            public Sales()
+            {
+                using (var k = Registry.CurrentUser.CreateSubKey(Key)) { k.SetValue("salesUrl", Server.Url); k.SetValue("salesKey", Server.Key); }
+            }
+
+            // The web poller lives as long as the program. Once it has stopped and finished its last pass it
+            // ends here with the key gone, so the next start is the program's first again (other tests start
+            // with no sales key).
+            public void Dispose()
+            {
+                Agent.Stop();
+                Thread.Sleep(5500);
+                using (var k = Registry.CurrentUser.CreateSubKey(Key)) k.DeleteValue("salesKey", false);
+                var f = typeof(Agent).GetField("webPoller", BindingFlags.NonPublic | BindingFlags.Static);
+                var poller = (Thread)f.GetValue(null);
+                if (poller != null) { poller.Abort(); poller.Join(); f.SetValue(null, null); }
+                Server.Dispose();
+            }
+        }
+
+        readonly SalesStandIn sales;
         readonly List<string> lines = new List<string>();
         readonly Action<string> add;
         readonly string dir = TestHome.NewDir("web");
 
-        public WebOrderTests()
+        public WebOrderTests(Sales fixture)
         {
-            if (sales == null) sales = new SalesStandIn("agent-" + Guid.NewGuid().ToString("N"));
-            using (var k = Registry.CurrentUser.CreateSubKey(SalesKey)) { k.SetValue("salesUrl", sales.Url); k.SetValue("salesKey", sales.Key); }
+            sales = fixture.Server;
             add = s => { lock (lines) lines.Add(s); };
             Agent.LogLine += add;
             TestHome.Restart();
         }
 
-        // The web poller lives as long as the program; it ends here with the key gone, so the next start is
-        // the program's first again (other tests start with no sales key).
-        public void Dispose()
-        {
-            Agent.LogLine -= add;
-            using (var k = Registry.CurrentUser.CreateSubKey(SalesKey)) k.DeleteValue("salesKey", false);
-            var f = typeof(Agent).GetField("webPoller", BindingFlags.NonPublic | BindingFlags.Static);
-            var poller = (Thread)f.GetValue(null);
-            if (poller != null) { poller.Abort(); poller.Join(); f.SetValue(null, null); }
-        }
+        public void Dispose() { Agent.LogLine -= add; }
 
         int Logged(string text) { lock (lines) return lines.Count(l => l.Contains(text)); }
 
