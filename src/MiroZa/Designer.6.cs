@@ -9,7 +9,26 @@ namespace MiroZa
 {
     internal partial class Designer
     {
-        void ReadZones(Job j, IHost h, List<Piece> pieces, Dictionary<string, Piece> map) { throw new NotImplementedException("issue 6"); }
+        // A pattern may mark where its names, numbers and team name go with boxes named NAME, NUMBER
+        // and TEAM (" zone" may follow): each becomes this pattern's zone - centre, height and width
+        // relative to the FRONT or BACK piece it sits on - and is deleted from the job's copy so it
+        // never prints. Without such boxes the standard TextSpots apply.
+        void ReadZones(Job j, IHost h, List<Piece> pieces, Dictionary<string, Piece> map)
+        {
+            zones.Clear();
+            foreach (var z in pieces.ToList())
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(z.Name.Trim().ToLowerInvariant(), "^(name|number|team)( zone)?$");
+                if (!m.Success || map.Values.Contains(z)) continue;
+                double x = z.Left + z.WIn / 2, y = z.Top - z.HIn / 2;   // Top grows upward
+                var on = new[] { "front", "back" }.Where(map.ContainsKey).Select(r => map[r])
+                    .FirstOrDefault(p => x >= p.Left && x <= p.Left + p.WIn && y <= p.Top && y >= p.Top - p.HIn);
+                if (on == null) continue;
+                zones[m.Groups[1].Value] = new[] { (x - on.Left) / on.WIn, (on.Top - y) / on.HIn, z.HIn / on.HIn, z.WIn / on.WIn };
+                try { h.Delete(z.Id); pieces.Remove(z); } catch (Exception e) { Agent.Log("  zone " + z.Name + ": " + e.Message); }
+                Agent.Log("#" + j.Id + " pattern zone: " + m.Groups[1].Value);
+            }
+        }
         // The order's mode (Agent.NewDeskJob, web orders): "background" is the background alone -
         // no text, numbers or logos; "asis" copies the mockup exactly as it is.
         static bool BackgroundOnly(Job j) { return Json.Str(j.Order, "mode") == "background"; }
