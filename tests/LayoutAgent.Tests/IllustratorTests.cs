@@ -23,9 +23,13 @@ namespace MiroZa.Tests
             TestHome.SignIn();
             TestHome.Restart();
             Settings.Set("engine", Path.Combine(Path.GetDirectoryName(typeof(IllustratorTests).Assembly.Location), "layout-engine.exe"));
+            // No COM here: the stand-in goes where AiHost keeps the Illustrator it reached.
             object ai = Priv.Field(Priv.Field(typeof(Agent), "design"), "ai");
             ai.GetType().GetField("app", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ai, illustrator);
         }
+
+        // The pattern folder TestHome.Restart set.
+        static string Pattern(string file) { return Path.Combine(Agent.Root, "patterns", file); }
 
         static void Shape(Document doc, string name, params double[] xy)
         {
@@ -62,7 +66,7 @@ namespace MiroZa.Tests
             Shape(doc, "FRONT", 0, 216, 54, 216, 72, 190, 90, 216, 144, 216, 144, 0, 0, 0);
             Shape(doc, "BACK", 216, 216, 360, 216, 360, 0, 216, 0);
             Shape(doc, "TEAM", 30, 60, 114, 60, 114, 40, 30, 40);
-            doc.SaveAs(new AiFile(Path.Combine(Agent.PatternDir, "jersey.ai")));
+            doc.SaveAs(new AiFile(Pattern("jersey.ai")));
             doc.Close(SaveOptions.DONOTSAVECHANGES);
 
             var job = Design("Jersey", Mockup(), new List<string[]> { new[] { Picture("crest.png", Color.White, Color.Yellow, new Rectangle(10, 10, 20, 20)), "back-center" } });
@@ -98,7 +102,7 @@ namespace MiroZa.Tests
         [Fact]
         public void WhatIllustratorRefusesBecomesTheJobsError()
         {
-            File.WriteAllText(Path.Combine(Agent.PatternDir, "hockey.ai"), "not a document");
+            File.WriteAllText(Pattern("hockey.ai"), "not a document");
             var job = Design("Hockey", Mockup(), new List<string[]>());
             Assert.Equal("failed", job.Status);
             Assert.Equal("Illustrator: Can't open the file \"job.ai\": it is damaged or is no Illustrator document.", job.Error);
