@@ -87,8 +87,9 @@ namespace MiroZa.Tests
                 placed.Select(l => l.name).OrderBy(n => n, StringComparer.Ordinal));
             Assert.All(placed, l => Assert.True(l.grouped, l.name));
             Assert.DoesNotContain(doc, l => l.name == "NUMBER");             // the zone box never prints
-            var n = placed.Single(l => l.name == "OBTANO txt back number 2").bounds.Select(v => v.value).ToArray();
-            Assert.Equal("7", placed.Single(l => l.name == "OBTANO txt back number 2").textItem.contents);
+            var number = placed.Single(l => l.name == "OBTANO txt back number 2");
+            var n = number.bounds.Select(v => v.value).ToArray();
+            Assert.Equal("7", number.textItem.contents);
             Assert.InRange((n[0] + n[2]) / 2, 740, 760);                     // in the NUMBER zone, centre 750, 325
             Assert.InRange((n[1] + n[3]) / 2, 315, 335);
         }
