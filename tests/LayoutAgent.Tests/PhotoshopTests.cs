@@ -42,7 +42,7 @@ namespace MiroZa.Tests
             string mockup = Picture(Path.Combine(TestHome.NewDir("ps-mockup"), "mockup.png"), 200, 120, g =>
                 { g.Clear(Color.DarkRed); g.FillRectangle(Brushes.Navy, 0, 0, 100, 120); });
             var job = Agent.NewDeskJob("Ann", "photoshop", garment, "custom", mockup, "EAGLES", logos, details, null, layer);
-            TestHome.WaitFor(() => job.Status == "preview" || job.Status == "failed", 120000);
+            TestHome.WaitFor(() => (job.Status == "preview" || job.Status == "failed") && !Agent.Working, 120000);   // the designer done with it
             return job;
         }
 
