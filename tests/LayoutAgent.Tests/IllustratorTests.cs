@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using CorelAiLayout;
 using StandIns.Illustrator;
 using Xunit;
@@ -24,8 +23,7 @@ namespace MiroZa.Tests
             TestHome.Restart();
             Settings.Set("engine", Path.Combine(Path.GetDirectoryName(typeof(IllustratorTests).Assembly.Location), "layout-engine.exe"));
             // No COM here: the stand-in goes where AiHost keeps the Illustrator it reached.
-            object ai = Priv.Field(Priv.Field(typeof(Agent), "design"), "ai");
-            ai.GetType().GetField("app", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ai, illustrator);
+            Priv.Set(Priv.Field(Priv.Field(typeof(Agent), "design"), "ai"), "app", illustrator);
         }
 
         // The pattern folder TestHome.Restart set.
