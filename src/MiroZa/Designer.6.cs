@@ -112,8 +112,55 @@ namespace MiroZa
             double[] b;
             return zones.TryGetValue(key, out b) || TextSpots.TryGetValue(key, out b) ? b : null;
         }
-        void DrawGuide(string blankPng, string outFile, Piece front, Piece back) { throw new NotImplementedException("issue 6"); }
-        static IEnumerable Shapes(object page) { throw new NotImplementedException("issue 6"); }
-        static object TraceBitmapShape(object app, object shape) { throw new NotImplementedException("issue 6"); }
+        // The spot guide: on the exported blank FRONT and BACK (the picture spans the box around both
+        // pieces), each of the 7 logo Spots gets its frame, its number in a red disc and its label.
+        void DrawGuide(string blankPng, string outFile, Piece front, Piece back)
+        {
+            double left = Math.Min(front.Left, back.Left), top = Math.Max(front.Top, back.Top);
+            double right = Math.Max(front.Left + front.WIn, back.Left + back.WIn), bottom = Math.Min(front.Top - front.HIn, back.Top - back.HIn);
+            using (var img = new System.Drawing.Bitmap(new MemoryStream(File.ReadAllBytes(blankPng))))
+            using (var g = System.Drawing.Graphics.FromImage(img))
+            using (var red = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(220, 40, 40)))
+            using (var frame = new System.Drawing.Pen(System.Drawing.Color.FromArgb(220, 40, 40), 2) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
+            using (var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, Math.Max(9f, img.Width / 80f), System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                double kx = img.Width / (right - left), ky = img.Height / (top - bottom);
+                var mid = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center };
+                for (int i = 0; i < SpotOrder.Length; i++)
+                {
+                    Piece p = SpotOrder[i].StartsWith("back") ? back : front;
+                    double[] b = Spots[SpotOrder[i]];
+                    float cx = (float)((p.Left + b[0] * p.WIn - left) * kx), cy = (float)((top - (p.Top - b[1] * p.HIn)) * ky);
+                    float w = (float)(b[2] * p.WIn * kx), h = (float)(b[3] * p.HIn * ky), r = font.Size;
+                    g.DrawRectangle(frame, cx - w / 2, cy - h / 2, w, h);
+                    g.FillEllipse(red, cx - r, cy - r, 2 * r, 2 * r);
+                    g.DrawString((i + 1).ToString(), font, System.Drawing.Brushes.White, cx, cy, mid);
+                    g.DrawString(SpotLabels[i], font, red, cx, cy + h / 2 + r, mid);
+                }
+                img.Save(outFile, System.Drawing.Imaging.ImageFormat.Png);
+            }
+        }
+
+        // The page's shapes as they are now: tracing adds and deletes shapes while the caller walks them.
+        static IEnumerable Shapes(object page)
+        {
+            dynamic all = ((dynamic)page).Shapes;
+            var list = new List<object>();
+            for (int i = 1; i <= (int)all.Count; i++) list.Add(all.Item(i));
+            return list;
+        }
+
+        // CorelDRAW's own bitmap trace (high quality image) of a bitmap shape: the shapes it made, or
+        // null when it made none or failed.
+        static object TraceBitmapShape(object app, object shape)
+        {
+            try
+            {
+                dynamic made = ((dynamic)shape).Bitmap.Trace(cdrTraceHighQualityImage).Finish();
+                return made != null && (int)made.Count > 0 ? made : null;
+            }
+            catch { return null; }
+        }
     }
 }
