@@ -253,7 +253,7 @@ namespace MiroZa
                     // a new bot means the old owner link is gone
                     k.SetValue("ownerId", "0"); k.SetValue("ownerName", "");
                 }
-                owner = 0;
+                owner = 0; offset = 0;   // and its updates are numbered afresh
             }
         }
 
