@@ -157,7 +157,7 @@ namespace StandIns
         }
 
         public void ClearSelection() { selection.Clear(); }
-        public ShapeRange SelectionRange { get { return new ShapeRange(this, selection.ToList()); } }
+        public ShapeRange SelectionRange { get { return new ShapeRange(selection.ToList()); } }
 
         /// <summary>The page at index, copied with new shape ids, inserted after it and made active.</summary>
         public void DuplicatePage(int index)
@@ -222,7 +222,7 @@ namespace StandIns
         internal Document Doc { get { return doc; } }
         public string Name { get; set; }
         public int Index { get { return doc.pages.IndexOf(this) + 1; } }
-        public Layer ActiveLayer { get { return layers[layers.Count - 1]; } }
+        internal Layer ActiveLayer { get { return layers[layers.Count - 1]; } }
         /// <summary>The shapes of every layer of the page, bottom layer first.</summary>
         public Items<Shape> Shapes { get { return new Items<Shape>(() => layers.SelectMany(l => l.shapes).ToList()); } }
         public void Activate() { doc.activePage = this; }

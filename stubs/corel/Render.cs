@@ -24,7 +24,7 @@ namespace StandIns
         public void Finish()
         {
             if (shapes.Count == 0) throw new InvalidOperationException("nothing is selected to export");
-            var range = new ShapeRange(null, shapes);
+            var range = new ShapeRange(shapes);
             left = shapes.Min(s => s.Box().Left); top = shapes.Max(s => s.Box().Top);
             kx = o.SizeX / range.SizeWidth; ky = o.SizeY / range.SizeHeight;
             if (File.Exists(file) && !o.Overwrite) throw new IOException(file + " exists");

@@ -3,11 +3,9 @@
 // CorelSide*.cs and Designer*.cs call them (see CorelStandIn.cs). Lengths are inches, Y grows upward:
 // a shape is its left edge, top edge, width and height.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -19,9 +17,9 @@ namespace StandIns
     {
         readonly Page page;
         internal readonly List<Shape> shapes = new List<Shape>();
+        internal readonly string Name;
         internal Layer(Page page, string name) { this.page = page; Name = name; }
 
-        public string Name { get; set; }
         Document Doc { get { return page.Doc; } }
 
         Shape Add(Shape s) { shapes.Add(s); Doc.ActiveShape = s; Doc.Dirty = true; return s; }
@@ -210,18 +208,15 @@ namespace StandIns
     }
 
     /// <summary>Shapes taken together: the selection, or what a trace made.</summary>
-    public class ShapeRange : IEnumerable
+    public class ShapeRange
     {
-        readonly Document doc;
         readonly List<Shape> shapes;
-        internal ShapeRange(Document doc, List<Shape> shapes) { this.doc = doc; this.shapes = shapes; }
+        internal ShapeRange(List<Shape> shapes) { this.shapes = shapes; }
 
         public int Count { get { return shapes.Count; } }
-        public Shape Item(int i) { return new Items<Shape>(() => shapes).Item(i); }
         public double SizeWidth { get { return shapes.Count == 0 ? 0 : shapes.Max(s => s.Box().Left + s.Box().Width) - shapes.Min(s => s.Box().Left); } }
         public double SizeHeight { get { return shapes.Count == 0 ? 0 : shapes.Max(s => s.Box().Top) - shapes.Min(s => s.Box().Top - s.Box().Height); } }
         public void AddToPowerClip(Shape container) { foreach (var s in shapes) s.AddToPowerClip(container); }
-        public IEnumerator GetEnumerator() { return shapes.ToList().GetEnumerator(); }
     }
 
     /// <summary>What a container shape holds, each content in place and seen only within the container.</summary>
@@ -294,7 +289,7 @@ namespace StandIns
                         }
                 }
             }
-            return new ShapeRange(s.Doc, made);
+            return new ShapeRange(made);
         }
     }
 }
