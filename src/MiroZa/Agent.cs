@@ -1165,6 +1165,7 @@ namespace MiroZa
             // Web orders with AutoPreview on go straight to client review; all others wait for the
             // owner.
             bool auto = j.Web && AutoPreview;
+            if (j.Web) ForgetFinal(j);   // an updated design: its approval sends the file again
             j.Status = auto ? "client_review" : "preview";
             Voice.Say("done");
             var peek = j.Web ? (auto ? "\n\n📤 Already on the client's order page." : "\n\nCheck it and send it to the client on the admin page:") + "\n" + AdminUrl
@@ -1780,6 +1781,7 @@ namespace MiroZa
                         Log("#" + id + " artist's .cdr: " + down.Message);
                         return;
                     }
+                    ForgetFinal(job);   // the artist's design is the one the next approval sends
                 }
                 if (fresh)
                 {
@@ -1918,7 +1920,7 @@ namespace MiroZa
                 return false;
             }
             // After this, the job's key keeps SendFinal from uploading again until ForgetFinal
-            // clears it for an updated preview.
+            // clears it for an updated design (a new preview or the artist's .cdr).
             lock (webHandled) webHandled.Add(key);
             Log("#" + job.Id + " " + Path.GetFileName(job.Doc) + " sent to the client (download + email)");
             return true;

@@ -38,16 +38,22 @@ namespace MiroZa.Tests
             int n = tg.Sent(owner).Count;
             tg.Text(owner, "Olivia", "/owner " + Agent.TelegramPairCode);
             TestHome.WaitFor(() => tg.Sent(owner).Skip(n).Any(s => s.Text.Contains("You are now the owner")));
+            UseStandIns();
+        }
+
+        /// <summary>Signed in, the engine stand-in as the engine, the CorelDRAW stand-in as the started agent's CorelDRAW.</summary>
+        internal static void UseStandIns()
+        {
             TestHome.SignIn();
             Settings.Set("engine", Path.Combine(Path.GetDirectoryName(typeof(DesignJobTests).Assembly.Location), "layout-engine.exe"));
             var host = Priv.Field(Priv.Field(typeof(Agent), "design"), "corel");
             host.GetType().GetField("app", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, corel);
         }
 
-        static string Garment() { return "jersey " + Guid.NewGuid().ToString("N").Substring(0, 8); }
+        internal static string Garment() { return "jersey " + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         /// <summary>A pattern named after its garment in the pattern folder, made through the stand-in: boxes of name, left, top, width, height (inches).</summary>
-        static string Pattern(string garment, params (string Name, double L, double T, double W, double H)[] boxes)
+        internal static string Pattern(string garment, params (string Name, double L, double T, double W, double H)[] boxes)
         {
             var d = new CorelStandIn().CreateDocument();
             foreach (var b in boxes) d.ActiveLayer.CreateRectangle(b.L, b.T, b.L + b.W, b.T - b.H).Name = b.Name;
@@ -69,7 +75,7 @@ namespace MiroZa.Tests
         }
 
         /// <summary>Left half navy, right half dark red: the engine cuts the left into FRONT, the right into BACK.</summary>
-        static string Mockup()
+        internal static string Mockup()
         {
             return Png("mockup.png", 200, 100, g => { g.FillRectangle(Brushes.Navy, 0, 0, 100, 100); using (var red = new SolidBrush(Color.FromArgb(160, 0, 0))) g.FillRectangle(red, 100, 0, 100, 100); });
         }
@@ -80,6 +86,7 @@ namespace MiroZa.Tests
             TestHome.WaitFor(() => !Agent.Jobs().Any(j => j.Id == DateTime.Now.ToString("MMdd-HHmmss")));
             var job = Agent.NewDeskJob("Ana", "corel", garment, mode, Mockup(), team, logos ?? new List<string[]>(), details ?? new List<string>(), null, null, null, vector);
             TestHome.WaitFor(() => job.Status == "preview" || job.Status == "failed", 120000);
+            Done(job);
             return job;
         }
 
@@ -253,6 +260,81 @@ namespace MiroZa.Tests
             var traced = Piece(doc, "FRONT").PowerClip.Shapes.Cast<Shape>().ToList();
             Assert.NotEmpty(traced);
             Assert.All(traced, s => Assert.Equal(1, s.Type));               // filled shapes, no picture left
+        }
+
+        /// <summary>Runs an owner decision on the order and waits until its new preview reaches the owner.</summary>
+        string DecideAndWait(Job job, string action, string text, string title)
+        {
+            int n = tg.Sent(owner).Count;
+            string said = Agent.Decide(job.Id, action, text);
+            TestHome.WaitFor(() => tg.Sent(owner).Skip(n).Any(s => s.Text.StartsWith(title + job.Id) || s.Text.Contains("#" + job.Id + " failed")), 60000);
+            Assert.True(job.Status == "preview", job.Error);
+            Done(job);
+            return said;
+        }
+
+        /// <summary>Waits until the designer has let go of the order (it sets the status before it is done).</summary>
+        static void Done(Job job)
+        {
+            TestHome.WaitFor(() => !(bool)Priv.Call(typeof(Agent), "Busy", job));
+        }
+
+        [Fact]
+        public void FixNeedsAWordAndAFrontFixEditsOnlyTheFront()
+        {
+            string garment = Garment();
+            Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
+            var job = Order(garment, "custom");
+            Assert.Equal("Type what to fix first", Agent.Decide(job.Id, "fix", "  "));
+            string front = Path.Combine(job.LayoutDir, "front.png"), back = Path.Combine(job.LayoutDir, "back.png");
+            byte[] frontBefore = File.ReadAllBytes(front), placed = File.ReadAllBytes(job.Files["front"]), backBefore = File.ReadAllBytes(back);
+
+            Assert.Equal("Fixing", DecideAndWait(job, "fix", "front: make it lighter", "🖼 Fixed preview #"));
+            Assert.NotEqual(frontBefore, File.ReadAllBytes(front));                // the engine's edit of the placed front
+            Assert.Equal(placed, File.ReadAllBytes(Path.Combine(job.LayoutDir, "front_before_fix.png")));
+            Assert.Equal(backBefore, File.ReadAllBytes(back));
+            Assert.False(File.Exists(Path.Combine(job.LayoutDir, "back_before_fix.png")));
+        }
+
+        [Fact]
+        public void RedoKeepingTheBodyBacksUpTheDesignAndIsRefusedWhileDesigning()
+        {
+            string garment = Garment();
+            Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
+            var job = Order(garment, "custom");
+            byte[] preview = File.ReadAllBytes(Path.Combine(job.Dir, "preview.png"));
+            var lines = new List<string>();
+            Action<string> add = s => { lock (lines) lines.Add(s); };
+            Agent.LogLine += add;
+            try
+            {
+                int n = tg.Sent(owner).Count;
+                Assert.Equal("Redoing (keeping: body)", Agent.Decide(job.Id, "redo", "keep:front_back|"));
+                Assert.Equal("Already working on it - wait for the preview", Agent.Decide(job.Id, "redo"));
+                TestHome.WaitFor(() => tg.Sent(owner).Skip(n).Any(s => s.Text.StartsWith("🖼 Preview #" + job.Id)), 60000);
+                lock (lines) Assert.Contains(lines, l => l.Contains("engine: kept the front & back design of the last run"));
+            }
+            finally { Agent.LogLine -= add; }
+            string backup = Directory.GetDirectories(Path.Combine(job.Dir, "backups")).Single();
+            Assert.Equal(preview, File.ReadAllBytes(Path.Combine(backup, "preview.png")));
+            Assert.True(File.Exists(Path.Combine(backup, "layout", "run1_front_back.png")));
+        }
+
+        [Fact]
+        public void LayerizeDesignsAnAskedOrderLayeredOnce()
+        {
+            string garment = Garment();
+            Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
+            var job = Order(garment, "custom", team: "EAGLES");
+            Assert.Equal("ask", Json.Str(job.Order, "layer"));
+            Assert.False(File.Exists(Path.Combine(job.LayoutDir, "layers.json")));
+
+            Assert.Equal("Layerizing", DecideAndWait(job, "layerize", null, "🖼 Preview #"));
+            Assert.Equal("done", Json.Str(job.Order, "layer"));
+            Assert.Equal("done", Json.Str(Job.Load(job.Dir).Order, "layer"));
+            var layers = Json.Obj(Json.Parse(File.ReadAllText(Path.Combine(job.LayoutDir, "layers.json"))));
+            Assert.Equal(new[] { "back", "front" }, layers.Keys.OrderBy(k => k));   // the body came back in layers
+            Assert.Equal("Already layered", Agent.Decide(job.Id, "layerize"));
         }
     }
 }

@@ -191,6 +191,34 @@ namespace MiroZa.Tests
         }
 
         [Fact]
+        public void AChangeAfterTheApprovalSendsTheChangedFileAtTheNextApproval()
+        {
+            DesignJobTests.UseStandIns();
+            string garment = DesignJobTests.Garment();
+            DesignJobTests.Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
+            string id = sales.PlaceOrder(new Dictionary<string, object> {
+                { "name", "Leo Park" }, { "email", "leo@test.example" }, { "garment", garment }, { "mode", "custom" }, { "mockup", DesignJobTests.Mockup() } });
+            TestHome.WaitFor(() => sales.Statuses(id).Contains("waiting_owner"));
+            var job = JobOf(id);
+            Assert.Equal("Sent to the designer", Agent.Decide(id, "yes"));
+            TestHome.WaitFor(() => Logged("#" + id + " preview sent") == 1 || job.Status == "failed", 60000);
+            byte[] first = File.ReadAllBytes(job.Cdr);
+            string ext; int times;
+
+            sales.ClientDecides(id, "approve");
+            TestHome.WaitFor(() => sales.Acks(id).Count(a => a == "decision") == 1);
+            Assert.Equal(first, sales.Final(id, out ext, out times));
+            sales.ClientDecides(id, "change", "make it lighter");
+            TestHome.WaitFor(() => Logged("#" + id + " preview sent") == 2 || job.Status == "failed", 60000);
+            byte[] changed = File.ReadAllBytes(job.Cdr);
+            Assert.NotEqual(first, changed);
+            sales.ClientDecides(id, "approve");
+            TestHome.WaitFor(() => sales.Acks(id).Count(a => a == "decision") == 3);
+            Assert.Equal(changed, sales.Final(id, out ext, out times));
+            Assert.Equal(2, times);
+        }
+
+        [Fact]
         public void APersonGetsJobCdrAndTheArtistsFileBecomesJobCdr()
         {
             string id = Order();
