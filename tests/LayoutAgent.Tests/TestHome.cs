@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using CorelAiLayout;
+using Microsoft.Win32;
 using MiroZa;
 using StandIns;
 using Xunit;
@@ -12,6 +15,17 @@ namespace MiroZa.Tests
     /// <summary>The tests share one HOME (test.sh makes it), so Agent.Root and the registry are theirs.</summary>
     static class TestHome
     {
+        // Mono's registry (the Windows registry's stand-in here) files each open key under its name. When one thread
+        // closes a key while another thread has the same key open, the other one's reads answer "not set" (and its
+        // writes throw) until it opens the key again - so two of the agent's threads reading one setting at once
+        // could lose it. Filed under the key objects themselves, every open key counts, as in Windows.
+        static TestHome()
+        {
+            var handlers = typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            var byKey = handlers?.GetField("key_to_handler", BindingFlags.NonPublic | BindingFlags.Static);
+            if (byKey != null) lock (handlers) byKey.SetValue(null, new Hashtable((Hashtable)byKey.GetValue(null)));
+        }
+
         public static string NewDir(string name)
         {
             string d = Path.Combine(Path.GetTempPath(), "la-" + name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
