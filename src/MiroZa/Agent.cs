@@ -997,9 +997,18 @@ namespace MiroZa
         // Orders
         // ------------------------------------------------------------------
 
+        /// <summary>A new MMdd-HHmmss id whose job folder does not exist yet: an order taken in the
+        /// same second as the one before waits for the next second.</summary>
+        private static string NewJobId()
+        {
+            string id;
+            while (Directory.Exists(Path.Combine(Root, "jobs", id = DateTime.Now.ToString("MMdd-HHmmss")))) Thread.Sleep(100);
+            return id;
+        }
+
         private static void NewJob(SalesChat c)
         {
-            var job = new Job { Id = DateTime.Now.ToString("MMdd-HHmmss"), ClientChat = c.Chat, ClientName = c.Name, Status = "waiting_owner" };
+            var job = new Job { Id = NewJobId(), ClientChat = c.Chat, ClientName = c.Name, Status = "waiting_owner" };
             Voice.Say("new");
             job.Dir = Path.Combine(Root, "jobs", job.Id);
             Directory.CreateDirectory(job.Dir);
@@ -1233,7 +1242,7 @@ namespace MiroZa
         {
             var job = new Job
             {
-                Id = DateTime.Now.ToString("MMdd-HHmmss"),
+                Id = NewJobId(),
                 Status = "queued",
                 ClientName = (string.IsNullOrWhiteSpace(client) ? "Walk-in" : client.Trim())
                              + (rushId != null ? " (phone)" : " (desktop)"),

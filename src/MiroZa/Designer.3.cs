@@ -34,9 +34,8 @@ namespace MiroZa {
                 // Saving is skipped when nothing was traced, though the duplicated page stays in
                 // the document.
                 if (total == 0) throw new Exception("No bitmap panels were found on the page to trace.");
-                // Save failures are swallowed after a SaveAs retry, so success is reported even if
-                // nothing was written.
-                try { doc.Save(); } catch { try { doc.SaveAs(j.Cdr); } catch { } }
+                // A failed save is retried once with SaveAs; if that fails too, the error is the result.
+                try { doc.Save(); } catch { doc.SaveAs(j.Cdr); }
                 return "Traced " + total + " panel(s) with CorelDRAW onto a new VECTOR page.";
             } finally { if (opened) { try { doc.Close(); } catch { } } }
         }

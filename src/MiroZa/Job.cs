@@ -57,7 +57,7 @@ namespace MiroZa
                 if (!Web) return ClientChat == 0 ? "" : "tg:" + ClientChat;
                 // Takes the name between the last "·" and the trailing "(web)" and lowercases it;
                 // for example "Order · Ann Lee (web)" becomes "ann lee".
-                var m = Regex.Match(ClientName ?? "", @"·\s*(.+?)\s*\(web\)\s*$");
+                var m = Regex.Match(ClientName ?? "", @"·\s*([^·]+?)\s*\(web\)\s*$");
                 return m.Success ? m.Groups[1].Value.Trim().ToLowerInvariant() : "";
             }
         }

@@ -84,8 +84,8 @@ namespace MiroZa
                 if (dgInFile.Length == 0 || !File.Exists(dgInFile))
                 {
                     PickDgInput();
-                    // If the picker is cancelled, dgInFile stays empty and nothing runs.
-                    if (dgInFile.Length == 0) return;
+                    // If the picker is cancelled, there is still no picture and nothing runs.
+                    if (!File.Exists(dgInFile)) return;
                 }
                 source = dgInFile;
             }

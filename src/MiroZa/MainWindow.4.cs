@@ -211,7 +211,8 @@ namespace MiroZa {
       log.AppendText(line + "\n");
       // Past 600 lines, the oldest 200 are dropped in one step, so trimming happens rarely and not
       // on every append.
-      if (log.LineCount > 600) log.Text = string.Join("\n", log.Text.Split('\n').Skip(200));
+      // LineCount is -1 while the window has never been laid out (in the tray), so the lines are counted then.
+      if ((log.LineCount < 0 ? log.Text.Split('\n').Length : log.LineCount) > 600) log.Text = string.Join("\n", log.Text.Split('\n').Skip(200));
       log.ScrollToEnd();
     }
 
@@ -287,10 +288,10 @@ namespace MiroZa {
       // high. The rest are placed below it at y offset 196.
       AddWidget(topStack, T("Controls"), bx + S * 0.20, by, S * 0.6, 182);
       var plan = new[] {
-        new object[] { (FrameworkElement)secOrders, T("Orders"),        bx,               by + 196, 360, H * 0.66 },
+        new object[] { (FrameworkElement)secOrders, T("Orders"),        bx,               by + 196, 360.0, H * 0.66 },
         new object[] { (FrameworkElement)secDetail,  T("Order preview"), bx + 372,        by + 260, S * 0.44, H * 0.56 },
-        new object[] { (FrameworkElement)secChat,    T("Desk order"),     wa.Right - 404,  by + 196, 398, H * 0.72 },
-        new object[] { (FrameworkElement)secLog,     T("Live log"),      bx,               wa.Bottom - 214, S * 0.52, 200 },
+        new object[] { (FrameworkElement)secChat,    T("Desk order"),     wa.Right - 404,  by + 196, 398.0, H * 0.72 },
+        new object[] { (FrameworkElement)secLog,     T("Live log"),      bx,               wa.Bottom - 214, S * 0.52, 200.0 },
       };
       foreach (var p in plan) {
         var fe = (FrameworkElement)p[0];

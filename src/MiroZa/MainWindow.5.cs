@@ -129,9 +129,8 @@ namespace MiroZa
                 if (e.Key == Key.Escape) { bigWin.Close(); }
                 else if (e.Key == Key.Return) { OpenBigPick(); }
             };
-            // Clearing the tile map and shown id means the next open starts fresh. bigSig is not
-            // reset here.
-            bigWin.Closed += delegate { if (bigTimer != null) { bigTimer.Stop(); bigTimer = null; } bigWin = null; bigTiles = null; bigTileOf.Clear(); bigShownId = ""; };
+            // Clearing the tile map, shown id and signature means the next open starts fresh.
+            bigWin.Closed += delegate { if (bigTimer != null) { bigTimer.Stop(); bigTimer = null; } bigWin = null; bigTiles = null; bigTileOf.Clear(); bigShownId = ""; bigSig = ""; };
             FillBigScreen();
             bigTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
             bigTimer.Tick += delegate { FillBigScreen(); };
@@ -185,6 +184,7 @@ namespace MiroZa
             if (sig != bigSig)
             {
                 bigSig = sig;
+                bigShownId = "";      // the new tiles start unpicked, so the pick below is shown again
                 bigTiles.Children.Clear();
                 bigTileOf.Clear();
                 foreach (var j in rows) { bigTiles.Children.Add(BigTile(j)); }
@@ -213,9 +213,11 @@ namespace MiroZa
                 t.Background = Ui.Grad(Ui.Alpha(Ui.Blue, 0x40), Ui.Alpha(Ui.Violet, 0x40));
                 t.Child = new TextBlock { Text = "👕", FontSize = 46, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             }
-            // Wraps the previous child, the emoji or nothing, inside a 5-pixel status bar pinned
-            // to the bottom edge.
-            t.Child = new Border { Height = 5, VerticalAlignment = VerticalAlignment.Bottom, Background = Theme.B(c), CornerRadius = new CornerRadius(0, 0, 10, 10), Child = t.Child };
+            // The emoji or nothing, with a 5-pixel status bar pinned to the bottom edge over it.
+            var face = new Grid(); var emoji = t.Child; t.Child = null;
+            if (emoji != null) { face.Children.Add(emoji); }
+            face.Children.Add(new Border { Height = 5, VerticalAlignment = VerticalAlignment.Bottom, Background = Theme.B(c), CornerRadius = new CornerRadius(0, 0, 10, 10) });
+            t.Child = face;
 
             // Nothing inside a tile relayouts when its colour changes.
             var chip = new Border { Width = 168, Height = 168, Margin = new Thickness(0, 0, 18, 18), CornerRadius = new CornerRadius(12),

@@ -126,20 +126,21 @@ namespace MiroZa
         // the file behind an Image, if it has one
         static string ImgPath(Image im) { var bi = im.Source as BitmapImage; return bi != null && bi.UriSource != null && bi.UriSource.IsFile ? bi.UriSource.LocalPath : ""; }
 
-        // the text on a button: its own text, or the texts inside its content
+        // the text on a button: its own text, or the texts of its content and inside it
         static string ButtonText(Button b)
         {
             if (b.Content is string) return (string)b.Content;
             var d = b.Content as DependencyObject;
             return d == null ? (b.Content == null ? "" : b.Content.ToString()) :
-                string.Join(" ", Descendants(d).OfType<TextBlock>().Select(t => t.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
+                string.Join(" ", Enumerable.Concat(new[] { d }, Descendants(d)).OfType<TextBlock>().Select(t => t.Text).Where(t => !string.IsNullOrWhiteSpace(t)));
         }
-        static IEnumerable<DependencyObject> Descendants(DependencyObject d) // logical first, then visual ones the logical tree misses
+        static IEnumerable<DependencyObject> Descendants(DependencyObject d, HashSet<DependencyObject> seen = null) // logical first, then visual ones the logical tree misses
         {
+            seen = seen ?? new HashSet<DependencyObject> { d };
             foreach (var x in LogicalTreeHelper.GetChildren(d).OfType<DependencyObject>())
-                foreach (var y in Enumerable.Concat(new[] { x }, Descendants(x))) yield return y;
+                if (seen.Add(x)) foreach (var y in Enumerable.Concat(new[] { x }, Descendants(x, seen))) yield return y;
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
-                foreach (var y in Enumerable.Concat(new[] { VisualTreeHelper.GetChild(d, i) }, Descendants(VisualTreeHelper.GetChild(d, i)))) yield return y;
+                if (seen.Add(VisualTreeHelper.GetChild(d, i))) foreach (var y in Enumerable.Concat(new[] { VisualTreeHelper.GetChild(d, i) }, Descendants(VisualTreeHelper.GetChild(d, i), seen))) yield return y;
         }
 
         // Flatten a composed bubble into parts: text, images and buttons in order.

@@ -59,7 +59,7 @@ namespace MiroZa {
       }
     }
 
-    // "Name (web) · e-mail" - the web agent stores the contact e-mail
+    // "Name · e-mail (web)" - the web agent stores the contact e-mail
     // in the same field, so strip the form's " (web)" tag and split them back apart.
     static void SplitClient(Job j, out string name, out string contact) {
       // The " (web)" tag is only removed at the very end of the field. Null is treated as an empty

@@ -234,7 +234,7 @@ namespace MiroZa
                         return mem.ToArray();
                     }
                 }
-                catch (WebException) { if (attempt >= 3) { throw; } System.Threading.Thread.Sleep(1500 * attempt); }
+                catch (WebException err) { if (err.Response != null) { err.Response.Close(); } if (attempt >= 3) { throw; } System.Threading.Thread.Sleep(1500 * attempt); }
             }
         }
 

@@ -262,6 +262,29 @@ namespace MiroZa.Tests
             Assert.All(traced, s => Assert.Equal(1, s.Type));               // filled shapes, no picture left
         }
 
+        [Fact]
+        public void VectorizingAFileHeldOpenElsewhereSaysItFailed()
+        {
+            string garment = Garment();
+            Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
+            var job = Order(garment, "background");
+            Assert.True(job.Status == "preview", job.Error);
+            var lines = new List<string>();
+            Action<string> add = s => { lock (lines) lines.Add(s); };
+            Agent.LogLine += add;
+            // job.cdr held open by another program: nothing can be saved, and the run says so.
+            try
+            {
+                using (new FileStream(job.Cdr, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    TestHome.WaitFor(() => Agent.Decide(job.Id, "vectorize") != "Already working on it - wait");
+                    TestHome.WaitFor(() => { lock (lines) return lines.Any(l => l.Contains("#" + job.Id + " Traced ") || l.Contains("vectorize failed")); }, 60000);
+                }
+                lock (lines) Assert.Contains(lines, l => l.Contains("#" + job.Id + " vectorize failed: "));
+            }
+            finally { Agent.LogLine -= add; }
+        }
+
         /// <summary>Runs an owner decision on the order and waits until its new preview reaches the owner.</summary>
         string DecideAndWait(Job job, string action, string text, string title)
         {

@@ -74,6 +74,16 @@ namespace MiroZa.Tests
         }
 
         [Fact]
+        public void TwoOrdersTakenInOnePollBecomeTwoJobs()
+        {
+            string first = Queue("mockup.png"), second = Queue("mockup.png");
+            TestHome.WaitFor(() => TestHome.Accounts.Statuses(first).Contains("taken") && TestHome.Accounts.Statuses(second).Contains("taken"), 20000);
+            Job a = Assert.Single(JobsOf(first)), b = Assert.Single(JobsOf(second));
+            Assert.NotEqual(a.Id, b.Id);
+            Assert.NotEqual(a.Dir, b.Dir);
+        }
+
+        [Fact]
         public void AFileNameOutsideTheRuleMakesNoJob()
         {
             var lines = new List<string>();
