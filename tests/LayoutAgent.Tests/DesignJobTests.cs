@@ -238,18 +238,7 @@ namespace MiroZa.Tests
             Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
             var job = Order(garment, "background");
             Assert.True(job.Status == "preview", job.Error);
-            var lines = new List<string>();
-            Action<string> add = s => { lock (lines) lines.Add(s); };
-            Agent.LogLine += add;
-            try
-            {
-                string said = null;
-                TestHome.WaitFor(() => (said = Agent.Decide(job.Id, "vectorize")) != "Already working on it - wait");
-                Assert.Equal("Vectorizing all panels…", said);
-                TestHome.WaitFor(() => { lock (lines) return lines.Any(l => l.Contains("#" + job.Id + " Traced 2 panel(s)") || l.Contains("vectorize failed")); }, 60000);
-                lock (lines) Assert.Contains(lines, l => l.Contains("#" + job.Id + " Traced 2 panel(s) with CorelDRAW onto a new VECTOR page."));
-            }
-            finally { Agent.LogLine -= add; }
+            Assert.Contains(Vectorize(job), l => l.Contains("#" + job.Id + " Traced 2 panel(s) with CorelDRAW onto a new VECTOR page."));
 
             var doc = Reopen(job);
             Assert.Equal(2, doc.Pages.Count);
@@ -269,18 +258,25 @@ namespace MiroZa.Tests
             Pattern(garment, ("FRONT", 1, 6, 4, 5), ("BACK", 6, 6, 4, 5));
             var job = Order(garment, "background");
             Assert.True(job.Status == "preview", job.Error);
+            // job.cdr held open by another program: nothing can be saved, and the run says so.
+            List<string> lines;
+            using (new FileStream(job.Cdr, FileMode.Open, FileAccess.Read, FileShare.Read)) lines = Vectorize(job);
+            Assert.Contains(lines, l => l.Contains("#" + job.Id + " vectorize failed: "));
+        }
+
+        /// <summary>Asks to vectorize the order and waits until the run ends; the log lines written meanwhile.</summary>
+        static List<string> Vectorize(Job job)
+        {
             var lines = new List<string>();
             Action<string> add = s => { lock (lines) lines.Add(s); };
             Agent.LogLine += add;
-            // job.cdr held open by another program: nothing can be saved, and the run says so.
             try
             {
-                using (new FileStream(job.Cdr, FileMode.Open, FileAccess.Read, FileShare.Read))
-                {
-                    TestHome.WaitFor(() => Agent.Decide(job.Id, "vectorize") != "Already working on it - wait");
-                    TestHome.WaitFor(() => { lock (lines) return lines.Any(l => l.Contains("#" + job.Id + " Traced ") || l.Contains("vectorize failed")); }, 60000);
-                }
-                lock (lines) Assert.Contains(lines, l => l.Contains("#" + job.Id + " vectorize failed: "));
+                string said = null;
+                TestHome.WaitFor(() => (said = Agent.Decide(job.Id, "vectorize")) != "Already working on it - wait");
+                Assert.Equal("Vectorizing all panels…", said);
+                TestHome.WaitFor(() => { lock (lines) return lines.Any(l => l.Contains("#" + job.Id + " Traced ") || l.Contains("#" + job.Id + " vectorize failed")); }, 60000);
+                lock (lines) return lines.ToList();
             }
             finally { Agent.LogLine -= add; }
         }
