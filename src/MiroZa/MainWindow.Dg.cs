@@ -11,8 +11,8 @@ using CorelAiLayout;
 
 namespace MiroZa
 {
-    // The Design Grabber page: a picture in, the tools (MainWindow.3.cs), the result out, its
-    // layers and the download menu (MainWindow.8.cs).
+    // The Design Grabber page: a picture in, the tools (MainWindow.DgActions.cs), the result out, its
+    // layers and the download menu (MainWindow.ReviewAndDownload.cs).
     internal partial class MainWindow : Window
     {
         Border dgCover;
@@ -21,7 +21,7 @@ namespace MiroZa
         ScrollViewer dgLayerBox;
 
         // The page's own tools; the layer tiers (Tiers) and the download menu (DlGroups) join them.
-        // Remove Background is the same run as its own page's (MainWindow.9.cs).
+        // Remove Background is the same run as its own page's (MainWindow.ToolPages.cs).
         static readonly DgTools.Tool[] DgToolList = {
             new DgTools.Tool { Id = "remove-bg", Label = "Remove Background", ToolId = "remove-bg", Operation = "remove-background", Provider = "apiyi",
                 Cost = "2 CR", Note = "The artwork on its own, with a transparent background." },

@@ -12,7 +12,7 @@ namespace MiroZa
     /// <summary>The program's own updates: the passive background check and the --apply-update run.
     /// The feed is a small JSON manifest {version, url (the installer), notes} at the registry value
     /// updateUrl under the Agent's key, else the real one. The window hands in its handlers
-    /// (MainWindow.10.cs mi, mj, mk, ml) when it is built.</summary>
+    /// (MainWindow.Data.cs mi, mj, mk, ml) when it is built.</summary>
     static class Updater
     {
         public const string Current = "2.0.3";          // this build

@@ -1,6 +1,6 @@
 // Stand-in for the layout engine program (Engine.Exe, the Settings value "engine"), for the tests and
 // for trying the program without the real engine and its server. It answers the four commands the
-// program gives it, with the arguments Designer.cs, Designer.5.cs and Agent.cs pass, and prints one
+// program gives it, with the arguments Designer.cs, Designer.PlaceAndRevise.cs and Agent.cs pass, and prints one
 // JSON event a line: {event:"step",state:"start",label}, {event:"log",msg}, {event:"error",msg},
 // {event:"result",files:{role:path},changed}. Every picture is computed from its input:
 //   run        cuts the mockup into one picture per piece at the piece's size from shapes.json

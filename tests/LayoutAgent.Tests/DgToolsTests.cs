@@ -13,7 +13,7 @@ namespace MiroZa.Tests
     /// account server stand-in (its picture-tool APIs bill the signed-in user).</summary>
     public class DgToolsTests
     {
-        // The tool exactly as the Remove Background page (MainWindow.9.cs) builds it.
+        // The tool exactly as the Remove Background page (MainWindow.ToolPages.cs) builds it.
         static readonly DgTools.Tool RemoveBg = new DgTools.Tool { Id = "remove-bg", Label = "Remove Background",
             ToolId = "remove-bg", Operation = "remove-background", Provider = "apiyi", Cost = "2 CR",
             Note = "The artwork on its own, with a transparent background." };

@@ -147,7 +147,7 @@ namespace MiroZa
             return files != null && files.Length > 0 && ImageExts.Contains(Path.GetExtension(files[0]).ToLowerInvariant()) ? files[0] : null;
         }
 
-        // ------- the desk order: garment, program, then DeskAskMockup (MainWindow.7.cs)
+        // ------- the desk order: garment, program, then DeskAskMockup (MainWindow.DeskOrder.cs)
 
         // A new order: every answer is forgotten and the chat starts over.
         void DeskStart()
