@@ -23,7 +23,7 @@ namespace CorelAiLayout {
             dynamic app = appObj;
             dynamic doc = Doc(appObj);
             int units = (int)doc.Unit;
-            doc.Unit = 1;
+            doc.Unit = cdrInch;
             try {
                 doc.ClearSelection();
                 foreach (int id in ids)
@@ -41,12 +41,12 @@ namespace CorelAiLayout {
                 opts.SizeY = (int)Math.Max(1.0, Math.Round(ph * scale));
                 opts.ResolutionX = (int)Math.Max(1.0, Math.Round(scale));
                 opts.ResolutionY = (int)Math.Max(1.0, Math.Round(scale));
-                opts.ImageType = 4;
+                opts.ImageType = cdrRGB;
                 opts.AntiAliasingType = 1;
                 opts.Transparent = false;
                 // Setting Overwrite may throw, so a failure here is ignored.
                 try { opts.Overwrite = true; } catch { }
-                dynamic f = doc.ExportEx(file, cdrPNG, 2, opts, app.CreateStructPaletteOptions());
+                dynamic f = doc.ExportEx(file, cdrPNG, cdrSelection, opts, app.CreateStructPaletteOptions());
                 try { f.Finish(); } catch { }
                 doc.ClearSelection();
                 if (!File.Exists(file)) throw new HostError("CorelDRAW did not write the preview.");

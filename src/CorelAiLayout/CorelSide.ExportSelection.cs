@@ -16,18 +16,17 @@ namespace CorelAiLayout
             doc.ClearSelection();
             doc.AddToSelection(shape);
 
-            // cdrPNG = 802
             dynamic p = app.CreateStructExportOptions();
             p.SizeX = wPx; p.SizeY = hPx;
             // Rounded and clamped, e.g. 0.4 gives 1, 299.6 gives 300.
             p.ResolutionX = (int)Math.Max(1, Math.Round(ppi));
             p.ResolutionY = (int)Math.Max(1, Math.Round(ppi));
-            p.ImageType = 4;            // cdrRGBColorImage
+            p.ImageType = cdrRGB;       // cdrRGBColorImage
             p.AntiAliasingType = 1;     // cdrNormalAntiAliasing
             p.Transparent = true;
             try { p.Overwrite = true; } catch { }
 
-            dynamic filter = doc.ExportEx(file, cdrPNG, 2, p, app.CreateStructPaletteOptions());
+            dynamic filter = doc.ExportEx(file, cdrPNG, cdrSelection, p, app.CreateStructPaletteOptions());
             try { filter.Finish(); } catch { }
             if (!File.Exists(file)) throw new HostError("CorelDRAW did not write " + file);
         }

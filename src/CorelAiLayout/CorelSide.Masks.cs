@@ -30,9 +30,9 @@ internal static partial class CorelSide {
         Directory.CreateDirectory(dir);
         var result = new Dictionary<string, object>();
         doc.BeginCommandGroup("CORELDRAW-AI-LAYOUT read template shapes");
-        int idx = (int)doc.Unit;
+        int savedUnit = (int)doc.Unit;
         // Unit 1 is taken here as inches, so w and h and the pixel math below are in inches.
-        doc.Unit = 1; // inches — internal ops only
+        doc.Unit = cdrInch; // inches — internal ops only
         try {
             foreach (KeyValuePair<string, int> role in roles) {
                 dynamic src = FindById(doc, role.Value);
@@ -54,16 +54,16 @@ internal static partial class CorelSide {
                     // Pixels per inch: 1024 over the longer side, capped at 300. A 2 x 4 in shape
                     // gives min(256, 300) = 256, so 512 x 1024 px; a 1 x 2 in shape gives min(512,
                     // 300) = 300, so 300 x 600 px.
-                    double aspect = Math.Min(1024.0 / Math.Max(w, h), 300.0);
+                    double ppi = Math.Min(1024.0 / Math.Max(w, h), 300.0);
                     string mp = Path.Combine(dir, role.Key + ".png");
                     ExportSelection(appObj, doc, dup, mp,
-                        (int)Math.Max(1.0, Math.Round(w * aspect)),
-                        (int)Math.Max(1.0, Math.Round(h * aspect)), aspect);
+                        (int)Math.Max(1.0, Math.Round(w * ppi)),
+                        (int)Math.Max(1.0, Math.Round(h * ppi)), ppi);
                     // Reported size is the inch size at 150 per inch, so a 2 x 4 in shape records
                     // 300 x 600, not the mask's pixel size.
                     result[role.Key] = new Dictionary<string, object> {
-                        { "w", (int)Math.Round(w * 150.0) },
-                        { "h", (int)Math.Round(h * 150.0) },
+                        { "w", (int)Math.Round(w * Piece.PxPerIn) },
+                        { "h", (int)Math.Round(h * Piece.PxPerIn) },
                         { "mask", mp }
                     };
                 } finally {
@@ -73,7 +73,7 @@ internal static partial class CorelSide {
             }
         } finally {
             // Restored before closing the command group, whatever failed above.
-            doc.Unit = idx;
+            doc.Unit = savedUnit;
             doc.EndCommandGroup();
         }
         return result;

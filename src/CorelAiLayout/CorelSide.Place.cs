@@ -8,9 +8,9 @@ namespace CorelAiLayout
     {
         /// <summary>
         /// Places each item's layers into its target shape; returns the roles placed, in item
-        /// order. Placement notes and font choices are appended to fontsUsed.
+        /// order. Placement notes and font choices are appended to notes.
         /// </summary>
-        public static List<string> Place(object appObj, List<PlaceItem> items, string mode, bool fontAi, List<string> fontsUsed)
+        public static List<string> Place(object appObj, List<PlaceItem> items, string mode, bool fontAi, List<string> notes)
         {
             dynamic app = appObj;
             dynamic doc = Doc(appObj);
@@ -21,7 +21,7 @@ namespace CorelAiLayout
             // The unit is saved and restored in finally so the document is left in its original
             // unit after placement.
             int unit = (int)doc.Unit;
-            doc.Unit = 1;
+            doc.Unit = cdrInch;
 
             try
             {
@@ -62,7 +62,7 @@ namespace CorelAiLayout
                             dynamic av = Import(app, doc, vector); av.Name = "OBTANO " + item.Role + " vector";
                             av.SetSize(tw, th); av.Move(nx - (double)av.LeftX, ny - (double)av.TopY); Clip(av, shape);
                         }
-                        catch (Exception e) { fontsUsed.Add("AI vector not placed on " + item.Role + ": " + e.Message); }
+                        catch (Exception e) { notes.Add("AI vector not placed on " + item.Role + ": " + e.Message); }
                     }
 
                     int artIndex = 0;
@@ -95,7 +95,7 @@ namespace CorelAiLayout
                         double maxw = Json.Dbl(text, "maxw") > 0 ? Json.Dbl(text, "maxw") * tw : 0;
                         AddText(app, doc, shape, "OBTANO txt " + item.Role + " " + kind + " " + textIndex,
                             Json.Str(text, "text"), Json.Str(text, "color"), fontName, centreX, centreY, cap, maxw);
-                        fontsUsed.Add(Json.Str(text, "text") + " = " + fontName);
+                        notes.Add(Json.Str(text, "text") + " = " + fontName);
                     }
                     roles.Add(item.Role);
                 }

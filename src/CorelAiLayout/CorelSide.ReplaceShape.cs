@@ -22,7 +22,7 @@ namespace CorelAiLayout
             int oldUnit = (int)doc.Unit;
             // Read and write all coordinates in one fixed unit so old and new sizes match; the
             // caller's unit is restored in finally.
-            doc.Unit = 1;
+            doc.Unit = cdrInch;
             try
             {
                 dynamic old = FindById(doc, id);
@@ -60,7 +60,7 @@ namespace CorelAiLayout
             public string File;
             public int TargetId;
             public IList Texts;
-            public object Layers;  // Dictionary<int,bool>，null=版式中不存在此块
+            public object Layers;  // layer set from layers.json (background, vector, art); null = no layer set, File is the background
         }
     }
 }

@@ -10,9 +10,9 @@ namespace CorelAiLayout {
             InInches<int>(doc, delegate {
                 Walk((object)((dynamic)doc).ActivePage.Shapes, "", false, 0, delegate(object s, string p) {
                     string name = NameOf(s); int t = TypeOf(s);
-                    // Helper shapes carry the "JECD " name prefix; the two numeric kinds are
-                    // dropped as well, without being named here.
-                    if (name.StartsWith("JECD ") || t == 6 || t == 5) return;
+                    // Helper shapes carry the "JECD " name prefix; text and bitmap shapes are
+                    // dropped as well.
+                    if (name.StartsWith("JECD ") || t == cdrText || t == cdrBitmap) return;
                     Piece pc = new Piece {Name = name, Path = p};
                     // A shape whose id, size or position can't be read is dropped whole, so no
                     // piece carries partial values.

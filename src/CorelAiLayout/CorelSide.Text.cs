@@ -2,8 +2,7 @@ using System;
 
 namespace CorelAiLayout
 {
-    /// Corel 侧：把 Claude 返回的 JSON 排成图。返回一个结果字符串给 MCP，由 SKILL 继续保存/聚拢。
-    /// 借鉴 PPT 模板的骨架：文字保持可改、位置用 id 重新获取、带背板重排版 + 重叠校验。
+    /// CorelDRAW text: placing text in a shape, choosing an installed font, and deleting a shape by id.
     static partial class CorelSide
     {
         static void AddText(object appObj, object docObj, object targetObj, string name, string text,
@@ -62,7 +61,7 @@ namespace CorelAiLayout
         {
             dynamic doc = Doc(appObj);
             // A missing id or a failed delete is ignored silently.
-            try { dynamic target = FindById(doc, id); target.Delete(); } catch { }
+            try { FindById(doc, id).Delete(); } catch { }
         }
     }
 }

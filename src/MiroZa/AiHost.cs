@@ -8,7 +8,7 @@ namespace MiroZa
 {
 	// Illustrator, over COM: Illustrator.Application accepts ExtendScript through
 	// DoJavaScript, so it is driven with the same JSON call protocol as Photoshop.
-	// <summary>ILLUSTRATOR (same engine)</summary>
+	// ILLUSTRATOR (same engine)
 	internal class AiHost : IHost
 	{
 		/// <summary>
@@ -72,18 +72,18 @@ namespace MiroZa
 		/// </summary>
 		private object Call(string fn, object arg)
 		{
-			string text = Script + "\n" + fn + "(" + ((arg == null) ? "" : Json.Write(arg)) + ");";
-			string text2 = Convert.ToString(App().DoJavaScript(text));
+			string source = Script + "\n" + fn + "(" + ((arg == null) ? "" : Json.Write(arg)) + ");";
+			string reply = Convert.ToString(App().DoJavaScript(source));
 			object o;
 			try
 			{
-				o = Json.Parse(text2);
+				o = Json.Parse(reply);
 			}
 			catch
 			{
 				// A reply that is not JSON is reported as raw text, or by function name when
 				// empty.
-				throw new Exception("Illustrator: " + ((text2.Length > 0) ? text2 : ("no answer from " + fn)));
+				throw new Exception("Illustrator: " + ((reply.Length > 0) ? reply : ("no answer from " + fn)));
 			}
 			if (!Json.Bool(o, "ok"))
 			{
@@ -110,9 +110,9 @@ namespace MiroZa
 
 		public List<Piece> Scan()
 		{
-			object obj = Call("jai_scan", null);
+			object reply = Call("jai_scan", null);
 			List<Piece> list = new List<Piece>();
-			foreach (object item in Json.Arr(Json.Get(obj, "items")))
+			foreach (object item in Json.Arr(Json.Get(reply, "items")))
 			{
 				// Values are taken as they are, with no unit scaling and no flip of y; Path
 				// repeats the name.
@@ -152,13 +152,13 @@ namespace MiroZa
 				{ "layers", it.Layers }
 			}).ToList();
 			// There is no mode key here, unlike the Photoshop place call.
-			object obj = Call("jai_place", new Dictionary<string, object>
+			object reply = Call("jai_place", new Dictionary<string, object>
 			{
 				{ "fontAi", true },
 				{ "items", list }
 			});
 			// Reported fonts are appended to the caller's list.
-			foreach (object item in Json.Arr(Json.Get(obj, "fonts")))
+			foreach (object item in Json.Arr(Json.Get(reply, "fonts")))
 			{
 				fonts.Add(Convert.ToString(item));
 			}

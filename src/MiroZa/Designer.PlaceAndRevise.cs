@@ -25,7 +25,7 @@ namespace MiroZa
         private static readonly Dictionary<string, double[]> TextSpots = new Dictionary<string, double[]>{
             {"name",new[]{.5,.19,.06,.62}},{"number",new[]{.5,.4,.27,.6}},{"team",new[]{.5,.34,.075,.72}}};
         // Where logos without an explicit box go, by spot.
-        private static readonly Dictionary<string, double[]> Spots = new Dictionary<string, double[]>{
+        private static readonly Dictionary<string, double[]> LogoSpots = new Dictionary<string, double[]>{
             {"front-left-chest",new[]{.66,.245,.16,.10}},{"front-right-chest",new[]{.34,.245,.16,.10}},
             {"front-center",new[]{.5,.53,.42,.24}},{"front-bottom",new[]{.5,.86,.32,.10}},
             {"back-top",new[]{.5,.10,.24,.07}},{"back-center",new[]{.5,.66,.40,.20}},
@@ -75,7 +75,7 @@ namespace MiroZa
             var notes = new List<string>();
             h.Place(items, notes);
             foreach (var n in notes) Agent.Log("  text: " + n);
-            var perFront = new Dictionary<string, int>();
+            var logosPerRole = new Dictionary<string, int>();
             foreach (var logo in j.Logos)
             {
                 string spot = Json.Str(logo, "spot").ToLowerInvariant(), fn = Json.Str(logo, "file");
@@ -87,14 +87,14 @@ namespace MiroZa
                 {
                     b = boxArr.Cast<object>().Select(v => Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                 }
-                else if (!Spots.TryGetValue(spot, out b)) { Agent.Log("  logo spot \"" + spot + "\" unknown - put on front-center"); b = Spots["front-center"]; spot = "front-center"; }
+                else if (!LogoSpots.TryGetValue(spot, out b)) { Agent.Log("  logo spot \"" + spot + "\" unknown - put on front-center"); b = LogoSpots["front-center"]; spot = "front-center"; }
                 string role = spot.StartsWith("back") ? "back" : "front";
                 // Logos whose board, file or part is absent are skipped silently, with no count
                 // taken.
                 if (!map.ContainsKey(role) || !File.Exists(fn) || Json.Str(j.Order, "parts") == "sleeves") continue;
                 // The counter is per board, so names run "front logo 1", "front logo 2", and so
                 // on.
-                perFront.TryGetValue(role, out int n); perFront[role] = ++n;
+                logosPerRole.TryGetValue(role, out int n); logosPerRole[role] = ++n;
                 h.PlaceLogo(map[role].Id, fn, "OBTANO " + role + " logo " + n, b[0], b[1], b[2], b[3]);
                 Agent.Log("  logo " + Path.GetFileName(fn) + " -> " + spot);
             }
@@ -213,10 +213,10 @@ namespace MiroZa
                 say("Revising the " + (part == "body" ? "front & back" : part == "legs" ? "shorts" : part));
                 string output = Path.Combine(j.LayoutDir, Path.GetFileNameWithoutExtension(first) + "_fix.png");
                 var ev = RunEngine(new List<string> { "edit", "--in", first, "--prompt", prompt, "--out", output, "--env", @"D:\DESIGN-GRABBER\designgrabber\.env" }, null, j);
-                var noop = Engine.LastEvent(ev, "result");
+                var result = Engine.LastEvent(ev, "result");
                 // A change ratio under 0.002 counts as no edit. A missing "changed" field is not
                 // treated as unchanged.
-                if (noop != null && Json.Get(noop, "changed") != null && Json.Dbl(noop, "changed") < 0.002)
+                if (result != null && Json.Get(result, "changed") != null && Json.Dbl(result, "changed") < 0.002)
                     throw new Exception("Monkey Layout returned the " + part + " unchanged. Try wording the revision differently.");
                 string before = Path.Combine(j.LayoutDir, Path.GetFileNameWithoutExtension(first) + "_before_fix.png");
                 // The copy is made only once, so repeated revisions keep the very first source
@@ -254,8 +254,8 @@ namespace MiroZa
                 say("Editing the " + role);
                 string src = j.Files[role], output = Path.Combine(j.LayoutDir, role + "_fix.png");
                 var ev = RunEngine(new List<string> { "edit", "--in", src, "--prompt", prompt, "--out", output, "--env", @"D:\DESIGN-GRABBER\designgrabber\.env" }, null, j);
-                var noop = Engine.LastEvent(ev, "result");
-                if (noop != null && Json.Get(noop, "changed") != null && Json.Dbl(noop, "changed") < 0.002)
+                var result = Engine.LastEvent(ev, "result");
+                if (result != null && Json.Get(result, "changed") != null && Json.Dbl(result, "changed") < 0.002)
                     throw new Exception("Monkey Layout returned the " + role + " unchanged. Try wording the fix differently.");
                 string before = Path.Combine(j.LayoutDir, role + "_before_fix.png");
                 // Copying only when absent keeps the first pre-fix image across repeated fixes.

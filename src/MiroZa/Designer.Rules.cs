@@ -113,7 +113,7 @@ namespace MiroZa
             return zones.TryGetValue(key, out b) || TextSpots.TryGetValue(key, out b) ? b : null;
         }
         // The spot guide: on the exported blank FRONT and BACK (the picture spans the box around both
-        // pieces), each of the 7 logo Spots gets its frame, its number in a red disc and its label.
+        // pieces), each of the 7 LogoSpots gets its frame, its number in a red disc and its label.
         void DrawGuide(string blankPng, string outFile, Piece front, Piece back)
         {
             double left = Math.Min(front.Left, back.Left), top = Math.Max(front.Top, back.Top);
@@ -130,7 +130,7 @@ namespace MiroZa
                 for (int i = 0; i < SpotOrder.Length; i++)
                 {
                     Piece p = SpotOrder[i].StartsWith("back") ? back : front;
-                    double[] b = Spots[SpotOrder[i]];
+                    double[] b = LogoSpots[SpotOrder[i]];
                     float cx = (float)((p.Left + b[0] * p.WIn - left) * kx), cy = (float)((top - (p.Top - b[1] * p.HIn)) * ky);
                     float w = (float)(b[2] * p.WIn * kx), h = (float)(b[3] * p.HIn * ky), r = font.Size;
                     g.DrawRectangle(frame, cx - w / 2, cy - h / 2, w, h);

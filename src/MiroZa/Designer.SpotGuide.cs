@@ -25,23 +25,23 @@ namespace MiroZa
             try
             {
                 doc.Activate();
-                dynamic all = FindPieces(CorelAiLayout.CorelSide.Scan(app));
-                if (!all.ContainsKey("front") || !all.ContainsKey("back"))
+                dynamic byRole = FindPieces(CorelAiLayout.CorelSide.Scan(app));
+                if (!byRole.ContainsKey("front") || !byRole.ContainsKey("back"))
                     throw new Exception("the pattern has no FRONT and BACK");
                 int unit = (int)doc.Unit;
                 // The outline width below is given in the unit set here; the original unit is
                 // restored before export.
                 doc.Unit = 1;
-                foreach (var p in all)
+                foreach (var p in byRole)
                 {
                     m[p.Key] = p.Value;
-                    foreach (var pg in doc.ActivePage.Shapes)
+                    foreach (var shape in doc.ActivePage.Shapes)
                     {
-                        if ((int)pg.StaticID == p.Value.Id)
+                        if ((int)shape.StaticID == p.Value.Id)
                         {
                             try
                             {
-                                var clip = pg.PowerClip;
+                                var clip = shape.PowerClip;
                                 if (clip != null)
                                 {
                                     var hs = clip.Shapes;
@@ -53,19 +53,19 @@ namespace MiroZa
                             catch { }
                             try
                             {
-                                pg.Fill.ApplyUniformFill(app.CreateRGBColor(255, 255, 255));
+                                shape.Fill.ApplyUniformFill(app.CreateRGBColor(255, 255, 255));
                             }
                             catch { }
                             try
                             {
-                                pg.Outline.SetProperties(0.04, Type.Missing,
+                                shape.Outline.SetProperties(0.04, Type.Missing,
                                                          app.CreateRGBColor(60, 60, 60));
                             }
                             catch
                             {
                                 // If the full outline call fails, at least the width is still
                                 // applied.
-                                try { pg.Outline.Width = 0.04; } catch { }
+                                try { shape.Outline.Width = 0.04; } catch { }
                             }
                         }
                     }
@@ -74,8 +74,8 @@ namespace MiroZa
                 CorelAiLayout.CorelSide.ExportPieces(app,
                              new List<int>
                              {
-                                 all["front"].Id,
-                                 all["back"].Id,
+                                 byRole["front"].Id,
+                                 byRole["back"].Id,
                              }, blank, 1400);
             }
             finally

@@ -11,21 +11,21 @@ internal partial class Designer {
         try {
             dynamic pc = shape.PowerClip;
             if (pc != null) {
-                dynamic pcBefore = pc.Shapes;
+                dynamic clipShapes = pc.Shapes;
                 // Bitmaps are collected before any tracing, because adding and deleting during the
                 // loop would change the PowerClip's count.
-                var ids = new List<dynamic>();
-                for (int q = 1; q <= (int)pcBefore.Count; q++) {
-                    dynamic m = pcBefore.Item(q);
-                    if (IsBitmap(m)) ids.Add(m);
+                var bitmaps = new List<dynamic>();
+                for (int q = 1; q <= (int)clipShapes.Count; q++) {
+                    dynamic m = clipShapes.Item(q);
+                    if (IsBitmap(m)) bitmaps.Add(m);
                 }
                 // Traced copies go back into the clip and the originals are deleted, so a failed
                 // add or delete still counts as traced.
-                foreach (dynamic cid in ids) {
-                    dynamic trImg = TraceBitmapShape(app, cid);
-                    if ((bool)(trImg != null)) {
-                        try { trImg.AddToPowerClip(shape); } catch { }
-                        try { cid.Delete(); } catch { }
+                foreach (dynamic bitmap in bitmaps) {
+                    dynamic tracedShape = TraceBitmapShape(app, bitmap);
+                    if (tracedShape != null) {
+                        try { tracedShape.AddToPowerClip(shape); } catch { }
+                        try { bitmap.Delete(); } catch { }
                         traced++;
                     }
                 }

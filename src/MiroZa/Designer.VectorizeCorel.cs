@@ -27,8 +27,8 @@ namespace MiroZa {
                 dynamic newPage = doc.ActivePage; try { if ((int)newPage.Index == srcIdx) { newPage = doc.Pages.Item(srcIdx + 1); } } catch { }
                 try { newPage.Activate(); } catch { }
                 try { newPage.Name = "VECTOR"; } catch { }
-                int total = 0; foreach (var layer in (System.Collections.IEnumerable)Shapes(newPage)) {
-                    int made = TraceOne(app, doc, layer);
+                int total = 0; foreach (var shape in (System.Collections.IEnumerable)Shapes(newPage)) {
+                    int made = TraceOne(app, doc, shape);
                     if (made > 0) { total += made; if (progress != null) progress("traced " + total + " layer(s)"); }
                 }
                 // Saving is skipped when nothing was traced, though the duplicated page stays in

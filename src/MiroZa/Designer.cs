@@ -203,11 +203,11 @@ namespace MiroZa {
 
     // Re-exports the existing design to preview.png, unchanged, and saves the document.
     public string Reexport(Job j, string pattern) {
-      var cdrName = Path.GetFileName(j.Doc);
-      if (!File.Exists(j.Doc)) throw new Exception("There is no " + cdrName + " to send yet - design the order first.");
+      var docName = Path.GetFileName(j.Doc);
+      if (!File.Exists(j.Doc)) throw new Exception("There is no " + docName + " to send yet - design the order first.");
       IHost h = OpenJobDoc(j, pattern);
       var pieces = FindPieces(h.Scan());
-      if (pieces.Count == 0) throw new Exception("No pieces found in " + cdrName + ".");
+      if (pieces.Count == 0) throw new Exception("No pieces found in " + docName + ".");
       string prev = Path.Combine(j.Dir, "preview.png");
       h.Export(pieces.Values.Select(p => p.Id).ToList(), prev, 1600);
       // A failed save is only logged, so the exported preview is still returned.

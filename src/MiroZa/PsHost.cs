@@ -12,7 +12,7 @@ namespace MiroZa
 	// Open / Close are mandatory — every JSX function assumes a obtanoA_find()d document is
 	// active. Call activates the job's own doc when one of our other documents happens to be
 	// frontmost, so a command aimed at one file never acts on another.
-	// <summary>PHOTOSHOP (same engine JSON over COM)</summary>
+	// PHOTOSHOP (same engine JSON over COM)
 	internal class PsHost : IHost
 	{
 		/// <summary>
@@ -89,21 +89,21 @@ namespace MiroZa
 		{
 			// Only built after Open has recorded jobDoc; the activation is wrapped in try/catch so
 			// a missing document never stops the real call.
-			string text = ((jobDoc == null) ? "" : ("try { var obtanoA__d = obtanoA_find(" + Json.Write(jobDoc) + "); if (obtanoA__d && app.activeDocument !== obtanoA__d) app.activeDocument = obtanoA__d; } catch (obtanoA__e) {}\n"));
+			string prefix = ((jobDoc == null) ? "" : ("try { var obtanoA__d = obtanoA_find(" + Json.Write(jobDoc) + "); if (obtanoA__d && app.activeDocument !== obtanoA__d) app.activeDocument = obtanoA__d; } catch (obtanoA__e) {}\n"));
 			// The whole library is resent on every call, followed by the activation prefix and a
 			// single function call whose JSON argument is embedded as a literal.
-			string text2 = Script + "\n" + text + fn + "(" + ((arg == null) ? "" : Json.Write(arg)) + ");";
-			string text3 = Convert.ToString(App().DoJavaScript(text2));
+			string source = Script + "\n" + prefix + fn + "(" + ((arg == null) ? "" : Json.Write(arg)) + ");";
+			string reply = Convert.ToString(App().DoJavaScript(source));
 			object o;
 			try
 			{
-				o = Json.Parse(text3);
+				o = Json.Parse(reply);
 			}
 			catch
 			{
 				// A reply that is not JSON is usually a raw script error, so its text is shown; an
 				// empty reply names the function instead.
-				throw new Exception("Photoshop: " + ((text3.Length > 0) ? text3 : ("no answer from " + fn)));
+				throw new Exception("Photoshop: " + ((reply.Length > 0) ? reply : ("no answer from " + fn)));
 			}
 			// Every script function must answer with an object carrying ok, and msg when ok is
 			// false.
@@ -141,9 +141,9 @@ namespace MiroZa
 
 		public List<Piece> Scan()
 		{
-			object obj = Call("obtanoA_scan", null);
+			object reply = Call("obtanoA_scan", null);
 			List<Piece> list = new List<Piece>();
-			foreach (object item in Json.Arr(Json.Get(obj, "layers")))
+			foreach (object item in Json.Arr(Json.Get(reply, "layers")))
 			{
 				// Sizes arrive in pixels and are divided by 150, e.g. w 300 gives 2 inches; y is
 				// negated because the caller's Top grows upward.
@@ -152,10 +152,10 @@ namespace MiroZa
 					Id = Convert.ToInt32(Json.Dbl(item, "id")),
 					Name = Json.Str(item, "name"),
 					Path = Json.Str(item, "path"),
-					WIn = Json.Dbl(item, "w") / 150.0,
-					HIn = Json.Dbl(item, "h") / 150.0,
-					Left = Json.Dbl(item, "x") / 150.0,
-					Top = -Json.Dbl(item, "y") / 150.0
+					WIn = Json.Dbl(item, "w") / Piece.PxPerIn,
+					HIn = Json.Dbl(item, "h") / Piece.PxPerIn,
+					Left = Json.Dbl(item, "x") / Piece.PxPerIn,
+					Top = -Json.Dbl(item, "y") / Piece.PxPerIn
 				});
 			}
 			return list;
@@ -185,14 +185,14 @@ namespace MiroZa
 				{ "layers", it.Layers }
 			}).ToList();
 			// This name has no A suffix, unlike the other calls in this class.
-			object obj = Call("obtano_place", new Dictionary<string, object>
+			object reply = Call("obtano_place", new Dictionary<string, object>
 			{
 				{ "mode", "stretch" },
 				{ "fontAi", true },
 				{ "items", list }
 			});
 			// Fonts are appended, so the caller's list is kept and grows across calls.
-			foreach (object item in Json.Arr(Json.Get(obj, "fonts")))
+			foreach (object item in Json.Arr(Json.Get(reply, "fonts")))
 			{
 				fonts.Add(Convert.ToString(item));
 			}
