@@ -16,12 +16,12 @@ namespace CorelAiLayout
     static class Engine
     {
         /// <summary>The install folder (it holds assets\ and the engine).</summary>
-        public static string AddonDir { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/'); } }
+        public static string InstallDir { get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/'); } }
 
         /// <summary>The engine program: the Settings value "engine", else the one shipped in the install folder.</summary>
         public static string Exe
         {
-            get { string s = Settings.Get("engine", ""); return s.Length > 0 ? s : Path.Combine(AddonDir, "engine", "layout-engine.exe"); }
+            get { string s = Settings.Get("engine", ""); return s.Length > 0 ? s : Path.Combine(InstallDir, "engine", "layout-engine.exe"); }
         }
 
         /// <summary>One command-line argument, quoted the way Windows programs split them.</summary>
@@ -62,19 +62,19 @@ namespace CorelAiLayout
         static readonly Regex TwoX = new Regex(@"@2x(?=\.[^.\\/]*$)", RegexOptions.IgnoreCase);
 
         /// <summary>The cached 2x sibling of a picture: a.png -> a@2x.png.</summary>
-        public static string Regex2x(string file)
+        public static string File2x(string file)
         {
             if (TwoX.IsMatch(file)) return file;
             return Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + "@2x" + Path.GetExtension(file));
         }
 
-        /// <summary>The picture a 2x file was made from (the inverse of Regex2x).</summary>
+        /// <summary>The picture a 2x file was made from (the inverse of File2x).</summary>
         public static string BaseFile(string file) { return TwoX.Replace(file ?? "", ""); }
 
-        /// <summary>The local upscaler: a smooth 2x resize written to Regex2x(src).</summary>
+        /// <summary>The local upscaler: a smooth 2x resize written to File2x(src).</summary>
         public static string Upscale(string src)
         {
-            string dst = Regex2x(src);
+            string dst = File2x(src);
             using (var img = new Bitmap(new MemoryStream(File.ReadAllBytes(src))))
             using (var big = new Bitmap(img.Width * 2, img.Height * 2, PixelFormat.Format32bppArgb))
             {

@@ -217,7 +217,7 @@ namespace MiroZa
                 // Each start bumps the generation. A poll thread left over from an earlier Start
                 // sees gen != pollGen and ends, so two threads never read the same updates.
                 int gen = ++pollGen;
-                new Thread(() => Poll(gen)) { IsBackground = true, Name = "telegram" }.Start();
+                new Thread(() => TelegramPoll(gen)) { IsBackground = true, Name = "telegram" }.Start();
                 Log("Telegram orders on" + (owner != 0 ? ", owner linked" : " - owner NOT linked yet (Settings > Telegram orders)"));
             }
             StartWebOrders();
@@ -382,7 +382,7 @@ namespace MiroZa
             foreach (var j in left)
                 if (!Busy(j))
                 {
-                    if (!JustNow(j.Id))
+                    if (!MadeTodayOrYesterday(j.Id))
                     {
                         // Old unfinished orders go back to waiting_owner, so they show as waiting
                         // and are not stuck in "designing".
@@ -399,7 +399,7 @@ namespace MiroZa
 
         /// <summary>Only orders made today (or yesterday, just past midnight) are
         /// re-designed when the app starts again.</summary>
-        private static bool JustNow(string id)
+        private static bool MadeTodayOrYesterday(string id)
         {
             // Only the MMdd stamp at the front of the id counts. For example, "0612-141530" made
             // on 13 June still matches yesterday; on 14 June it does not. AddDays(-1) also covers
@@ -411,7 +411,7 @@ namespace MiroZa
             return d == now.ToString("MMdd") || d == now.AddDays(-1).ToString("MMdd");
         }
 
-        private static void Poll(int gen)
+        private static void TelegramPoll(int gen)
         {
             try { tg.Send(owner, "🟢 " + App.ShopName + " layout agent is online."); }
             catch (Exception ex) { Log("hello: " + ex.Message); }
@@ -460,9 +460,9 @@ namespace MiroZa
             // before is counted after the local jobs load, so extra counts only the jobs added
             // from the archive.
             int before = jobs.Count, extra = 0;
-            string ext = ArchiveJobsDir;
-            if (ext.Length > 0 && Directory.Exists(ext))
-                foreach (var dir in Directory.GetDirectories(ext))
+            string archiveDir = ArchiveJobsDir;
+            if (archiveDir.Length > 0 && Directory.Exists(archiveDir))
+                foreach (var dir in Directory.GetDirectories(archiveDir))
                     try { var j = Job.Load(dir); lock (jobs) jobs[j.Id] = j; extra++; } catch { }
             Log(before + " job(s) on disk" + (extra > 0 ? ", " + extra + " more on " + ArchiveRoot : "") + ".");
         }
@@ -883,7 +883,7 @@ namespace MiroZa
                         job.Status = "client_review"; job.Save();
                         ToClient(job, "client_review",
                             "Your design is ready 🎨 Please check it below, then approve it or ask for a change.",
-                            System.IO.Path.Combine(job.Dir, "preview.png"));
+                            Path.Combine(job.Dir, "preview.png"));
                         tg.Send(owner, "📤 #" + job.Id + " sent to the client for approval.");
                         return "Sent to the client";
                     }
@@ -967,7 +967,7 @@ namespace MiroZa
 
                 case "vectorize":
                     // Only orders saved as .cdr can be vectorized.
-                    if (!job.Doc.EndsWith(".cdr", System.StringComparison.OrdinalIgnoreCase))
+                    if (!job.Doc.EndsWith(".cdr", StringComparison.OrdinalIgnoreCase))
                         return "Vectorize works on CorelDRAW (.cdr) orders for now";
                     if (Busy(job)) return "Already working on it - wait";
                     Claim(job);
@@ -977,7 +977,7 @@ namespace MiroZa
                         {
                             var done = design.VectorizeCorel(job, step => { Activity = "#" + job.Id + " · " + step; Log("#" + job.Id + " " + step); NotifyChanged(); });
                             Log("#" + job.Id + " " + done);
-                            SendPreview(job, System.IO.Path.Combine(job.Dir, "preview.png"),
+                            SendPreview(job, Path.Combine(job.Dir, "preview.png"),
                                 "🖊 " + done + " #" + job.Id);
                             Activity = "Idle"; NotifyChanged();
                         }
@@ -1206,7 +1206,7 @@ namespace MiroZa
         private static void ResendFailed(Job j, Exception ex)
         {
             // A COMException during re-export is reported as the design program refusing it.
-            string why = (ex is System.Runtime.InteropServices.COMException)
+            string why = (ex is COMException)
                 ? j.AppName + " refused the export - finish editing first (leave the group / PowerClip you are inside, close any open dialog)"
                 : ex.Message;
             Log("#" + j.Id + " updated preview NOT sent: " + ex);
@@ -1408,10 +1408,10 @@ namespace MiroZa
             // panel of the job.
             var roles = new List<string>();
             string prompt = text;
-            var m = System.Text.RegularExpressions.Regex.Match(text,
+            var m = Regex.Match(text,
                 @"^\s*(front|back|harap|likod)\s*[:\-]\s*(.+)$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase |
-                System.Text.RegularExpressions.RegexOptions.Singleline);
+                RegexOptions.IgnoreCase |
+                RegexOptions.Singleline);
             if (m.Success)
             {
                 string word = m.Groups[1].Value.ToLowerInvariant();
@@ -1959,14 +1959,14 @@ namespace MiroZa
             WebDownload(id, mockName, job.Mockup);
 
             var logolist = new List<object>();
-            int logos = 0;
+            int logoNo = 0;
             foreach (var lg in Json.Arr(Json.Get(o, "logos")))
             {
-                logos++;
-                string content = Json.Str(lg, "file");
-                string saved = Path.Combine(job.Dir, "logo-" + logos + "-original" + Path.GetExtension(content));
-                string clean = Path.Combine(job.Dir, "logo-" + logos + ".png");
-                WebDownload(id, content, saved);
+                logoNo++;
+                string fileName = Json.Str(lg, "file");
+                string saved = Path.Combine(job.Dir, "logo-" + logoNo + "-original" + Path.GetExtension(fileName));
+                string clean = Path.Combine(job.Dir, "logo-" + logoNo + ".png");
+                WebDownload(id, fileName, saved);
                 Engine.RunSync(new[] { "logo-clean", "--in", saved, "--out", clean }, 60000);
                 var ld = new Dictionary<string, object> {
                     { "file", File.Exists(clean) ? clean : saved },
@@ -1975,7 +1975,7 @@ namespace MiroZa
                 if (Json.Arr(Json.Get(lg, "box")).Count == 4) ld["box"] = Json.Get(lg, "box");
                 job.Logos.Add(ld);
                 logolist.Add(new Dictionary<string, object> {
-                    { "image", logos }, { "spot", Json.Str(lg, "spot") }, { "note", Json.Str(lg, "note") } });
+                    { "image", logoNo }, { "spot", Json.Str(lg, "spot") }, { "note", Json.Str(lg, "note") } });
             }
 
             // the client's marks pass along with the positions they describe
@@ -1985,9 +1985,9 @@ namespace MiroZa
             foreach (var mk in Json.Arr(Json.Get(o, "marks")))
             {
                 n++;
-                string content = Json.Str(mk, "file");
-                string saved = Path.Combine(job.Dir, "mark-" + n + Path.GetExtension(content));
-                WebDownload(id, content, saved);
+                string fileName = Json.Str(mk, "file");
+                string saved = Path.Combine(job.Dir, "mark-" + n + Path.GetExtension(fileName));
+                WebDownload(id, fileName, saved);
                 marks.Add(new[] { saved, Json.Str(mk, "text") });
                 details.Add("On the design (marked picture " + n + "): " + Json.Str(mk, "text"));
             }

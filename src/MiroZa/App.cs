@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
@@ -25,8 +26,8 @@ namespace MiroZa
             // An empty or blank tagline falls back to "Layout".
             get { string v = ShopReg("shopTagline"); return v.Length > 0 ? v : "Layout"; }
         }
-        // Optional shop logo — shop-logo.png in the install folder.
-        public static string ShopLogo { get { return System.IO.Path.Combine(Agent.Root, "shop-logo.png"); } }
+        // Optional shop logo — shop-logo.png in the agent's folder (Agent.Root).
+        public static string ShopLogo { get { return Path.Combine(Agent.Root, "shop-logo.png"); } }
 
         static string ShopReg(string name)
         {
@@ -62,7 +63,7 @@ namespace MiroZa
         {
             // The update path returns before the single-instance check and before any window is
             // built, so it never shows the "already running" box or creates a tray icon.
-            if (args.Contains("--apply-update")) return Updater.ApplyAsSystem();
+            if (args.Contains("--apply-update")) return Updater.ApplyUpdate();
             Preview = args.Contains("--ui-preview");
             // SINGLE INSTANCE: a second copy (e.g. the boot autostart while the window is
             // open) must NOT create a tray icon — it just tells you it's running and exits.
@@ -103,12 +104,12 @@ namespace MiroZa
         public static readonly Color Dim  = Theme.Hex("#9C9CA8");
         public static readonly Color Blue = Theme.Hex("#2F8CFF");
         public static readonly Color Cyan = Theme.Hex("#5FD0FF");
-        public static readonly Color Violet = Theme.Hex("#1B5FD9");
+        public static readonly Color DeepBlue = Theme.Hex("#1B5FD9");
         public static readonly Color Ok   = Theme.Hex("#22C55E");
         public static readonly Color Warn = Theme.Hex("#F59E0B");
         public static readonly Color Bad  = Theme.Hex("#F43F5E");
         public static readonly Color Paper = Theme.Hex("#0B0B0E");
-        public static readonly FontFamily Bangers = new FontFamily("Segoe UI Black, Segoe UI");
+        public static readonly FontFamily Heading = new FontFamily("Segoe UI Black, Segoe UI");
         public static readonly FontFamily Comic = FontFrom("Comic Neue", "Comic Sans MS");
 
         public static Brush Grad(Color a, Color b) { return new LinearGradientBrush(a, b, 0); }
@@ -152,10 +153,10 @@ namespace MiroZa
         {
             try
             {
-                string dir = System.IO.Path.Combine(Engine.AddonDir, "assets", "fonts");
+                string dir = Path.Combine(Engine.InstallDir, "assets", "fonts");
                 // The fallback family is used when the folder is missing or holds no .ttf file, or
                 // when anything here throws.
-                if (System.IO.Directory.Exists(dir) && System.IO.Directory.GetFiles(dir, "*.ttf").Length > 0)
+                if (Directory.Exists(dir) && Directory.GetFiles(dir, "*.ttf").Length > 0)
                     return new FontFamily(new Uri(dir.TrimEnd('\\') + "\\"), "./#" + name + ", " + fallback);
             }
             catch { }

@@ -51,7 +51,7 @@ namespace MiroZa
             byte[] result = null;
             // An empty job id: the server answered in the first reply.
             if (jobId.Length == 0) result = Upscaler.Decode(Json.Str(reply, "result"));
-            string path = "/api/generate-job/" + Uri.EscapeDataString(jobId), said = "";
+            string path = "/api/generate-job/" + Uri.EscapeDataString(jobId), lastState = "";
             var deadline = DateTime.Now.AddMinutes(20);
             while (result == null)
             {
@@ -64,8 +64,8 @@ namespace MiroZa
                 if (state == "failed") throw new Exception(Upscaler.Message(reply, status));
                 if (state != "completed")
                 {
-                    if (state != said) progress(tool.Label + ": " + state + "…");
-                    said = state;
+                    if (state != lastState) progress(tool.Label + ": " + state + "…");
+                    lastState = state;
                     continue;
                 }
                 result = Json.Bool(reply, "resultBinary") ? Upscaler.Download(path + "/result")

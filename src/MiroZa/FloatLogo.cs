@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using CorelAiLayout;
-using T = CorelAiLayout.Theme;
 
 namespace MiroZa
 {
@@ -26,7 +25,7 @@ namespace MiroZa
             // the logo sits clear of the taskbar and screen corners.
             Left = wa.Right - Width - 6; Top = wa.Top + wa.Height * 0.55;
 
-            string logo = Path.Combine(Engine.AddonDir, "assets", "autolayout-logo.png");
+            string logo = Path.Combine(Engine.InstallDir, "assets", "autolayout-logo.png");
             var img = new Image { Stretch = Stretch.Uniform };
             try
             {
@@ -49,7 +48,7 @@ namespace MiroZa
                 CornerRadius = new CornerRadius(20),
                 Background = Brushes.White,
                 Padding = new Thickness(5),
-                BorderBrush = T.B(Ui.Alpha(Colors.Black, 48)),
+                BorderBrush = Theme.B(Ui.Alpha(Colors.Black, 48)),
                 BorderThickness = new Thickness(1),
                 Child = img,
                 Cursor = Cursors.Hand,
@@ -114,22 +113,22 @@ namespace MiroZa
             };
 
             // เมนูคลิกขวาบนโลโก้
-            var mm = new ContextMenu { Background = T.B(Ui.Card), Foreground = T.B(Ui.Txt), BorderBrush = T.B(Ui.Line), BorderThickness = new Thickness(1) };
-            Func<string, Action, MenuItem> mi = delegate(string text, Action act)
+            var menu = new ContextMenu { Background = Theme.B(Ui.Card), Foreground = Theme.B(Ui.Txt), BorderBrush = Theme.B(Ui.Line), BorderThickness = new Thickness(1) };
+            Func<string, Action, MenuItem> makeItem = delegate(string text, Action act)
             {
-                var it = new MenuItem { Header = text, Foreground = T.B(Ui.Txt) };
+                var it = new MenuItem { Header = text, Foreground = Theme.B(Ui.Txt) };
                 // A null action still produces an entry, but clicking it does nothing.
                 if (act != null) it.Click += delegate { act(); };
                 return it;
             };
-            mm.Items.Add(mi("🔼  " + Lang.L("Open", "Abrir", "เปิด"), open));
-            if (maximize != null) mm.Items.Add(mi("⬜  " + Lang.L("Maximize", "Maximizar", "ขยายใหญ่สุด"), maximize));
-            if (minimize != null) mm.Items.Add(mi("➖  " + Lang.L("Minimize (to tray)", "Minimizar (a la bandeja)", "ย่อ (ไปที่ถาด)"), minimize));
+            menu.Items.Add(makeItem("🔼  " + Lang.L("Open", "Abrir", "เปิด"), open));
+            if (maximize != null) menu.Items.Add(makeItem("⬜  " + Lang.L("Maximize", "Maximizar", "ขยายใหญ่สุด"), maximize));
+            if (minimize != null) menu.Items.Add(makeItem("➖  " + Lang.L("Minimize (to tray)", "Minimizar (a la bandeja)", "ย่อ (ไปที่ถาด)"), minimize));
             // The separator is always added, so when close is null the menu ends with a separator
             // that has nothing below it.
-            mm.Items.Add(new Separator());
-            if (close != null) mm.Items.Add(mi("✕  " + Lang.L("Close", "Cerrar", "ปิด"), close));
-            badge.ContextMenu = mm;
+            menu.Items.Add(new Separator());
+            if (close != null) menu.Items.Add(makeItem("✕  " + Lang.L("Close", "Cerrar", "ปิด"), close));
+            badge.ContextMenu = menu;
 
             Content = badge;
         }
@@ -154,26 +153,26 @@ namespace MiroZa
             held = content;
 
             var bar = new DockPanel { Height = 26, Background = Ui.Gloss("#2A2A31", "#15151A"), LastChildFill = true };
-            var close = new Button
+            var reassembleButton = new Button
             {
                 Content = "✕", Width = 26, Height = 22, FontSize = 12, Padding = new Thickness(0),
-                Background = Brushes.Transparent, Foreground = T.B(Ui.Txt), BorderThickness = new Thickness(0),
+                Background = Brushes.Transparent, Foreground = Theme.B(Ui.Txt), BorderThickness = new Thickness(0),
                 Cursor = Cursors.Hand, ToolTip = Lang.L("Put the panels back together", "Volver a juntar los paneles", "รวมแผงกลับเข้าด้วยกัน")
             };
             // These lines replace the content, size and tooltip given in the initializer, so the
             // button shows ⊟ and reassembles the panels instead of closing the window.
-            close.Content = "⊟";
-            close.FontSize = 13;
-            close.ToolTip = Lang.L("Put the panels back together", "Volver a juntar los paneles", "รวมแผงกลับเข้าด้วยกัน");
-            close.Click += delegate { if (reassemble != null) reassemble(); };
-            DockPanel.SetDock(close, Dock.Right);
+            reassembleButton.Content = "⊟";
+            reassembleButton.FontSize = 13;
+            reassembleButton.ToolTip = Lang.L("Put the panels back together", "Volver a juntar los paneles", "รวมแผงกลับเข้าด้วยกัน");
+            reassembleButton.Click += delegate { if (reassemble != null) reassemble(); };
+            DockPanel.SetDock(reassembleButton, Dock.Right);
             var ttl = new TextBlock
             {
-                Text = title, Foreground = T.B(Ui.Txt),
+                Text = title, Foreground = Theme.B(Ui.Txt),
                 FontWeight = FontWeights.SemiBold, FontSize = 11.5,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0)
             };
-            bar.Children.Add(close);
+            bar.Children.Add(reassembleButton);
             bar.Children.Add(ttl);
             bar.MouseLeftButtonDown += delegate
             {
@@ -194,7 +193,7 @@ namespace MiroZa
             {
                 CornerRadius = new CornerRadius(14),
                 Background = Ui.Gloss("#131318", "#08080A"),
-                BorderBrush = T.B(Ui.Alpha(Colors.White, 34)),
+                BorderBrush = Theme.B(Ui.Alpha(Colors.White, 34)),
                 BorderThickness = new Thickness(1),
                 ClipToBounds = true,
                 Effect = new DropShadowEffect { Color = Colors.Black, ShadowDepth = 3, BlurRadius = 16, Opacity = 0.5, Direction = 270 },
@@ -249,7 +248,7 @@ namespace MiroZa
             public uint Gradient;    // ABGR
             public int Anim;
         }
-        struct Data
+        struct CompositionAttributeData
         {
             public int Attribute;    // 19 = WCA_ACCENT_POLICY
             public IntPtr Ptr;
@@ -257,7 +256,7 @@ namespace MiroZa
         }
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        static extern int SetWindowCompositionAttribute(IntPtr hwnd, ref Data data);
+        static extern int SetWindowCompositionAttribute(IntPtr hwnd, ref CompositionAttributeData data);
 
         public static void Enable(Window w)
         {
@@ -272,7 +271,7 @@ namespace MiroZa
                 int size = System.Runtime.InteropServices.Marshal.SizeOf(acc);
                 IntPtr p = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
                 System.Runtime.InteropServices.Marshal.StructureToPtr(acc, p, false);
-                var d = new Data { Attribute = 19, Ptr = p, Size = size };
+                var d = new CompositionAttributeData { Attribute = 19, Ptr = p, Size = size };
                 // The return value is ignored; when the call fails the window stays with its
                 // normal transparent WPF background.
                 SetWindowCompositionAttribute(hwnd, ref d);

@@ -27,7 +27,7 @@ namespace MiroZa
             };
             Ui.Apply(w);
             var sp = new StackPanel { Margin = new Thickness(22) };
-            sp.Children.Add(new TextBlock { Text = App.AppTitle, FontFamily = Ui.Bangers, FontSize = 22, Foreground = Theme.B(Ui.Cyan), Margin = new Thickness(0, 0, 0, 10) });
+            sp.Children.Add(new TextBlock { Text = App.AppTitle, FontFamily = Ui.Heading, FontSize = 22, Foreground = Theme.B(Ui.Cyan), Margin = new Thickness(0, 0, 0, 10) });
             foreach (var s in Steps)
             {
                 sp.Children.Add(new TextBlock { Text = Lang.T(s[0]), FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 10, 0, 3) });

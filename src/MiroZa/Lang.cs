@@ -10,20 +10,19 @@ namespace MiroZa
 	// English, and every untranslated string keeps its English, so a missing pack degrades
 	// gracefully instead of breaking. A pack is lang\<code>.json mapping English to
 	// translation; packs ship alongside the EXE and load on first use.
-	// <summary>DESKTOP UI TRANSLATION</summary>
 	internal static class Lang
 	{
 		// UI dropdown order - English first, then the other languages.
-		public static readonly string[][] Names = new string[8][]
+		public static readonly string[][] Names = new string[][]
 		{
-			new string[3] { "en", "EN", "English" },
-			new string[3] { "es", "ES", "Español" },
-			new string[3] { "th", "TH", "ไทย" },
-			new string[3] { "fil", "FIL", "Filipino" },
-			new string[3] { "ceb", "CEB", "Bisaya" },
-			new string[3] { "id", "ID", "Bahasa Indonesia" },
-			new string[3] { "vi", "VI", "Tiếng Việt" },
-			new string[3] { "ms", "MS", "Bahasa Melayu" }
+			new[] { "en", "EN", "English" },
+			new[] { "es", "ES", "Español" },
+			new[] { "th", "TH", "ไทย" },
+			new[] { "fil", "FIL", "Filipino" },
+			new[] { "ceb", "CEB", "Bisaya" },
+			new[] { "id", "ID", "Bahasa Indonesia" },
+			new[] { "vi", "VI", "Tiếng Việt" },
+			new[] { "ms", "MS", "Bahasa Melayu" }
 		};
 
 		/// <summary>
@@ -33,9 +32,9 @@ namespace MiroZa
 
 		public static bool Known(string code)
 		{
-			foreach (string[] name in Names)
+			foreach (string[] row in Names)
 			{
-				if (name[0] == code)
+				if (row[0] == code)
 				{
 					return true;
 				}
@@ -53,11 +52,11 @@ namespace MiroZa
 		{
 			lock (cache)
 			{
-				if (cache.TryGetValue(code, out var value))
+				if (cache.TryGetValue(code, out var table))
 				{
-					return value;
+					return table;
 				}
-				value = new Dictionary<string, string>();
+				table = new Dictionary<string, string>();
 				try
 				{
 					string file = Path.Combine(Dir, code + ".json");
@@ -70,7 +69,7 @@ namespace MiroZa
 							// of blanking a label.
 							if (!string.IsNullOrEmpty(text))
 							{
-								value[item.Key] = text;
+								table[item.Key] = text;
 							}
 						}
 					}
@@ -78,8 +77,8 @@ namespace MiroZa
 				catch
 				{
 				}
-				cache[code] = value;
-				return value;
+				cache[code] = table;
+				return table;
 			}
 		}
 
@@ -97,12 +96,11 @@ namespace MiroZa
 			{
 				return en;
 			}
-			Dictionary<string, string> dictionary = Table(deskLang);
-			if (!dictionary.TryGetValue(en, out string value))
+			if (!Table(deskLang).TryGetValue(en, out string translated))
 			{
 				return en;
 			}
-			return value;
+			return translated;
 		}
 
 		// Inline Spanish and Thai for one string; every other language goes through T.

@@ -18,7 +18,7 @@ namespace MiroZa
 {
     internal partial class MainWindow : Window
     {
-        const int CrLayerAll = 0x66;
+        const int CrLayerAll = 102;
 
         string selectedId;                // the row the layout, order and save all act on
 
@@ -100,7 +100,7 @@ namespace MiroZa
             // The print itself is the picture worth showing up here.
             bigShot = new Border { Height = 380, Margin = new Thickness(0, 22, 0, 0),
                 CornerRadius = new CornerRadius(14), HorizontalAlignment = HorizontalAlignment.Left, Width = 380,
-                BorderBrush = Theme.B(Ui.Alpha(Ui.Blue, CrLayerAll)), BorderThickness = new Thickness(1),
+                BorderBrush = Theme.B(Ui.Alpha(Ui.Blue, 0x66)), BorderThickness = new Thickness(1),
                 Effect = Ui.Glow(Ui.Blue, 28, .35) };
             DockPanel.SetDock(bigShot, Dock.Top);
             page.Children.Add(bigShot);
@@ -210,7 +210,7 @@ namespace MiroZa
             }
             else
             {
-                t.Background = Ui.Grad(Ui.Alpha(Ui.Blue, 0x40), Ui.Alpha(Ui.Violet, 0x40));
+                t.Background = Ui.Grad(Ui.Alpha(Ui.Blue, 0x40), Ui.Alpha(Ui.DeepBlue, 0x40));
                 t.Child = new TextBlock { Text = "👕", FontSize = 46, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             }
             // The emoji or nothing, with a 5-pixel status bar pinned to the bottom edge over it.
@@ -258,21 +258,21 @@ namespace MiroZa
             // OpenBigPick and later refreshes act on.
             selectedId = id;
 
-            string job, client; SplitClient(j, out job, out client);
-            Color c; string w = StatusLabel(j.Status, out c);
-            bigName.Text = job;
-            bigState.Text = "#" + j.Id + "   ·   " + w + "   ·   " + WhenOf(j.Id);
+            string name, contact; SplitClient(j, out name, out contact);
+            Color c; string label = StatusLabel(j.Status, out c);
+            bigName.Text = name;
+            bigState.Text = "#" + j.Id + "   ·   " + label + "   ·   " + WhenOf(j.Id);
             bigState.Foreground = Theme.B(c);
 
             ImageSource img = Thumb(j);
             if (bigShot != null)
             {
-                bigShot.Background = img != null ? (Brush)new ImageBrush(img) { Stretch = Stretch.Uniform, AlignmentX = System.Windows.Media.AlignmentX.Center, AlignmentY = System.Windows.Media.AlignmentY.Center } : Theme.B(Ui.Card);
+                bigShot.Background = img != null ? new ImageBrush(img) { Stretch = Stretch.Uniform, AlignmentX = System.Windows.Media.AlignmentX.Center, AlignmentY = System.Windows.Media.AlignmentY.Center } : Theme.B(Ui.Card);
                 bigShot.Visibility = img != null ? Visibility.Visible : Visibility.Collapsed;
             }
             // The hero behind everything: the same picture, blurred and dimmed, so the
             // screen carries the work instead of sitting on flat black. Fades, never hard-cuts.
-            bigHero.Background = img != null ? (Brush)new ImageBrush(img) { Stretch = Stretch.Uniform, AlignmentX = System.Windows.Media.AlignmentX.Center, AlignmentY = System.Windows.Media.AlignmentY.Center } : Theme.B(Ui.Bg);
+            bigHero.Background = img != null ? new ImageBrush(img) { Stretch = Stretch.Uniform, AlignmentX = System.Windows.Media.AlignmentX.Center, AlignmentY = System.Windows.Media.AlignmentY.Center } : Theme.B(Ui.Bg);
             bigHero.BeginAnimation(OpacityProperty, new DoubleAnimation(.18, .42, TimeSpan.FromSeconds(.45))
             {
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseOut }
@@ -286,7 +286,7 @@ namespace MiroZa
             var a = new DoubleAnimation(to, TimeSpan.FromSeconds(.16)) { EasingFunction = new SineEase { EasingMode = EasingMode.EaseOut } };
             st.BeginAnimation(ScaleTransform.ScaleXProperty, a);
             st.BeginAnimation(ScaleTransform.ScaleYProperty, a);
-            tile.BorderBrush = on ? Theme.B(Ui.Blue) : (Brush)Brushes.Transparent;
+            tile.BorderBrush = on ? Theme.B(Ui.Blue) : Brushes.Transparent;
             tile.Effect = on ? Ui.Glow(Ui.Blue, 26, .8) : null;
             Panel.SetZIndex(tile, on ? 1 : 0);
         }
@@ -355,8 +355,7 @@ namespace MiroZa
                     { "exe", System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName }
                 }), Encoding.UTF8);
 
-                var t = new System.Threading.Thread(CepAccept) { IsBackground = true, Name = "cep-bridge" };
-                t.Start();
+                new System.Threading.Thread(CepAccept) { IsBackground = true, Name = "cep-bridge" }.Start();
                 Agent.Log("Photoshop panel link ready (AUTOLAYOUT-PHOTOSHOP SUBLIMATION).");
             }
             catch (Exception x) { Agent.Log("Photoshop panel link: " + x.Message); }

@@ -31,7 +31,7 @@ namespace MiroZa
             // The price is docked right before the name row is added, because a DockPanel
             // stretches its last child over the remaining space. So the price holds the right edge
             // and the name and badge take the rest.
-            DockPanel.SetDock((TextBlock)head.Children[0], Dock.Right);
+            DockPanel.SetDock(head.Children[0], Dock.Right);
             var left = new StackPanel { Orientation = Orientation.Horizontal };
             left.Children.Add(new TextBlock { Text = t.Name, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.B(Colors.White), VerticalAlignment = VerticalAlignment.Center });
             // A tier with no badge gets no pill, not an empty one.
@@ -277,8 +277,7 @@ namespace MiroZa
             // has moved by more than 1. This covers a resized window while the card is big.
             if (changed || Math.Abs(chatCard.Width - w) > 1)
             {
-                var ease = new QuadraticEase { EasingMode = EasingMode.EaseOut };
-                chatCard.BeginAnimation(WidthProperty, new DoubleAnimation(w, TimeSpan.FromMilliseconds(220)) { EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd });
+                chatCard.BeginAnimation(WidthProperty, new DoubleAnimation(w, TimeSpan.FromMilliseconds(220)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.HoldEnd });
             }
             TextElement.SetFontSize(chatList, big ? 14.5 : 12.5);
             foreach (Border b in chatBubbles)
@@ -427,8 +426,7 @@ namespace MiroZa
             g.RelativeTransform = tr;
             // The offset goes from −1.2 to 1.2 of the brush width, so the shine starts and ends
             // fully off the edges.
-            var anim = new DoubleAnimation(-1.2, 1.2, new Duration(TimeSpan.FromSeconds(2.8))) { RepeatBehavior = RepeatBehavior.Forever };
-            tr.BeginAnimation(TranslateTransform.XProperty, anim);
+            tr.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-1.2, 1.2, new Duration(TimeSpan.FromSeconds(2.8))) { RepeatBehavior = RepeatBehavior.Forever });
             goldShine = g;
             return g;
         }

@@ -237,7 +237,7 @@ namespace MiroZa
                     {
                         if (err != null) { card.IsEnabled = true; Bot(L("Sorry, I could not sign you in: ", "Lo siento, no pude iniciar tu sesión: ", "ขอโทษค่ะ เข้าสู่ระบบไม่สำเร็จ: ") + err); return; }
                         ShowAccount();
-                        mh();
+                        SyncAccountOnUi();
                         Bot(L("Signed in ✅ ", "Sesión iniciada ✅ ", "เข้าสู่ระบบแล้ว ✅ ") + Account.Email);
                         if (dkSteps.Count > 0 && dkSteps[dkSteps.Count - 1].Ask == (Action)DeskSummary) DeskSend();
                     }));

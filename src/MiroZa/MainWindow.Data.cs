@@ -14,7 +14,7 @@ namespace MiroZa {
         /// Closing hides the window and cancels the close unless a quit is already under way; in
         /// preview mode it removes the tray icon and shuts down instead of lingering in the tray.
         /// </summary>
-        void mf(object s, System.ComponentModel.CancelEventArgs e) {
+        void HideOnClose(object s, System.ComponentModel.CancelEventArgs e) {
             // the X button hides to the tray; quit truly from the tray menu
             if (quitting) return;
             if (App.Preview) {
@@ -29,20 +29,20 @@ namespace MiroZa {
             tray.ShowBalloonTip(3000, App.AppTitle, "Still running in the tray. Right-click the icon to quit.", WForms.ToolTipIcon.Info);
         }
 
-        void mg(object param0, EventArgs param1) { SyncAccount(); }
+        void SyncOnActivated(object sender, EventArgs e) { SyncAccount(); }
 
-        void mh() { Dispatcher.BeginInvoke(new Action(SyncAccount)); } // resync the account on the UI thread
-        void mi() { Dispatcher.BeginInvoke(new Action(Quit), new object[0]); } // quit on the UI thread
+        void SyncAccountOnUi() { Dispatcher.BeginInvoke(new Action(SyncAccount)); } // resync the account on the UI thread
+        void QuitOnUi() { Dispatcher.BeginInvoke(new Action(Quit)); } // quit on the UI thread
         // is this window in front of the user: visible and not minimized
-        bool mj() { try { return Dispatcher.Invoke(new Func<bool>(delegate { return IsVisible && WindowState != WindowState.Minimized; })); } catch { return false; } }
+        bool IsInFront() { try { return Dispatcher.Invoke(new Func<bool>(delegate { return IsVisible && WindowState != WindowState.Minimized; })); } catch { return false; } }
 
-        void mk() { Dispatcher.BeginInvoke(new Action(ShowUpdateButton)); } // an update came in, background check
+        void ShowUpdateButtonOnUi() { Dispatcher.BeginInvoke(new Action(ShowUpdateButton)); } // an update came in, background check
         /// <summary>
         /// Marshals the update gate onto the UI thread, since this can be called from the
         /// background check.
         /// </summary>
-        void ml(Updater.Info info) { Dispatcher.BeginInvoke(new Action(delegate { ShowUpdateGate(info, true); })); }
-        void mm() { // the changelog pops once per new version
+        void ShowUpdateGateOnUi(Updater.Info info) { Dispatcher.BeginInvoke(new Action(delegate { ShowUpdateGate(info, true); })); }
+        void ShowWhatsNewOnce() { // the changelog pops once per new version
             // The delay lets the window show before the changelog check runs; the timer stops on
             // its first tick so it fires once.
             var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
@@ -50,7 +50,7 @@ namespace MiroZa {
                 t.Stop();
                 // Skipped while the update gate is open or the window is hidden, so the changelog
                 // never covers the gate.
-                if (!gateOpen && IsVisible && Agent.SeenVersion != "2.0.3") ShowWhatsNew();
+                if (!gateOpen && IsVisible && Agent.SeenVersion != Updater.Current) ShowWhatsNew();
             };
             t.Start();
         }
@@ -161,8 +161,6 @@ namespace MiroZa {
         /// like "1,250 CR".
         /// </summary>
         static readonly Regex CreditRx = new Regex(@"\d[\d,. ]*CR\b");
-
-        class FrameworkElementSpacer : Border { public FrameworkElementSpacer(double h) { Height = h; } }
 
         static readonly Brush ChoiceIdle = Ui.Gloss("#34343E", "#1D1D23");
         static readonly Brush ChoicePicked = Ui.Gloss("#34D27A", "#15964A");

@@ -124,13 +124,12 @@ namespace MiroZa {
         void DeskAskVector() {
             Step(DeskAskVector);
             int parts = DeskVectorParts();
-            // The per-part figure shown is CrVector but the totals are worked out as parts * 10,
-            // while the summary uses parts * CrVector; all three match only while CrVector is 10.
+            // The per-part figure and the totals both use CrVector, as the summary does.
             // For example, 3 parts shows 30 CR.
-            string cost = " (" + CrVector + L(" CR a part = ", " CR por parte = ", " CR ต่อชิ้น = ") + parts * 10 + " CR)";
-            Bot(L("Want the BACKGROUND as an AI VECTOR too, boss? ✒\uFE0F Background only - text and logos stay as they are. It comes as its own vector layer (SVG) above the picture - best for flat colours. " + CrVector + " CR a part (" + parts + " parts = " + parts * 10 + " CR).",
-                  "¿Quieres el fondo también en VECTOR con IA, jefe? ✒\uFE0F Viene en su propia capa vectorial (SVG) sobre la imagen - ideal para colores planos. " + CrVector + " CR por parte (" + parts + " partes = " + parts * 10 + " CR).",
-                  "อยากได้พื้นหลังเป็น AI VECTOR ด้วยไหมคะบอส? ✒\uFE0F จะได้เป็นเลเยอร์เวกเตอร์ (SVG) แยกอยู่เหนือรูป - เหมาะกับสีเรียบ " + CrVector + " CR ต่อชิ้น (" + parts + " ชิ้น = " + parts * 10 + " CR)"));
+            string cost = " (" + CrVector + L(" CR a part = ", " CR por parte = ", " CR ต่อชิ้น = ") + parts * CrVector + " CR)";
+            Bot(L("Want the BACKGROUND as an AI VECTOR too, boss? ✒\uFE0F Background only - text and logos stay as they are. It comes as its own vector layer (SVG) above the picture - best for flat colours. " + CrVector + " CR a part (" + parts + " parts = " + parts * CrVector + " CR).",
+                  "¿Quieres el fondo también en VECTOR con IA, jefe? ✒\uFE0F Viene en su propia capa vectorial (SVG) sobre la imagen - ideal para colores planos. " + CrVector + " CR por parte (" + parts + " partes = " + parts * CrVector + " CR).",
+                  "อยากได้พื้นหลังเป็น AI VECTOR ด้วยไหมคะบอส? ✒\uFE0F จะได้เป็นเลเยอร์เวกเตอร์ (SVG) แยกอยู่เหนือรูป - เหมาะกับสีเรียบ " + CrVector + " CR ต่อชิ้น (" + parts + " ชิ้น = " + parts * CrVector + " CR)"));
             Choices(L("✒\uFE0F Yes - detailed vector", "✒\uFE0F Sí - vector detallado", "✒\uFE0F ใช่ - เวกเตอร์ละเอียด") + cost, (Action)(() => { dkVector = "default"; DeskAskDetails(false); }),
                     L("✒\uFE0F Yes - simple vector (fewer shapes)", "✒\uFE0F Sí - vector simple (menos formas)", "✒\uFE0F ใช่ - เวกเตอร์แบบง่าย (รูปทรงน้อยลง)") + cost, (Action)(() => { dkVector = "simple"; DeskAskDetails(false); }),
                     L("No vector", "Sin vector", "ไม่เอาเวกเตอร์"), (Action)(() => { dkVector = "none"; DeskAskDetails(false); }));

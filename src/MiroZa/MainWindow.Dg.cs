@@ -56,9 +56,8 @@ namespace MiroZa
             b.Children.Add(row);
             b.Children.Add(new TextBlock { Text = T("PNG · JPG · WEBP"), FontSize = 10, Foreground = Theme.B(Ui.Dim), Margin = new Thickness(2, 6, 0, 8) });
             WrapPanel tools = new WrapPanel();
-            foreach (DgTools.Tool t in DgToolList)
+            foreach (DgTools.Tool tool in DgToolList)
             {
-                DgTools.Tool tool = t;
                 Button tb = Btn(T(tool.Label) + "  ·  " + T(tool.Cost), false); tb.Margin = new Thickness(0, 0, 6, 6);
                 tb.ToolTip = T(tool.Note);
                 tb.Click += (s, e) => RunDgTool(tool);

@@ -120,8 +120,6 @@ namespace MiroZa
             Agent.Log(tool.Label + ": " + Path.GetFileName(source) + "  (" + tool.Cost + ")");
             Sfx.Start();
 
-            // The worker gets its own copy of the source path.
-            string file = source;
             // The work runs off the UI thread; every control update below goes back through
             // Dispatcher.BeginInvoke, because touching WPF controls from a pool thread throws.
             ThreadPool.QueueUserWorkItem(_ =>
@@ -130,7 +128,7 @@ namespace MiroZa
                 string error = null;
                 try
                 {
-                    outFile = DgTools.Run(tool, file, prompt, line =>
+                    outFile = DgTools.Run(tool, source, prompt, line =>
                     {
                         Agent.Log(line);
                         // Progress lines are posted without waiting, so the worker is never held

@@ -62,7 +62,7 @@ namespace MiroZa
                 titleHost.Children.Add(logo);
             }
 
-            string designLogoPath = Path.Combine(Engine.AddonDir, "assets", "designgrabber-logo.png");
+            string designLogoPath = Path.Combine(Engine.InstallDir, "assets", "designgrabber-logo.png");
             if (File.Exists(designLogoPath))
             {
                 try
@@ -169,7 +169,7 @@ namespace MiroZa
                 Child = new TextBlock
                 {
                     Text = string.Join(" ", App.ShopTagline.ToUpperInvariant().ToCharArray()),
-                    FontFamily = Ui.Bangers, FontSize = 20, Foreground = Theme.B(Ui.Cyan)
+                    FontFamily = Ui.Heading, FontSize = 20, Foreground = Theme.B(Ui.Cyan)
                 }
             };
             titleStack.Children.Add(ribbon);
@@ -205,7 +205,7 @@ namespace MiroZa
             bool low = on && Account.Credits >= 0 && Account.Credits < LowCredits;
             var tb = new TextBlock
             {
-                FontFamily = Ui.Bangers, FontSize = 24,
+                FontFamily = Ui.Heading, FontSize = 24,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = Theme.B(on && !low ? System.Windows.Media.Colors.Black : System.Windows.Media.Colors.White)
             };
             // N0 groups thousands with no decimals, e.g. 12500 becomes "12,500" under an English
@@ -281,7 +281,7 @@ namespace MiroZa
             {
                 Text = t.ToUpperInvariant(),
                 FontSize = 13.5,
-                FontFamily = Ui.Bangers,
+                FontFamily = Ui.Heading,
                 Foreground = Theme.B(Ui.Txt),
                 Margin = new Thickness(0, 0, 0, 8)
             };

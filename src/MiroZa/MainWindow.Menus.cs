@@ -153,7 +153,7 @@ namespace MiroZa
             m.Items.Add(Sep());
             m.Items.Add(MI("💾  " + T("Move finished orders to a drive…"), () => MoveFinishedOrders()));
             m.Items.Add(Sep());
-            m.Items.Add(MI("✕  " + T("Exit"), new Action(() => Close())));
+            m.Items.Add(MI("✕  " + T("Exit"), () => Close()));
             return m;
         }
 
@@ -241,13 +241,13 @@ namespace MiroZa
         System.Windows.Controls.ContextMenu ViewMenu()
         {
             var m = NewMenu();
-            m.Items.Add(MI("▣  " + T("Big screen"), new Action(() => ToggleBigScreen())));
+            m.Items.Add(MI("▣  " + T("Big screen"), () => ToggleBigScreen()));
             // The check shows the state when the menu opened; ToggleTopmost changes the real
             // setting.
             m.Items.Add(MIChecked("📌  " + T("On top"), stayOnTop, () => ToggleTopmost()));
-            m.Items.Add(MIChecked(T("Show the model beside the window"), Agent.ModelOn, () => { Agent.ModelOn = !Agent.ModelOn; ApplyBubbleOn(); }));
+            m.Items.Add(MIChecked(T("Show the model beside the window"), Agent.ModelOn, () => { Agent.ModelOn = !Agent.ModelOn; ApplyModelFace(); }));
             m.Items.Add(Sep());
-            m.Items.Add(MI(T("Refresh"), new Action(() => Refresh())));
+            m.Items.Add(MI(T("Refresh"), () => Refresh()));
             return m;
         }
 
@@ -257,7 +257,7 @@ namespace MiroZa
         System.Windows.Controls.ContextMenu SettingsMenu()
         {
             var m = NewMenu();
-            m.Items.Add(MI("⚙  " + T("Settings"), new Action(() => ShowSettings())));
+            m.Items.Add(MI("⚙  " + T("Settings"), () => ShowSettings()));
             m.Items.Add(Sep());
             bool startsOn = false;
             // The checkbox reflects whether the Run value exists in the current user's registry; a
@@ -275,12 +275,12 @@ namespace MiroZa
         System.Windows.Controls.ContextMenu HelpMenu()
         {
             var m = NewMenu();
-            m.Items.Add(MI("📖  " + T("How to use"), new Action(() => Guide.Show(this))));
-            m.Items.Add(MI("✨  " + T("What's new in") + " 2.0.3", new Action(() => ShowWhatsNew())));
-            m.Items.Add(MI(T("Check for updates"), new Action(() => CheckForUpdatesNow())));
+            m.Items.Add(MI("📖  " + T("How to use"), () => Guide.Show(this)));
+            m.Items.Add(MI("✨  " + T("What's new in") + " " + Updater.Current, () => ShowWhatsNew()));
+            m.Items.Add(MI(T("Check for updates"), () => CheckForUpdatesNow()));
             m.Items.Add(Sep());
             // Without an action this item is disabled and serves as a label only.
-            m.Items.Add(MI(T("Version") + " 2.0.3", null));
+            m.Items.Add(MI(T("Version") + " " + Updater.Current, null));
             return m;
         }
 
@@ -328,10 +328,10 @@ namespace MiroZa
             // A vertical menu docked to the left edge: one button per page.
             var menu = new System.Windows.Controls.StackPanel { Width = 178, Margin = new System.Windows.Thickness(12, 16, 4, 14) };
             // Ids here must match the ones ShowPage checks and the "auto" test in PaintMenu.
-            menu.Children.Add(MenuItem("auto", "▤", T("AutoLayout")));              // the default page
-            menu.Children.Add(MenuItem("dg", "◈", T("Design Grabber")));
-            menu.Children.Add(MenuItem("font", "A", T("Font Generator")));
-            menu.Children.Add(MenuItem("rbg", "✂", T("Remove Background")));
+            menu.Children.Add(NavItem("auto", "▤", T("AutoLayout")));              // the default page
+            menu.Children.Add(NavItem("dg", "◈", T("Design Grabber")));
+            menu.Children.Add(NavItem("font", "A", T("Font Generator")));
+            menu.Children.Add(NavItem("rbg", "✂", T("Remove Background")));
             menu.Children.Add(DevHelpButton());
             System.Windows.Controls.DockPanel.SetDock(menu, System.Windows.Controls.Dock.Left);
             panel.Children.Add(menu);
@@ -345,20 +345,20 @@ namespace MiroZa
         }
 
         // One button in the left menu: a small icon and a title. Painted by PaintMenu().
-        System.Windows.Controls.Button MenuItem(string id, string icon, string title)
+        System.Windows.Controls.Button NavItem(string id, string icon, string title)
         {
             // Three pieces, side by side: a thin bar, a small icon and the title.
             var stack = new System.Windows.Controls.DockPanel();
             // The 3-wide bar sits on the left edge and turns blue only for the current page (see
             // PaintMenu).
-            var dot = new System.Windows.Controls.Border { Width = 3, CornerRadius = new System.Windows.CornerRadius(2),
+            var bar = new System.Windows.Controls.Border { Width = 3, CornerRadius = new System.Windows.CornerRadius(2),
                 Margin = new System.Windows.Thickness(0, 0, 9, 0), Background = System.Windows.Media.Brushes.Transparent };
-            System.Windows.Controls.DockPanel.SetDock(dot, System.Windows.Controls.Dock.Left);
-            stack.Children.Add(dot);
-            var dotText = new System.Windows.Controls.TextBlock { Text = icon, FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            System.Windows.Controls.DockPanel.SetDock(bar, System.Windows.Controls.Dock.Left);
+            stack.Children.Add(bar);
+            var glyph = new System.Windows.Controls.TextBlock { Text = icon, FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center,
                 Margin = new System.Windows.Thickness(0, 0, 9, 0), Foreground = CorelAiLayout.Theme.B(Ui.Dim) };
-            System.Windows.Controls.DockPanel.SetDock(dotText, System.Windows.Controls.Dock.Left);
-            stack.Children.Add(dotText);
+            System.Windows.Controls.DockPanel.SetDock(glyph, System.Windows.Controls.Dock.Left);
+            stack.Children.Add(glyph);
             var label = new System.Windows.Controls.TextBlock { Text = title, FontSize = 12,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = CorelAiLayout.Theme.B(Ui.Dim), TextWrapping = System.Windows.TextWrapping.Wrap };
             // Added last with no dock, so it fills the rest of the DockPanel, and long titles wrap
@@ -376,9 +376,9 @@ namespace MiroZa
               "<ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='B' Property='Background' Value='#222F8CFF'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
             // Keyed by id so PaintMenu can recolour the parts without walking the button's visual
             // tree.
-            menuBars[id] = dot; menuGlyphs[id] = dotText; menuTexts[id] = label;
+            menuBars[id] = bar; menuGlyphs[id] = glyph; menuTexts[id] = label;
             b.Click += (s, e) => ShowPage(id);
-            menuItems.Add(b);
+            navButtons.Add(b);
             // Called as each item is made, so every item gets its colours before it is first
             // shown.
             PaintMenu();
@@ -392,7 +392,7 @@ namespace MiroZa
             bool designing = false;
             // If the job list cannot be read, nothing counts as designing and no item is blocked.
             try { designing = Agent.Jobs().Any(j => j.Status == "designing"); } catch { }
-            foreach (var b in menuItems)
+            foreach (var b in navButtons)
             {
                 string id = (string)b.Tag;
                 bool here = (id == page);

@@ -47,8 +47,8 @@ namespace MiroZa {
     static string StatusLabel(string s, out Color c) {
       switch (s) {
         case "waiting_owner": c = Ui.Warn; return T("Waiting for your Yes");
-        case "queued":        c = Ui.Violet; return T("Queued");
-        case "designing":     c = Ui.Violet; return T("Designing…");
+        case "queued":        c = Ui.DeepBlue; return T("Queued");
+        case "designing":     c = Ui.DeepBlue; return T("Designing…");
         case "preview":       c = Ui.Warn; return T("Preview ready - waiting for your OK");
         case "client_review": c = Ui.Cyan; return T("With the client");
         case "human_edit":    c = Ui.Warn; return "🙋 " + T("Edit by hand, then send");
@@ -133,7 +133,7 @@ namespace MiroZa {
       if (thumb != null) {
         box.Background = new ImageBrush(thumb) { Stretch = Stretch.UniformToFill };
       } else {
-        box.Background = Ui.Grad(Ui.Alpha(Ui.Blue, 48), Ui.Alpha(Ui.Violet, 48));     // no art
+        box.Background = Ui.Grad(Ui.Alpha(Ui.Blue, 48), Ui.Alpha(Ui.DeepBlue, 48));     // no art
         box.Child = new TextBlock { Text = "👕", FontSize = 26, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
       }
       art.Children.Add(box);
@@ -154,7 +154,7 @@ namespace MiroZa {
       // A QUEUED order can be taken off the queue - walking away should not need Task Manager.
       if (j.Status == "queued") {
         var rowBtns = new StackPanel { Orientation = Orientation.Horizontal };
-        TextBlock pill0; rowBtns.Children.Add(Pill(label, c, out pill0));
+        rowBtns.Children.Add(Pill(label, c, out _));
         var cancel = new Button { Content = "✖ " + T("Cancel"), FontSize = 10.5, FontWeight = FontWeights.Bold,
           Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(0), Cursor = Cursors.Hand,
           Foreground = Theme.B(Ui.Bad), Background = Brushes.Transparent, BorderThickness = new Thickness(0),
@@ -179,7 +179,7 @@ namespace MiroZa {
         rowBtns.Children.Add(cancel);
         txt.Children.Add(rowBtns);
       } else {
-        TextBlock pill; txt.Children.Add(Pill(label, c, out pill));
+        txt.Children.Add(Pill(label, c, out _));
       }
 
       Grid.SetColumn(txt, 1);
@@ -270,7 +270,7 @@ namespace MiroZa {
       if (userHost != null) userHost.Content = UserTag();
       if (creditsHost != null) creditsHost.Content = CreditsBadge();
       stats.Children.Add(Stat("🔔", needYou, T("need you"), Ui.Warn));
-      stats.Children.Add(Stat("🎨", working, T("designing"), Ui.Violet));
+      stats.Children.Add(Stat("🎨", working, T("designing"), Ui.DeepBlue));
       stats.Children.Add(Stat("👀", jobs.Count(j => j.Status == "client_review"), T("with client"), Ui.Blue));
       stats.Children.Add(Stat("✅", jobs.Count(j => j.Status == "approved"), T("approved"), Ui.Ok));
       orderCount.Text = jobs.Count + " " + T("total").ToUpperInvariant();
@@ -369,10 +369,10 @@ namespace MiroZa {
          : (j.Status == "waiting_owner" ? T("Press Yes and the designer starts") : T("No preview yet")));
 
       // Buttons only where they make sense
-      bool working = (j.Status == "designing" || j.Status == "queued") && Agent.Activity == "Idle";   // stranded
+      bool stranded = (j.Status == "designing" || j.Status == "queued") && Agent.Activity == "Idle";   // stranded
       bool needYes = j.Status == "waiting_owner";
       bool needOk = j.Status == "preview";
-      bool retry = j.Status == "failed" || working;
+      bool retry = j.Status == "failed" || stranded;
       bool showAny = needYes || needOk || retry || j.Status == "client_review" || j.Status == "human_edit";
       actions.Visibility = showAny ? Visibility.Visible : Visibility.Collapsed;
       // 📤 Send updated preview: hand the client the design you have now (after human editing)

@@ -57,8 +57,8 @@ namespace MiroZa
             var orders = new List<object>();
             foreach (var j in jobs.Take(200))
             {
-                Color col; string label = StatusLabel(j.Status, out col); string cl, ph; SplitClient(j, out cl, out ph);
-                orders.Add(new Dictionary<string, object> { { "id", j.Id }, { "client", cl }, { "when", WhenOf(j.Id) }, { "source", j.Source }, { "status", j.Status }, { "label", label }, { "color", Hex(col) }, { "mockup", j.Mockup ?? "" } });
+                Color col; string label = StatusLabel(j.Status, out col); string client, contact; SplitClient(j, out client, out contact);
+                orders.Add(new Dictionary<string, object> { { "id", j.Id }, { "client", client }, { "when", WhenOf(j.Id) }, { "source", j.Source }, { "status", j.Status }, { "label", label }, { "color", Hex(col) }, { "mockup", j.Mockup ?? "" } });
             }
             List<string> lines; int seq;
             lock (cepLog) { seq = cepLogSeq; int n = Math.Min(cepLog.Count, Math.Max(0, seq - since)); lines = cepLog.Skip(cepLog.Count - n).ToList(); }
@@ -66,7 +66,7 @@ namespace MiroZa
             try { if (Directory.Exists(Agent.PatternDir)) foreach (var pf in Directory.GetFiles(Agent.PatternDir).Where(f => new[] { ".cdr", ".psd", ".ai" }.Contains(System.IO.Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f)) pfiles.Add(System.IO.Path.GetFileName(pf)); } catch { }
             return new Dictionary<string, object>
             {
-                { "title", App.AppTitle }, { "shop", App.ShopName }, { "version", "2.0.3" }, { "owner", false },
+                { "title", App.AppTitle }, { "shop", App.ShopName }, { "version", Updater.Current }, { "owner", false },
                 { "signed", CorelAiLayout.Account.SignedIn }, { "email", CorelAiLayout.Account.Email ?? "" }, { "credits", CorelAiLayout.Account.Credits },
                 { "running", Agent.Running }, { "activity", Agent.Activity }, { "status", statusText != null ? statusText.Text : "" },
                 { "need", jobs.Count(j => j.Status == "waiting_owner" || j.Status == "preview" || j.Status == "failed" || j.Status == "human_edit") },
@@ -83,10 +83,10 @@ namespace MiroZa
         {
             var j = Agent.Jobs().FirstOrDefault(x => x.Id == id);
             if (j == null) return new Dictionary<string, object> { { "id", "" } };
-            Color col; string label = StatusLabel(j.Status, out col), cl, contact; SplitClient(j, out cl, out contact);
-            bool idle = (j.Status == "designing" || j.Status == "queued") && Agent.Activity == "Idle";
+            Color col; string label = StatusLabel(j.Status, out col), client, contact; SplitClient(j, out client, out contact);
+            bool stranded = (j.Status == "designing" || j.Status == "queued") && Agent.Activity == "Idle";
             bool wait = j.Status == "waiting_owner", preview = j.Status == "preview";
-            bool failed = j.Status == "failed" || idle;
+            bool failed = j.Status == "failed" || stranded;
             bool withClient = j.Status == "client_review";
             bool human = j.Status == "human_edit";
             bool resend = human || withClient || (failed && j.Web && File.Exists(j.Doc));
@@ -94,7 +94,7 @@ namespace MiroZa
             return new Dictionary<string, object>
             {
                 { "id", j.Id }, { "status", j.Status }, { "label", label }, { "color", Hex(col) },
-                { "client", cl }, { "contact", contact }, { "source", j.Web ? "web order" : (j.Desk ? "desk order" : "Telegram") }, { "when", WhenOf(j.Id) },
+                { "client", client }, { "contact", contact }, { "source", j.Web ? "web order" : (j.Desk ? "desk order" : "Telegram") }, { "when", WhenOf(j.Id) },
                 { "chips", (j.Details ?? "").Split('\n').Select(x => x.Trim().TrimStart('/').Trim()).Where(x => x.Length > 0).ToList() },
                 { "error", j.Status == "failed" ? (j.Error ?? "") : "" }, { "app", j.App }, { "appName", j.AppName }, { "doc", j.Doc }, { "docExists", File.Exists(j.Doc) }, { "dir", j.Dir },
                 { "mockup", File.Exists(j.Mockup ?? "") ? j.Mockup : "" },

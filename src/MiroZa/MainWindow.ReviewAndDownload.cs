@@ -44,7 +44,7 @@ namespace MiroZa
                     string png = Path.Combine(j.Dir, "preview.png");
                     // The layer offer is made only when the order's "layer" field is exactly
                     // "ask". Any other value goes straight to the review choices.
-                    bool showcase = Json.Str(j.Order, "layer") == "ask";
+                    bool offerLayers = Json.Str(j.Order, "layer") == "ask";
                     // Polos, T-shirts and warmers can split the body and the sleeves apart,
                     // unless the order is for the body only.
                     string garmentType = Json.Str(j.Order, "garment");
@@ -60,7 +60,7 @@ namespace MiroZa
                                   + L(" is ready! 🎨 Check it, boss.",
                                       " está listo! 🎨 Revísalo, jefe.",
                                       " พร้อมแล้วค่ะ! 🎨 ลองดูนะคะบอส")
-                                  + (showcase
+                                  + (offerLayers
                                       ? (hasParts
                                           ? L("\n\nDo you want me to layerize it? Pick the parts",
                                               "\n\n¿Quieres que lo separe en capas? Elige las partes",
@@ -81,7 +81,7 @@ namespace MiroZa
                     // The sleeves-only order is checked first. It wins over hasParts, so a Polo
                     // with "parts" = "sleeves" gets the two-button sleeves prompt rather than the
                     // three-way split.
-                    if (showcase && Json.Str(j.Order, "parts") == "sleeves")
+                    if (offerLayers && Json.Str(j.Order, "parts") == "sleeves")
                     {
                         // A sleeves order: two doors, since it has no body.
                         Choices(LayerOpt("Yes - layerize sleeves", "Sí - mangas en capas", "ใช่ - แยกเลเยอร์แขน", 3, 0),
@@ -92,7 +92,7 @@ namespace MiroZa
                         // be taken as a fix before a choice is made.
                         Ask(null);
                     }
-                    else if (showcase && hasParts)
+                    else if (offerLayers && hasParts)
                     {
                         // Each option pairs a label with the action that runs when it is picked.
                         // The numbers follow the same pattern as the other LayerOpt calls: 9,3 for
@@ -106,7 +106,7 @@ namespace MiroZa
                             LayerNo(), (Action)(() => DeskReview(id, true)));
                         Ask(null);
                     }
-                    else if (showcase)
+                    else if (offerLayers)
                     {
                         // Shorts, or a garment that doesn't split - one thing to layerize.
                         int cr = IsShorts(garmentType) ? 3 : 9;

@@ -119,7 +119,7 @@ namespace MiroZa
             bool ext = fontExt.IsChecked == true;
             // These numbers must match the 18 CR and 45 CR shown on the two radio buttons and in
             // the confirm text.
-            int cost = ext ? 45 : 18;
+            int cost = ext ? MixFont.ExtendedCr : MixFont.StandardCr;
             if (!Confirm(T("Font Generator"),
                 (ext ? T("Extended - 319 glyphs, every Latin language.") : T("Standard - 72 glyphs: letters, numbers and punctuation.")) + "\n\n"
                 + T("Picture:") + "  " + Path.GetFileName(fontInFile) + "\n"
@@ -363,7 +363,7 @@ namespace MiroZa
                 MaxWidth = 300, Margin = new Thickness(0, 6, 0, 0) });
             // The cover starts collapsed; only Cover makes it visible.
             return new Border { Child = stack, CornerRadius = new CornerRadius(16), Visibility = Visibility.Collapsed,
-                Background = Theme.B(Ui.Alpha(Theme.Hex("#0A0D13"), 224)), BorderBrush = Theme.B(Ui.Alpha(Ui.Cyan, CrLayerAll)), BorderThickness = new Thickness(1) };
+                Background = Theme.B(Ui.Alpha(Theme.Hex("#0A0D13"), 224)), BorderBrush = Theme.B(Ui.Alpha(Ui.Cyan, 0x66)), BorderThickness = new Thickness(1) };
         }
 
         private static void Cover(Border cover, TextBlock line, bool on, string text)
@@ -382,28 +382,28 @@ namespace MiroZa
             if (disassembled && this.IsVisible) {
                 // Background priority lets pending input and rendering run before Reassemble. It
                 // only fires when the window becomes visible while disassembled.
-                this.Dispatcher.BeginInvoke((Delegate)new Action(Reassemble), System.Windows.Threading.DispatcherPriority.Background, new object[0]);
+                this.Dispatcher.BeginInvoke(new Action(Reassemble), System.Windows.Threading.DispatcherPriority.Background);
             }
         }
         private void LogFromAnyThread(string line) {
             // This can be called from any thread; AddLog itself always runs on the UI thread.
-            this.Dispatcher.BeginInvoke((Delegate)new Action(() => {
+            this.Dispatcher.BeginInvoke(new Action(() => {
                 AddLog(line);
-            }), new object[0]);
+            }));
         }
         private void RefreshFromAnyThread() {
             // Refresh is queued on the UI thread, so worker threads can call this directly.
-            this.Dispatcher.BeginInvoke((Delegate)new Action(Refresh), new object[0]);
+            this.Dispatcher.BeginInvoke(new Action(Refresh));
         }
         private void ShowTrayTip(string s) {
-            this.Dispatcher.BeginInvoke((Delegate)new Action(() => {
+            this.Dispatcher.BeginInvoke(new Action(() => {
                 try {
                     // The balloon shows for 5000 ms. Errors from the tray icon are ignored, so a
                     // tip can never break the caller.
                     tray.ShowBalloonTip(5000, App.AppTitle, s, System.Windows.Forms.ToolTipIcon.Info);
                 } catch {
                 }
-            }), new object[0]);
+            }));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace MiroZa {
       Func<string, TextBlock> head = t => new TextBlock {
         Text = t, FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 0, 0, 6) };
       sp.Children.Add(head("1. " + L("What do you want to redo?", "¿Qué quieres rehacer?", "ต้องการทำอะไรใหม่?")));
-      var rMode = new RadioButton {
+      var rGenerate = new RadioButton {
         GroupName = "redo_what", IsChecked = true,
         Content = "🎨 " + L("Redo generate - a new design", "Rehacer diseño - un diseño nuevo", "สร้างใหม่ - ออกแบบใหม่"),
         Foreground = Theme.B(Ui.Txt), Margin = new Thickness(0, 0, 0, 4) };
@@ -86,7 +86,7 @@ namespace MiroZa {
         Content = "📐 " + L("Place it again - same pictures, FREE",
             "Colocar de nuevo - las mismas imágenes, GRATIS", "จัดวางใหม่ - ใช้รูปเดิม ฟรี"),
         Foreground = Theme.B(Ui.Txt), Margin = new Thickness(0, 0, 0, 4) };
-      sp.Children.Add(rMode);
+      sp.Children.Add(rGenerate);
       sp.Children.Add(rLay);
       sp.Children.Add(rPlace);
       sp.Children.Add(new TextBlock {
@@ -131,12 +131,12 @@ namespace MiroZa {
       var ok = Btn("🔁 " + L("Redo", "Rehacer", "ทำใหม่"), true);
       cancel.Margin = new Thickness(0, 0, 8, 0);
       Action sync = () => {
-        bool keep = rPlace.IsChecked == true;
+        bool placeAgain = rPlace.IsChecked == true;
         bool layerMode = rLay.IsChecked == true;
         foreach (var kv in boxes) {
           // Place-again disables every box. Layerize enables only parts with raw layers, and
           // generate enables them all.
-          bool on = !keep && (!layerMode || layered.Contains(kv.Key));
+          bool on = !placeAgain && (!layerMode || layered.Contains(kv.Key));
           kv.Value.IsEnabled = on;
           // A part that cannot be redone the chosen way is left untouched
           // and does not count as ticked.
@@ -144,8 +144,8 @@ namespace MiroZa {
         }
         // Place-again needs no ticked part. The other modes need at least one, or the redo would
         // change nothing.
-        ok.IsEnabled = keep || boxes.Exists(kv => kv.Value.IsChecked == true);
-        hint.Text = keep
+        ok.IsEnabled = placeAgain || boxes.Exists(kv => kv.Value.IsChecked == true);
+        hint.Text = placeAgain
           ? L("Every part is kept. No part is generated again, so this costs 0 CR.",
               "Se conservan todas las partes. Nada se genera de nuevo: cuesta 0 CR.",
               "เก็บทุกส่วนไว้ ไม่สร้างใหม่ จึงใช้ 0 CR")
@@ -153,7 +153,7 @@ namespace MiroZa {
               "Las partes sin marcar quedan igual: solo las marcadas usan créditos.",
               "ส่วนที่ไม่ได้ติ๊กจะคงเดิม - ใช้เครดิตเฉพาะส่วนที่ติ๊ก");
       };
-      rMode.Checked += (s, e) => sync();
+      rGenerate.Checked += (s, e) => sync();
       rLay.Checked += (s, e) => sync();
       rPlace.Checked += (s, e) => sync();
       foreach (var kv in boxes) { var c = kv.Value; c.Checked += (s, e) => sync(); c.Unchecked += (s, e) => sync(); }
@@ -274,7 +274,7 @@ namespace MiroZa {
                                   (int)Math.Max(1, Width), (int)Math.Max(1, Height))).WorkingArea;
         wa = new Rect(wr.Left, wr.Top, wr.Width, wr.Height);
       } catch { wa = SystemParameters.WorkArea; }
-      double S = wa.Width, H = wa.Height, bx = wa.Left, by = wa.Top;
+      double W = wa.Width, H = wa.Height, bx = wa.Left, by = wa.Top;
 
       Detach(secHeader); Detach(secPattern);
       secHeader.Margin = new Thickness(0, 0, 0, 8);
@@ -286,12 +286,12 @@ namespace MiroZa {
 
       // The header and pattern sections share one widget, centred over 60% of the width and 182
       // high. The rest are placed below it at y offset 196.
-      AddWidget(topStack, T("Controls"), bx + S * 0.20, by, S * 0.6, 182);
+      AddWidget(topStack, T("Controls"), bx + W * 0.20, by, W * 0.6, 182);
       var plan = new[] {
-        new object[] { (FrameworkElement)secOrders, T("Orders"),        bx,               by + 196, 360.0, H * 0.66 },
-        new object[] { (FrameworkElement)secDetail,  T("Order preview"), bx + 372,        by + 260, S * 0.44, H * 0.56 },
-        new object[] { (FrameworkElement)secChat,    T("Desk order"),     wa.Right - 404,  by + 196, 398.0, H * 0.72 },
-        new object[] { (FrameworkElement)secLog,     T("Live log"),      bx,               wa.Bottom - 214, S * 0.52, 200.0 },
+        new object[] { secOrders, T("Orders"),        bx,               by + 196, 360.0, H * 0.66 },
+        new object[] { secDetail,  T("Order preview"), bx + 372,        by + 260, W * 0.44, H * 0.56 },
+        new object[] { secChat,    T("Desk order"),     wa.Right - 404,  by + 196, 398.0, H * 0.72 },
+        new object[] { secLog,     T("Live log"),      bx,               wa.Bottom - 214, W * 0.52, 200.0 },
       };
       foreach (var p in plan) {
         var fe = (FrameworkElement)p[0];
@@ -306,10 +306,10 @@ namespace MiroZa {
       // The widgets stay on screen on their own; the form and the floating
       // logo are hidden.
       Hide();
-      // widgetHidden stays true, so UpdateFloat won't bring the logo back while the widgets are
-      // out.
+      // floatLogoSuppressed stays true, so UpdateFloat won't bring the logo back while the
+      // widgets are out.
       if (floatLogo != null) floatLogo.Hide();
-      widgetHidden = true;
+      floatLogoSuppressed = true;
     }
 
     void AddWidget(FrameworkElement content, string title, double x, double y, double w, double h) {
@@ -356,7 +356,7 @@ namespace MiroZa {
       midGrid.Children.Add(secDetail);
       rootDock.Children.Add(midGrid);
       // Show the form again.
-      widgetHidden = false;
+      floatLogoSuppressed = false;
       ShowWindow();
       ApplyTopmost();
     }
@@ -386,11 +386,11 @@ namespace MiroZa {
       // Nothing is shown while quitting, so the logo doesn't reappear as the window closes.
       bool want = !quitting &&
         (!IsVisible || WindowState == WindowState.Minimized);
-      if (want && !widgetHidden) {
+      if (want && !floatLogoSuppressed) {
         if (floatLogo == null) floatLogo = new FloatLogo(
           () => ShowWindow(),
-          () => { widgetHidden = false; Show(); WindowState = WindowState.Maximized; Activate(); },
-          () => { widgetHidden = true; if (floatLogo != null) floatLogo.Hide(); },
+          () => { floatLogoSuppressed = false; Show(); WindowState = WindowState.Maximized; Activate(); },
+          () => { floatLogoSuppressed = true; if (floatLogo != null) floatLogo.Hide(); },
           () => Quit());
         floatLogo.Show();
       } else if (floatLogo != null) {
@@ -401,7 +401,7 @@ namespace MiroZa {
     void ShowWindow() {
       // Explicitly asking for the form (tray, floating logo) shows it again
       // even if it was dismissed before.
-      widgetHidden = false;
+      floatLogoSuppressed = false;
       Show();
       if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
       Activate();

@@ -22,16 +22,15 @@ namespace MiroZa
         /// the cleaned font name. Credits are spent once the job is queued, so failures after that
         /// point still cost the user.
         /// </summary>
-        public static Result Run(string image, bool extended, string saveDir, System.Action<string> say)
+        public static Result Run(string image, bool extended, string saveDir, Action<string> say)
         {
             if (!Account.SignedIn)
                 throw new Exception("Sign in with your Design Grabber account first (SETTINGS).");
             if (!File.Exists(image))
                 throw new Exception("That picture is gone: " + image);
-            var fi = new FileInfo(image);
             // 25 MB is checked on the raw file; the base64 body sent is about a third larger, so a
             // 24 MB picture goes out as roughly 32 MB.
-            if (fi.Length > 25L * 1024 * 1024)
+            if (new FileInfo(image).Length > 25L * 1024 * 1024)
                 throw new Exception("That picture is over 25 MB - the server will not take it.");
 
             byte[] bytes = File.ReadAllBytes(image);

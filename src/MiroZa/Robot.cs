@@ -21,7 +21,7 @@ namespace MiroZa
         private readonly TranslateTransform bob = new TranslateTransform();
         private readonly TranslateTransform look = new TranslateTransform();
         private readonly ScaleTransform blinkL = new ScaleTransform(), blinkR = new ScaleTransform();
-        private readonly ScaleTransform shadow = new ScaleTransform();
+        private readonly ScaleTransform shadowScale = new ScaleTransform();
         private readonly RotateTransform armL = new RotateTransform(), armR = new RotateTransform();
         private Canvas drawn;
         private readonly System.Windows.Controls.Image face;
@@ -39,7 +39,7 @@ namespace MiroZa
             {
                 Width = 40, Height = 7,
                 Fill = new SolidColorBrush(Color.FromArgb(112, 0, 0, 0)),
-                RenderTransform = this.shadow,
+                RenderTransform = shadowScale,
                 RenderTransformOrigin = new Point(0.5, 0.5)
             };
             Put(this, shadow, 16, 76);
@@ -68,7 +68,7 @@ namespace MiroZa
                 }, a.x, 52);
             }
 
-            // LEGS
+            // EARS - the two side bolts on the head
             Put(drawn, new Rectangle { Width = 6, Height = 14, RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(Color.FromRgb(110, 124, 156)) }, 5, 24);
             Put(drawn, new Rectangle { Width = 6, Height = 14, RadiusX = 2, RadiusY = 2, Fill = new SolidColorBrush(Color.FromRgb(110, 124, 156)) }, 61, 24);
 
@@ -142,31 +142,31 @@ namespace MiroZa
             look.BeginAnimation(TranslateTransform.XProperty, null);
             blinkL.BeginAnimation(ScaleTransform.ScaleYProperty, null);
             blinkR.BeginAnimation(ScaleTransform.ScaleYProperty, null);
-            shadow.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+            shadowScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
             armL.BeginAnimation(RotateTransform.AngleProperty, null);
             armR.BeginAnimation(RotateTransform.AngleProperty, null);
             ball.BeginAnimation(UIElement.OpacityProperty, null);
             chest.BeginAnimation(UIElement.OpacityProperty, null);
 
-            var cyan = Color.FromRgb(56, 225, 255);
-            Color eye = cyan, charge = cyan;
+            var eyeColor = Color.FromRgb(56, 225, 255);
+            Color glowColor = eyeColor, ballColor = eyeColor;
             // Any unknown mood name falls to the last branch and looks like idle: green chest,
             // cyan eyes.
-            if (m == "busy") eye = charge = Color.FromRgb(167, 139, 250);
-            else if (m == "alert") { eye = Color.FromRgb(251, 191, 36); charge = Color.FromRgb(251, 191, 36); }
-            else if (m == "off") { cyan = Color.FromRgb(75, 85, 106); eye = Color.FromRgb(239, 68, 68); charge = Color.FromRgb(75, 85, 106); }
-            else { eye = Color.FromRgb(34, 197, 94); charge = cyan; }
+            if (m == "busy") glowColor = ballColor = Color.FromRgb(167, 139, 250);
+            else if (m == "alert") { glowColor = Color.FromRgb(251, 191, 36); ballColor = Color.FromRgb(251, 191, 36); }
+            else if (m == "off") { eyeColor = Color.FromRgb(75, 85, 106); glowColor = Color.FromRgb(239, 68, 68); ballColor = Color.FromRgb(75, 85, 106); }
+            else { glowColor = Color.FromRgb(34, 197, 94); ballColor = eyeColor; }
 
-            // The eyes and mouth use the cyan variable, which "off" turns gray; the chest and face
-            // glow use the eye colour.
-            eyeL.Fill = eyeR.Fill = new SolidColorBrush(cyan);
-            mouth.Stroke = new SolidColorBrush(cyan);
-            eyeGlow.Color = cyan; eyeGlow.Opacity = m == "off" ? 0 : 0.9;
-            ball.Fill = new SolidColorBrush(charge); ballGlow.Color = charge;
+            // The eyes and mouth use eyeColor, which "off" turns gray; the chest and face
+            // glow use glowColor.
+            eyeL.Fill = eyeR.Fill = new SolidColorBrush(eyeColor);
+            mouth.Stroke = new SolidColorBrush(eyeColor);
+            eyeGlow.Color = eyeColor; eyeGlow.Opacity = m == "off" ? 0 : 0.9;
+            ball.Fill = new SolidColorBrush(ballColor); ballGlow.Color = ballColor;
             ballGlow.Opacity = m == "off" ? 0 : 1;
-            chest.Fill = new SolidColorBrush(eye);
-            ((DropShadowEffect)chest.Effect).Color = eye;
-            if (face != null) { faceGlow.Color = eye; faceGlow.Opacity = m == "off" ? 0.25 : 0.75; face.Opacity = m == "off" ? 0.45 : 1; }
+            chest.Fill = new SolidColorBrush(glowColor);
+            ((DropShadowEffect)chest.Effect).Color = glowColor;
+            if (face != null) { faceGlow.Color = glowColor; faceGlow.Opacity = m == "off" ? 0.25 : 0.75; face.Opacity = m == "off" ? 0.45 : 1; }
 
             // Off is a still pose: half-shut eyes, flat mouth, only the chest pulsing slowly; it
             // skips the loops below.
@@ -186,7 +186,7 @@ namespace MiroZa
             // Busy is a short fast bob (3 px every 0.35 s), idle a slow deeper one (5 px every 1.5
             // s); the shadow shrinks in time with it.
             Loop(bob, TranslateTransform.YProperty, 0, busy ? -3 : -5, busy ? 0.35 : 1.5);
-            Loop(shadow, ScaleTransform.ScaleXProperty, 1, busy ? 0.92 : 0.80, busy ? 0.35 : 1.5);
+            Loop(shadowScale, ScaleTransform.ScaleXProperty, 1, busy ? 0.92 : 0.80, busy ? 0.35 : 1.5);
             Loop(ball, UIElement.OpacityProperty, 1, 0.3, busy ? 0.25 : m == "alert" ? 0.45 : 1.2);
             Loop(chest, UIElement.OpacityProperty, 1, 0.35, busy ? 0.3 : 1.0);
 

@@ -12,7 +12,7 @@ namespace MiroZa
     /// <summary>The program's own updates: the passive background check and the --apply-update run.
     /// The feed is a small JSON manifest {version, url (the installer), notes} at the registry value
     /// updateUrl under the Agent's key, else the real one. The window hands in its handlers
-    /// (MainWindow.Data.cs mi, mj, mk, ml) when it is built.</summary>
+    /// (MainWindow.Data.cs QuitOnUi, IsInFront, ShowUpdateButtonOnUi, ShowUpdateGateOnUi) when it is built.</summary>
     static class Updater
     {
         public const string Current = "2.0.3";          // this build
@@ -96,7 +96,7 @@ namespace MiroZa
         /// <summary>The --apply-update run: downloads the newest installer to a temp file and runs
         /// it silently. Its exit code; 0 when there is nothing to apply. After a good install the
         /// program starts again as the signed-in user (through Explorer, not elevated).</summary>
-        public static int ApplyAsSystem()
+        public static int ApplyUpdate()
         {
             try
             {

@@ -37,7 +37,7 @@ namespace MiroZa
         /// The configured upscaler, falling back to the local one if the cloud is unavailable.
         public static string Run(string src)
         {
-            string dst = Engine.Regex2x(src);
+            string dst = Engine.File2x(src);
             // The cached 2x file counts only if it is at least as new as the source, so editing
             // the source forces a fresh upscale.
             if (File.Exists(dst) && File.GetLastWriteTimeUtc(dst) >= File.GetLastWriteTimeUtc(src)) { return dst; }  // cached
@@ -61,7 +61,7 @@ namespace MiroZa
         {
             // Unlike Run, this throws instead of falling back, so the caller sees the failure.
             if (!Account.SignedIn) { throw new Exception("Sign in with your Design Grabber account first (SETTINGS)."); }
-            return CloudUpscale(src, Engine.Regex2x(src));
+            return CloudUpscale(src, Engine.File2x(src));
         }
 
         /// The cloud path.
@@ -74,16 +74,16 @@ namespace MiroZa
             byte[] png;
             int w, h;
             bool alpha;
-            using (var low = Load(src))
+            using (var original = Load(src))
             {
-                w = low.Width; h = low.Height;
-                alpha = HasAlpha(low);
+                w = original.Width; h = original.Height;
+                alpha = HasAlpha(original);
                 // The factor is capped at 1, so only images larger than 4096 on the long edge
                 // shrink; 8000x2000 becomes 4096x1024, and a 300x200 image is sent as is.
                 double scale = Math.Min(1.0, (double)MaxInputEdge / Math.Max(w, h));     // stay under the input limit
                 // Each edge is kept at least 1 pixel so a very thin image never rounds to a
                 // zero-size bitmap.
-                using (var fit = Resize(low, Math.Max(1, (int)Math.Round(w * scale)), Math.Max(1, (int)Math.Round(h * scale))))
+                using (var fit = Resize(original, Math.Max(1, (int)Math.Round(w * scale)), Math.Max(1, (int)Math.Round(h * scale))))
                 {
                     // Bleeding runs on the resized copy, after the size is fixed, so the colors
                     // that cross into transparent pixels match what is sent.
@@ -93,11 +93,11 @@ namespace MiroZa
             }
 
             var started = DateTime.Now;
-            var fourX = Generate(png);
+            var upscaled = Generate(png);
             // The target comes from the original size, not the sent size, so a shrunk input still
             // ends at twice the source; 8000x2000 gives 16000x4000.
             int w2 = w * 2, h2 = h * 2;
-            using (var big = new Bitmap(new MemoryStream(fourX)))
+            using (var big = new Bitmap(new MemoryStream(upscaled)))
             using (var scaled = Resize(big, w2, h2))                                     // exact 2x, whatever 4x gave
             {
                 if (alpha)
@@ -111,7 +111,7 @@ namespace MiroZa
                 // Writing to a side file and moving it means a failed save never leaves a
                 // half-written image under the cached name.
                 var part = dst + ".part";
-                scaled.Save(part, System.Drawing.Imaging.ImageFormat.Png);
+                scaled.Save(part, ImageFormat.Png);
                 if (File.Exists(dst)) { File.Delete(dst); }
                 File.Move(part, dst);
             }
@@ -121,9 +121,8 @@ namespace MiroZa
 
         static byte[] Generate(byte[] png)
         {
-            var requestId = Guid.NewGuid().ToString();
             var body = new Dictionary<string, object> {
-                { "requestId", requestId },
+                { "requestId", Guid.NewGuid().ToString() },
                 { "imageBase64", "data:image/png;base64," + Convert.ToBase64String(png) },
                 { "prompt", Prompt },
                 { "userEmail", Account.Email },
@@ -180,7 +179,7 @@ namespace MiroZa
             var err = Json.Get(data, "error");
             // The error is taken from the message field when it is not a plain string; an empty
             // message falls back to the status code.
-            var msg = err is string ? (string)err : Json.Str(err, "message");
+            var msg = err as string ?? Json.Str(err, "message");
             return msg.Length > 0 ? msg : "the server answered " + status;
         }
 
@@ -225,8 +224,7 @@ namespace MiroZa
             {
                 try
                 {
-                    var req = Req("GET", path, 120);
-                    using (var res = (HttpWebResponse)req.GetResponse())
+                    using (var res = (HttpWebResponse)Req("GET", path, 120).GetResponse())
                     using (var stream = res.GetResponseStream())
                     using (var mem = new MemoryStream())
                     {
@@ -252,27 +250,27 @@ namespace MiroZa
         {
             // Reading the bytes first keeps the file unlocked, since the Image needs its stream
             // open for as long as it lives.
-            byte[] raw = File.ReadAllBytes(file);      // and the stream stays open as long as the Image
+            byte[] raw = File.ReadAllBytes(file);
             using (var mem = new MemoryStream(raw))
             using (var image = System.Drawing.Image.FromStream(mem))
             {
-                Bitmap onWhite = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (var g = System.Drawing.Graphics.FromImage(onWhite))
+                Bitmap argbCopy = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
+                using (var g = System.Drawing.Graphics.FromImage(argbCopy))
                 {
                     // SourceCopy copies alpha as it is instead of blending it over the new blank
                     // bitmap.
                     g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                    g.DrawImage(image, 0, 0, image.Width, image.Height);             // now safe: memory can go
+                    g.DrawImage(image, 0, 0, image.Width, image.Height);             // the copy no longer needs the stream
                 }
-                return onWhite;
+                return argbCopy;
             }
         }
 
         static Bitmap Resize(Bitmap src, int w, int h)
         {
-            var to = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            var to = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             using (var g = System.Drawing.Graphics.FromImage(to))
-            using (var wrap = new System.Drawing.Imaging.ImageAttributes())
+            using (var wrap = new ImageAttributes())
             {
                 wrap.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);      // sampling past the edge would drag in white
                 // SourceCopy keeps the alpha as resampled rather than blending it onto the empty
@@ -285,20 +283,20 @@ namespace MiroZa
             return to;
         }
 
-        static byte[] Png(Bitmap bmp) { using (var mem = new MemoryStream()) { bmp.Save(mem, System.Drawing.Imaging.ImageFormat.Png); return mem.ToArray(); } }
+        static byte[] Png(Bitmap bmp) { using (var mem = new MemoryStream()) { bmp.Save(mem, ImageFormat.Png); return mem.ToArray(); } }
 
-        /// The pixels as a 32bpp ARGB buffer; the bitmap stays locked until Put.
-        static byte[] Bits(Bitmap bmp, out System.Drawing.Imaging.BitmapData bd)
+        /// The pixels as a 32bpp ARGB buffer; the bitmap stays locked until UnlockPixels.
+        static byte[] LockPixels(Bitmap bmp, out BitmapData bd)
         {
             bd = bmp.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height),
-                              System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                              ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             // The buffer uses the locked stride, which can be wider than width times 4, so indexes
             // must use the stride.
             byte[] px = new byte[bd.Stride * bmp.Height];
             System.Runtime.InteropServices.Marshal.Copy(bd.Scan0, px, 0, px.Length);
             return px;
         }
-        static void Put(Bitmap bmp, System.Drawing.Imaging.BitmapData bd, byte[] px)
+        static void UnlockPixels(Bitmap bmp, BitmapData bd, byte[] px)
         {
             System.Runtime.InteropServices.Marshal.Copy(px, 0, bd.Scan0, px.Length);
             bmp.UnlockBits(bd);
@@ -306,8 +304,8 @@ namespace MiroZa
 
         static bool HasAlpha(Bitmap bmp)
         {
-            System.Drawing.Imaging.BitmapData bd;
-            var px = Bits(bmp, out bd); bmp.UnlockBits(bd);
+            BitmapData bd;
+            var px = LockPixels(bmp, out bd); bmp.UnlockBits(bd);
             // Starting at 3 and stepping by 4 reads only the alpha byte of each BGRA pixel; one
             // pixel below 255 is enough.
             for (int i = 3; i < px.Length; i += 4) { if (px[i] < 255) { return true; } }
@@ -317,13 +315,13 @@ namespace MiroZa
         /// Copies the mask's alpha channel onto the image it masks.
         static void CopyAlpha(Bitmap mask, Bitmap dst)
         {
-            System.Drawing.Imaging.BitmapData m, d;
-            var a = Bits(mask, out m); mask.UnlockBits(m);
-            var px = Bits(dst, out d);
+            BitmapData m, d;
+            var a = LockPixels(mask, out m); mask.UnlockBits(m);
+            var px = LockPixels(dst, out d);
             // Both bitmaps have the same size and format, so the same index names the same pixel
             // in each.
             for (int i = 3; i < px.Length && i < a.Length; i += 4) { px[i] = a[i]; }
-            Put(dst, d, px);
+            UnlockPixels(dst, d, px);
         }
 
         /// Spreads the visible colors into the transparent and partly transparent pixels through a
@@ -333,9 +331,9 @@ namespace MiroZa
         {
             int w = bmp.Width, h = bmp.Height;
             BitmapData bd;
-            byte[] px = Bits(bmp, out bd);
+            byte[] px = LockPixels(bmp, out bd);
             int stride = bd.Stride;
-            List<float[]> rgb = new List<float[]>();
+            List<float[]> levels = new List<float[]>();
             // This level is tightly packed RGBA in 0..1, premultiplied by alpha, so fully clear
             // pixels add no color.
             float[] first = new float[w * h * 4];
@@ -351,7 +349,7 @@ namespace MiroZa
                     first[p + 3] = a;
                 }
             }
-            rgb.Add(first);
+            levels.Add(first);
             List<int[]> sizes = new List<int[]>();
             sizes.Add(new[] { w, h });
             while (sizes[sizes.Count - 1][0] > 1 || sizes[sizes.Count - 1][1] > 1)
@@ -359,7 +357,7 @@ namespace MiroZa
                 int sw = sizes[sizes.Count - 1][0], sh = sizes[sizes.Count - 1][1];
                 // Odd sizes round up, so 5x3 halves to 3x2 and the chain always ends at 1x1.
                 int tw = (sw + 1) / 2, th = (sh + 1) / 2;
-                float[] sr = rgb[rgb.Count - 1];
+                float[] sr = levels[levels.Count - 1];
                 float[] dr = new float[tw * th * 4];
                 for (int y = 0; y < th; y++)
                 {
@@ -383,26 +381,26 @@ namespace MiroZa
                         // levels in the pass back up.
                         if (a > 0)
                         {   // premultiplied mip; unclamped sums would brighten the visible halo
-                            float visible = Math.Min(1f, a) / a;
-                            dr[q] = r * visible; dr[q + 1] = g * visible; dr[q + 2] = b * visible;
+                            float clampScale = Math.Min(1f, a) / a;
+                            dr[q] = r * clampScale; dr[q + 1] = g * clampScale; dr[q + 2] = b * clampScale;
                             dr[q + 3] = Math.Min(1f, a);
                         }
                     }
                 }
-                rgb.Add(dr); sizes.Add(new[] { tw, th });
+                levels.Add(dr); sizes.Add(new[] { tw, th });
             }
             // This walks from the 1x1 level back to full size and fills each pixel's hidden share
             // from the level below, upsampled bilinearly.
-            for (int level = rgb.Count - 2; level >= 0; level--)
+            for (int level = levels.Count - 2; level >= 0; level--)
             {
                 int sw = sizes[level][0], sh = sizes[level][1], lw = sizes[level + 1][0], lh = sizes[level + 1][1];
-                float[] sr = rgb[level + 1], dr = rgb[level];
-                if (level == rgb.Count - 2)
+                float[] sr = levels[level + 1], dr = levels[level];
+                if (level == levels.Count - 2)
                 {       // the last mip is the visible color average
                     // The floor on alpha avoids dividing by zero when the whole image is clear;
                     // then the color stays black.
-                    float inv = Math.Max(sr[3], 0.000001f);
-                    sr[0] /= inv; sr[1] /= inv; sr[2] /= inv; sr[3] = 1f;
+                    float coverage = Math.Max(sr[3], 0.000001f);
+                    sr[0] /= coverage; sr[1] /= coverage; sr[2] /= coverage; sr[3] = 1f;
                 }
                 for (int y = 0; y < sh; y++)
                 {
@@ -436,15 +434,15 @@ namespace MiroZa
                 for (int x = 0; x < w; x++)
                 {
                     int o = y * stride + x * 4, p = (y * w + x) * 4;
-                    px[o + 2] = (byte)Math.Max(0, Math.Min(255, rgb[0][p] * 255f + .5f));
-                    px[o + 1] = (byte)Math.Max(0, Math.Min(255, rgb[0][p + 1] * 255f + .5f));
-                    px[o] = (byte)Math.Max(0, Math.Min(255, rgb[0][p + 2] * 255f + .5f));
+                    px[o + 2] = (byte)Math.Max(0, Math.Min(255, levels[0][p] * 255f + .5f));
+                    px[o + 1] = (byte)Math.Max(0, Math.Min(255, levels[0][p + 1] * 255f + .5f));
+                    px[o] = (byte)Math.Max(0, Math.Min(255, levels[0][p + 2] * 255f + .5f));
                     // Every pixel leaves fully opaque; CloudUpscale restores the real alpha after
                     // the upscale.
                     px[o + 3] = 255;
                 }
             }
-            Put(bmp, bd, px);
+            UnlockPixels(bmp, bd, px);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace MiroZa
         {
             get { int v; return int.TryParse(Get("voiceVol", "80"), out v) ? Math.Max(0, Math.Min(100, v)) : 80; }
             // The stored value is clamped, but the live player uses the raw value.
-            set { Set("voiceVol", Math.Max(0, Math.Min(100, value)).ToString()); if (player != null) { Ui(() => player.Volume = value / 100.0); } }
+            set { Set("voiceVol", Math.Max(0, Math.Min(100, value)).ToString()); if (player != null) { OnUiThread(() => player.Volume = value / 100.0); } }
         }
 
         /// Plays one of the clips for an event, never the same one twice in a row; only for the
@@ -55,7 +55,7 @@ namespace MiroZa
                 // other.
                 last[ev] = pick;
                 var file = files[pick];
-                Ui(() =>
+                OnUiThread(() =>
                 {
                     // The player is made on the UI thread, once, and reused; the end of a clip
                     // clears the busy window.
@@ -72,7 +72,7 @@ namespace MiroZa
             catch { }        // a missing sound is never worth a crash
         }
 
-        static void Ui(Action a)
+        static void OnUiThread(Action a)
         {
             var app = Application.Current;            // without an application there is nothing to play on
             if (app == null) { return; }

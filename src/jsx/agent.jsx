@@ -41,16 +41,16 @@ function obtanoA_text(doc, piece, name, t, font, cx, cy, cap, maxw) {
 // {background, art:[{file, name, x, y, w, h}], vector}; texts are {kind, text, color, fonts,
 // cx, cy, h, maxw}. Positions and sizes are fractions of the piece, which every item fills.
 function obtano_place(a) {
-    var fonts = [];
+    var report = [];
     return obtanoA_run(function () {
-        var doc = app.activeDocument, n, i, j, it, piece, b, x, y, w, h, all, set, art, t, cx, kind, font;
+        var doc = app.activeDocument, n, i, layerName, it, piece, b, x, y, w, h, all, set, art, t, cx, kind, font;
         for (n = 0; n < a.items.length; n++) {
             it = a.items[n];
             piece = obtanoA_layer(doc, it.layerId);
             all = obtanoA_walk(doc, "", []);
             for (i = 0; i < all.length; i++) {
-                j = all[i].layer.name;
-                if (j == "OBTANO " + it.role || j.indexOf("OBTANO " + it.role + " ") == 0 || j.indexOf("OBTANO txt " + it.role + " ") == 0) all[i].layer.remove();
+                layerName = all[i].layer.name;
+                if (layerName == "OBTANO " + it.role || layerName.indexOf("OBTANO " + it.role + " ") == 0 || layerName.indexOf("OBTANO txt " + it.role + " ") == 0) all[i].layer.remove();
             }
             b = obtanoA_box(piece);
             x = b[0]; y = b[1]; w = b[2] - b[0]; h = b[3] - b[1];
@@ -58,7 +58,7 @@ function obtano_place(a) {
             obtanoA_clip(obtanoA_picture(doc, set.background || it.file, "OBTANO " + it.role, x + w / 2, y + h / 2, w, h, false), piece);
             if (set.vector)
                 try { obtanoA_clip(obtanoA_picture(doc, set.vector, "OBTANO " + it.role + " vector", x + w / 2, y + h / 2, w, h, false), piece); }
-                catch (e) { fonts.push("AI vector not placed on " + it.role + ": " + (e.message || e)); }
+                catch (e) { report.push("AI vector not placed on " + it.role + ": " + (e.message || e)); }
             for (i = 0; set.art && i < set.art.length; i++) {
                 art = set.art[i];
                 obtanoA_clip(obtanoA_picture(doc, art.file, "OBTANO " + it.role + " art " + (i + 1) + (art.name ? " - " + art.name : ""),
@@ -71,10 +71,10 @@ function obtano_place(a) {
                 font = a.fontAi ? obtanoA_font(t.fonts || []) : obtanoA_font([]);
                 obtanoA_text(doc, piece, "OBTANO txt " + it.role + " " + kind + " " + (i + 1), t, font,
                     x + cx * w, y + t.cy * h, Math.max(1, t.h * h), t.maxw > 0 ? t.maxw * w : 0);
-                fonts.push(t.text + " = " + font);
+                report.push(t.text + " = " + font);
             }
         }
-        return { fonts: fonts };
+        return { fonts: report };
     });
 }
 

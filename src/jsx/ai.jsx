@@ -76,7 +76,7 @@ function jai_id(it) {
   return 0;
 }
 
-function jai_item(doc, id) {
+function jai_piece(doc, id) {
   var all = doc.pageItems;
   for (var i = 0; i < all.length; i++)
     if (jai_isPiece(all[i]) && jai_id(all[i]) == id) return all[i];
@@ -108,7 +108,7 @@ function jai_fit(it, l, t, w, h) {
 }
 
 // Clips group g to the piece: a copy of the piece on top of the group becomes its mask.
-function jai_seal(g, piece) {
+function jai_clip(g, piece) {
   piece.duplicate(g, ElementPlacement.PLACEATBEGINNING);
   g.clipped = true;
 }
@@ -190,7 +190,7 @@ function jai_scan() {
 
 function jai_delete(a) {
   return jai_answer(function () {
-    jai_item(jai_doc(), a.id).remove();
+    jai_piece(jai_doc(), a.id).remove();
     return {};
   });
 }
@@ -199,9 +199,9 @@ function jai_delete(a) {
 // one group clipped to its piece, stretched to the piece's bounds.
 function jai_place(a) {
   return jai_answer(function () {
-    var doc = jai_doc(), fonts = [];
+    var doc = jai_doc(), report = [];
     for (var i = 0; i < a.items.length; i++) {
-      var it = a.items[i], piece = jai_item(doc, it.id), b = piece.geometricBounds, k;
+      var it = a.items[i], piece = jai_piece(doc, it.id), b = piece.geometricBounds, k;
       var l = b[0], t = b[1], w = b[2] - b[0], h = b[1] - b[3], set = it.layers || {};
       jai_clear(doc, "OBTANO " + it.role);
       var g = doc.groupItems.add();
@@ -213,7 +213,7 @@ function jai_place(a) {
           v.name = "OBTANO " + it.role + " vector";
           v.move(g, ElementPlacement.PLACEATBEGINNING);
           jai_fit(v, l, t, w, h);
-        } catch (e) { fonts.push("AI vector not placed on " + it.role + ": " + e.message); }
+        } catch (e) { report.push("AI vector not placed on " + it.role + ": " + e.message); }
       }
       var art = set.art || [];
       for (k = 0; k < art.length; k++) {
@@ -223,24 +223,24 @@ function jai_place(a) {
       }
       var texts = it.texts || [];
       for (k = 0; k < texts.length; k++)
-        if (texts[k].text) fonts.push(texts[k].text + " = " + jai_text(doc, g, it.role, texts[k], k + 1, l, t, w, h, a.fontAi));
-      jai_seal(g, piece);
+        if (texts[k].text) report.push(texts[k].text + " = " + jai_text(doc, g, it.role, texts[k], k + 1, l, t, w, h, a.fontAi));
+      jai_clip(g, piece);
     }
-    return { fonts: fonts };
+    return { fonts: report };
   });
 }
 
 // A logo scaled to fit w x h of the piece (fractions), centred at cx, cy, clipped to the piece.
 function jai_logo(a) {
   return jai_answer(function () {
-    var doc = jai_doc(), piece = jai_item(doc, a.id), b = piece.geometricBounds;
+    var doc = jai_doc(), piece = jai_piece(doc, a.id), b = piece.geometricBounds;
     var pw = b[2] - b[0], ph = b[1] - b[3];
     var g = doc.groupItems.add();
     g.name = a.name;
     var p = jai_picture(doc, g, a.file, a.name + " picture");
     var sc = Math.min(a.w * pw / p.width, a.h * ph / p.height), w = p.width * sc, h = p.height * sc;
     jai_fit(p, b[0] + a.cx * pw - w / 2, b[1] - a.cy * ph + h / 2, w, h);
-    jai_seal(g, piece);
+    jai_clip(g, piece);
     return {};
   });
 }
@@ -251,7 +251,7 @@ function jai_export(a) {
   return jai_answer(function () {
     var doc = jai_doc(), l = 1e9, t = -1e9, r = -1e9, bt = 1e9;
     for (var i = 0; i < a.ids.length; i++) {
-      var b = jai_item(doc, a.ids[i]).geometricBounds;
+      var b = jai_piece(doc, a.ids[i]).geometricBounds;
       l = Math.min(l, b[0]); t = Math.max(t, b[1]); r = Math.max(r, b[2]); bt = Math.min(bt, b[3]);
     }
     var pct = Math.min(a.maxEdge / Math.max(r - l, t - bt), 300 / 72) * 100;

@@ -48,10 +48,10 @@ function obtanoA_find(file) {
 }
 
 // Every art layer under a document or layer set, top first, with the names of the sets above it.
-function obtanoA_walk(box, path, out) {
+function obtanoA_walk(container, path, out) {
     var i, L;
-    for (i = 0; i < box.layers.length; i++) {
-        L = box.layers[i];
+    for (i = 0; i < container.layers.length; i++) {
+        L = container.layers[i];
         if (L.typename == "LayerSet") obtanoA_walk(L, path + L.name + "/", out);
         else out.push({ layer: L, path: path });
     }

@@ -220,13 +220,13 @@ namespace StandIns
         {
             Color? tint = Tint(prompt);
             double light = Regex.IsMatch(prompt, @"\b(light|bright)", RegexOptions.IgnoreCase) ? 0.35 : Regex.IsMatch(prompt, @"\bdark", RegexOptions.IgnoreCase) ? -0.35 : 0;
-            Func<int, int, int> one = (c, t) =>
+            Func<int, int, int> shade = (c, t) =>
             {
                 double v = tint == null ? c : (c + t) / 2.0;
                 v = light >= 0 ? v + (255 - v) * light : v * (1 + light);
                 return (int)Math.Round(v);
             };
-            return Map(src, c => Color.FromArgb(c.A, one(c.R, tint?.R ?? 0), one(c.G, tint?.G ?? 0), one(c.B, tint?.B ?? 0)));
+            return Map(src, c => Color.FromArgb(c.A, shade(c.R, tint?.R ?? 0), shade(c.G, tint?.G ?? 0), shade(c.B, tint?.B ?? 0)));
         }
 
         // One layer for each of the 16 commonest colours (32 steps a channel), the rest on a 17th.
@@ -311,7 +311,7 @@ namespace StandIns
         static byte[] Ttf(string name, List<int[]> rects, int width, List<int> chars)
         {
             int xMin = rects.Min(q => q[0]), xMax = rects.Max(q => q[2]), yMin = rects.Min(q => q[1]), yMax = rects.Max(q => q[3]), advance = width + 100;
-            var glyf = new Be();
+            var glyf = new BigEndianWriter();
             glyf.I16(rects.Count); glyf.I16(xMin); glyf.I16(yMin); glyf.I16(xMax); glyf.I16(yMax);
             for (int i = 0; i < rects.Count; i++) glyf.U16(i * 4 + 3);
             glyf.U16(0);                                                       // no instructions
@@ -319,26 +319,26 @@ namespace StandIns
             var pts = rects.SelectMany(q => new[] { new[] { q[0], q[1] }, new[] { q[0], q[3] }, new[] { q[2], q[3] }, new[] { q[2], q[1] } }).ToList();
             for (int a = 0; a < 2; a++) { int last = 0; foreach (var p in pts) { glyf.I16(p[a] - last); last = p[a]; } }   // clockwise
             glyf.Pad();
-            var loca = new Be(); loca.U32(0); loca.U32(0); loca.U32(glyf.Length);
-            var head = new Be();
+            var loca = new BigEndianWriter(); loca.U32(0); loca.U32(0); loca.U32(glyf.Length);
+            var head = new BigEndianWriter();
             head.U32(0x10000); head.U32(0x10000); head.U32(0); head.U32(0x5F0F3CF5); head.U16(0x000B); head.U16(1000);
             head.U32(0); head.U32(0); head.U32(0); head.U32(0);                // created, modified
             head.I16(xMin); head.I16(yMin); head.I16(xMax); head.I16(yMax); head.U16(0); head.U16(8); head.I16(2); head.I16(1); head.I16(0);
-            var hhea = new Be();
+            var hhea = new BigEndianWriter();
             hhea.U32(0x10000); hhea.I16(800); hhea.I16(-200); hhea.I16(0); hhea.U16(advance); hhea.I16(0); hhea.I16(advance - xMax); hhea.I16(xMax);
             hhea.I16(1); hhea.I16(0); hhea.I16(0); for (int i = 0; i < 5; i++) hhea.I16(0); hhea.U16(2);
-            var hmtx = new Be(); hmtx.U16(500); hmtx.I16(0); hmtx.U16(advance); hmtx.I16(xMin);
-            var maxp = new Be();
+            var hmtx = new BigEndianWriter(); hmtx.U16(500); hmtx.I16(0); hmtx.U16(advance); hmtx.I16(xMin);
+            var maxp = new BigEndianWriter();
             maxp.U32(0x10000); maxp.U16(2); maxp.U16(rects.Count * 4); maxp.U16(rects.Count); maxp.U16(0); maxp.U16(0); maxp.U16(2);
             for (int i = 0; i < 8; i++) maxp.U16(0);
-            var os2 = new Be();
+            var os2 = new BigEndianWriter();
             os2.U16(1); os2.I16(advance); os2.U16(400); os2.U16(5); os2.U16(0);
             foreach (int v in new[] { 650, 700, 0, 140, 650, 700, 0, 480, 50, 250 }) os2.I16(v);
             os2.I16(0); for (int i = 0; i < 10; i++) os2.U8(0);
             os2.U32(7); os2.U32(0); os2.U32(0); os2.U32(0); os2.Bytes(Encoding.ASCII.GetBytes("NONE"));
             os2.U16(0x40); os2.U16(chars.Min()); os2.U16(chars.Max()); os2.I16(800); os2.I16(-200); os2.I16(0); os2.U16(800); os2.U16(200);
             os2.U32(1); os2.U32(0);
-            var cmap = new Be();
+            var cmap = new BigEndianWriter();
             int segs = chars.Count + 1, search = 2, select = 0;
             while (search * 2 <= segs * 2) { search *= 2; select++; }
             cmap.U16(0); cmap.U16(1); cmap.U16(3); cmap.U16(1); cmap.U32(12);
@@ -349,21 +349,21 @@ namespace StandIns
             for (int i = 0; i < segs; i++) cmap.U16(0);
             var names = new[] { name, "Regular", name + " Regular", name, name.Replace(" ", "") + "-Regular" };
             int[] ids = { 1, 2, 3, 4, 6 };
-            var nm = new Be(); var strings = new Be();
-            nm.U16(0); nm.U16(ids.Length); nm.U16(6 + 12 * ids.Length);
+            var nameTable = new BigEndianWriter(); var strings = new BigEndianWriter();
+            nameTable.U16(0); nameTable.U16(ids.Length); nameTable.U16(6 + 12 * ids.Length);
             for (int i = 0; i < ids.Length; i++)
             {
                 byte[] s = Encoding.BigEndianUnicode.GetBytes(names[i]);
-                nm.U16(3); nm.U16(1); nm.U16(0x409); nm.U16(ids[i]); nm.U16(s.Length); nm.U16(strings.Length);
+                nameTable.U16(3); nameTable.U16(1); nameTable.U16(0x409); nameTable.U16(ids[i]); nameTable.U16(s.Length); nameTable.U16(strings.Length);
                 strings.Bytes(s);
             }
-            nm.Bytes(strings.ToArray());
-            var post = new Be(); post.U32(0x30000); post.U32(0); post.I16(-100); post.I16(50); for (int i = 0; i < 5; i++) post.U32(0);
+            nameTable.Bytes(strings.ToArray());
+            var post = new BigEndianWriter(); post.U32(0x30000); post.U32(0); post.I16(-100); post.I16(50); for (int i = 0; i < 5; i++) post.U32(0);
 
             var tables = new SortedDictionary<string, byte[]>(StringComparer.Ordinal) {
                 { "OS/2", os2.ToArray() }, { "cmap", cmap.ToArray() }, { "glyf", glyf.ToArray() }, { "head", head.ToArray() }, { "hhea", hhea.ToArray() },
-                { "hmtx", hmtx.ToArray() }, { "loca", loca.ToArray() }, { "maxp", maxp.ToArray() }, { "name", nm.ToArray() }, { "post", post.ToArray() } };
-            var font = new Be();
+                { "hmtx", hmtx.ToArray() }, { "loca", loca.ToArray() }, { "maxp", maxp.ToArray() }, { "name", nameTable.ToArray() }, { "post", post.ToArray() } };
+            var font = new BigEndianWriter();
             font.U32(0x10000); font.U16(tables.Count); font.U16(128); font.U16(3); font.U16(tables.Count * 16 - 128);
             int offset = 12 + 16 * tables.Count, headAt = 0;
             foreach (var t in tables)
@@ -388,7 +388,7 @@ namespace StandIns
         }
 
         // Big-endian bytes, as TrueType keeps them.
-        class Be
+        class BigEndianWriter
         {
             readonly MemoryStream m = new MemoryStream();
             public int Length { get { return (int)m.Length; } }

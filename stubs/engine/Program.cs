@@ -66,11 +66,11 @@ static class Program
     // ------------------------------------------------------------------ run
     static void Run()
     {
-        string mockup = In("--mockup"), outDir = Need("--out"), notes = Opt("--notes"), garment = Opt("--garment"), lp = Opt("--layer-parts");
+        string mockup = In("--mockup"), outDir = Need("--out"), notes = Opt("--notes"), garment = Opt("--garment"), layerParts = Opt("--layer-parts");
         var shapes = (Dictionary<string, object>)Js.DeserializeObject(File.ReadAllText(In("--shapes")));
         bool blank = flags.Contains("--blank"), layered = flags.Contains("--layered") && !blank, resume = flags.Contains("--resume");
         string keep = "," + Opt("--keep-design") + ",";
-        string team = Said(notes, "Team name"), name = Said(notes, "Player name"), number = Said(notes, "Number");
+        string team = NoteValue(notes, "Team name"), name = NoteValue(notes, "Player name"), number = NoteValue(notes, "Number");
         Directory.CreateDirectory(outDir);
         string marker = Path.Combine(outDir, "unfinished.txt");
         File.WriteAllText(marker, "run started " + DateTime.Now.ToString("s"));   // left behind when a run dies: --resume next time
@@ -110,7 +110,7 @@ static class Program
                             files[p.Role] = file;
                             if (blank) continue;
                             string ink = Ink(piece);
-                            bool layeredHere = layered && (lp == "all" || (lp == "sleeves" ? part.Id == "sleeves" : lp == "lower" ? part.Id == "legs" : part.Id == "front_back"));
+                            bool layeredHere = layered && (layerParts == "all" || (layerParts == "sleeves" ? part.Id == "sleeves" : layerParts == "lower" ? part.Id == "legs" : part.Id == "front_back"));
                             var list = new List<object>();
                             Action<string, string, double, double, double, double> add = (kind, text, cx, cy, h, maxw) =>
                             {
@@ -142,7 +142,7 @@ static class Program
     }
 
     static int Size(object o, string key) { return Math.Max(1, Convert.ToInt32(((Dictionary<string, object>)o)[key], CultureInfo.InvariantCulture)); }
-    static string Said(string notes, string label)
+    static string NoteValue(string notes, string label)
     {
         var m = Regex.Match(notes ?? "", @"\b" + label + @":\s*([^;]+)", RegexOptions.IgnoreCase);
         return m.Success ? m.Groups[1].Value.Trim() : "";
@@ -248,7 +248,7 @@ static class Program
         string src = In("--in"), dst = Need("--out");
         using (var img = Load(src))
         {
-            int w = img.Width, h = img.Height, bgc = 0;
+            int w = img.Width, h = img.Height, cleared = 0;
             var px = Pixels(img);
             int corner = px[0];
             Func<int, bool> plain = c => (((c >> 24) & 255) < 16 && ((corner >> 24) & 255) < 16)
@@ -263,7 +263,7 @@ static class Program
             {
                 int i = todo.Dequeue();
                 if (seen[i] || !plain(px[i])) continue;
-                seen[i] = true; px[i] = 0; bgc++;
+                seen[i] = true; px[i] = 0; cleared++;
                 int x = i % w;
                 if (x > 0) todo.Enqueue(i - 1);
                 if (x < w - 1) todo.Enqueue(i + 1);
@@ -271,7 +271,7 @@ static class Program
                 if (i < px.Length - w) todo.Enqueue(i + w);
             }
             using (var o = FromPixels(px, w, h)) o.Save(dst, ImageFormat.Png);
-            Log("logo background: " + Math.Round(100.0 * bgc / px.Length) + "% made transparent");
+            Log("logo background: " + Math.Round(100.0 * cleared / px.Length) + "% made transparent");
         }
         Say("result", "files", new Dictionary<string, object> { { "logo", dst } });
     }

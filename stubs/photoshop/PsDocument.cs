@@ -41,9 +41,9 @@ namespace StandIns
 
         /// <summary>Every layer, sets' layers included, top first.</summary>
         public List<PsLayer> All() { var l = new List<PsLayer>(); Flatten(layers, l); return l; }
-        static void Flatten(PsLayers box, List<PsLayer> into)
+        static void Flatten(PsLayers container, List<PsLayer> into)
         {
-            foreach (var l in box.items) { into.Add(l); if (l.layers != null) Flatten(l.layers, into); }
+            foreach (var l in container.items) { into.Add(l); if (l.layers != null) Flatten(l.layers, into); }
         }
 
         public string name { get { return file == null ? "Untitled-1" : Path.GetFileName(file); } }
@@ -145,10 +145,10 @@ namespace StandIns
             }
         }
 
-        static List<object> WriteLayers(PsLayers box, ZipArchive zip)
+        static List<object> WriteLayers(PsLayers container, ZipArchive zip)
         {
             var list = new List<object>();
-            foreach (var l in box.items)
+            foreach (var l in container.items)
             {
                 var o = new Dictionary<string, object> { { "id", l.id }, { "name", l.name }, { "background", l.isBackgroundLayer }, { "grouped", l.grouped }, { "x", l.x }, { "y", l.y } };
                 if (l.pixels != null)
@@ -170,14 +170,13 @@ namespace StandIns
         {
             var canvas = new int[W * H];
             int[] group = null, baseAlpha = null;
-            var order = All().Where(l => l.layers == null).Reverse();
-            foreach (var l in order)
+            foreach (var l in All().Where(l => l.layers == null).Reverse())
             {
                 var px = Raster(l);
                 if (px == null) continue;
                 if (l.grouped && group != null)
                 {
-                    for (int i = 0; i < px.Length; i++) px[i] = (int)((uint)px[i] & 0xFFFFFF) | (((int)((uint)px[i] >> 24) * baseAlpha[i] / 255) << 24);
+                    for (int i = 0; i < px.Length; i++) px[i] = (px[i] & 0xFFFFFF) | (((int)((uint)px[i] >> 24) * baseAlpha[i] / 255) << 24);
                     Over(group, px);
                     continue;
                 }

@@ -88,7 +88,7 @@ namespace MiroZa.Tests
             TestHome.Accounts.AddCredits(email, 3);
             string file = Picture("panel.png");
             string big = Upscaler.RunCloudOnly(file);
-            Assert.Equal(Engine.Regex2x(file), big);
+            Assert.Equal(Engine.File2x(file), big);
             using (var b = new Bitmap(big)) Assert.Equal(new Size(80, 60), b.Size);
             Assert.Equal(2, Balance(email));
         }

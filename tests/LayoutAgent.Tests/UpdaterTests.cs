@@ -89,10 +89,10 @@ namespace MiroZa.Tests
             Serve("/setup.exe", File.ReadAllBytes(exe));
 
             Manifest("2.0.3");
-            Assert.Equal(0, Updater.ApplyAsSystem());          // nothing newer: nothing downloaded
+            Assert.Equal(0, Updater.ApplyUpdate());          // nothing newer: nothing downloaded
             Assert.DoesNotContain("/setup.exe", asked);
             Manifest("2.1.0");
-            Assert.Equal(3, Updater.ApplyAsSystem());
+            Assert.Equal(3, Updater.ApplyUpdate());
             Assert.Contains("/VERYSILENT", File.ReadAllText(said));
         }
     }
