@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Windows;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 
 namespace CorelAiLayout
 {

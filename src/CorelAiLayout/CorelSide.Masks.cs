@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 
 namespace CorelAiLayout {
     /// Everything that talks to CorelDRAW lives here.

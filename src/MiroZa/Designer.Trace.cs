@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 using System.Security.Cryptography.X509Certificates;
 namespace MiroZa {
 internal partial class Designer {

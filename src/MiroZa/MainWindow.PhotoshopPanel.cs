@@ -5,13 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using System.Web.Script.Serialization;
 using CorelAiLayout;
 
